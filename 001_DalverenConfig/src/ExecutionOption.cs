@@ -1,0 +1,11 @@
+namespace Dalveren.Config
+{
+    public enum ExecutionOption
+    {
+        OnlyOne,
+        OnlyOnePerUrl,
+        All,
+        IgnoreApp,
+        RestartApp
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dalveren.Config
+{
+    public enum InstallMode
+    {
+        Manual,
+        Auto,
+        Silent
+    }
+}

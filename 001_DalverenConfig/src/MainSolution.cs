@@ -1,0 +1,10 @@
+namespace Dalveren.Config
+{
+    public enum MainSolution
+    {
+        WMatrix,
+        WGear,
+        WBrowser,
+        WEdgeManager
+    }
+}

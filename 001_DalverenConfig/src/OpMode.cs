@@ -1,0 +1,19 @@
+namespace Dalveren.Config
+{
+    public enum OpMode
+    {
+        None,
+        Dev,
+        Demo,
+        Test,
+        Stage,
+        QA,
+        Edu,
+        Prod,
+        Op,
+        Poc,
+        DR,
+        ProdT,
+        PRJ,
+    }
+}

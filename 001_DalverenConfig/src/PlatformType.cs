@@ -1,0 +1,9 @@
+namespace Dalveren.Config
+{
+    public enum PlatformType
+    {
+        AnyCPU,
+        x86,
+        x64
+    }
+}

@@ -1,0 +1,11 @@
+namespace Dalveren.Config
+{
+    public enum ProcessNameType
+    {
+        NameOnly,
+        WithOpMode,
+        WithProject,
+        WithProjectAndOpMode,
+        Custom,
+    }
+}

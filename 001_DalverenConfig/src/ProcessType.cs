@@ -1,0 +1,10 @@
+namespace Dalveren.Config
+{
+    public enum ProcessType
+    {
+        NotDefined,
+        UserApp,
+        AdminApp,
+        Service
+    }
+}

@@ -1,0 +1,8 @@
+namespace Dalveren.Config
+{
+    public enum UpdateMode
+    {
+        AutoUpdate,
+        ManualUpdate
+    }
+}

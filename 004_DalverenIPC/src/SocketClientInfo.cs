@@ -1,0 +1,11 @@
+using System.Net.Sockets;
+
+namespace Dalveren.IPC {
+    internal class SocketClientInfo {
+
+        internal Socket Socket;
+        internal string FileName;
+        internal string ProcessName;
+        internal int ProcessId;
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalveren.WGear.OfficeExcel
+{
+    internal class XSSFValue
+    {
+        internal const int PixcelWidth = 28;
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Concurrent;
+using System.Dynamic;
+using System.Threading.Tasks;
+using DalverenLogger;
+using Dalveren.WGearCore;
+using Dalveren.WGear.plus;
+using Dalveren.WGear.INTERFACE;
+using Newtonsoft.Json;
+using Dalveren.WGear.MessageFormats;
+
+namespace Dalveren.WGear
+{
+    internal partial class CoreInfo : IDisposable
+    {
+	    private async Task<object> m_Close(GearMessage gearMsg)
+        {
+            object ret = null;
+            if (mOpenedModuleInfoList.ContainsKey(gearMsg.module))
+            {
+                dynamic param = null;
+                object[] methodInfo = null;
+                ModuleInfo moduleInfo = null;
+                if (mOpenedModuleInfoList.TryRemove(gearMsg.module, out moduleInfo))
+                {
+                    moduleInfo.State = ModuleState.Closing;
+                    param = new ExpandoObject();
+                    if (IsValidMethod(moduleInfo, gearMsg.module, _n, ref methodInfo))
+                    {
+                        param.method = _n;
+                        param.module = gearMsg.module;
+                        param.path = _k;
+                        param.args = null;
+                        ret = await mInterfaceCore.Procedure(param);
+                    }
+                    param.method = "unload";
+                    param.module = gearMsg.module;
+                    ret = await mInterfaceCore.Procedure(param);
+                    moduleInfo.State = ModuleState.Closed;
+                    moduleInfo.Dispose();
+                    param = null;
+                }
+                moduleInfo = null;
+            }
+            return ret;
+        }
+    }
+}

@@ -1,0 +1,76 @@
+using System;
+using System.Threading.Tasks;
+using Dalveren.WGearCore;
+using Dalveren.DataUtility;
+using Dalveren.WGear;
+using Dalverensystems.B2B.MessageFormats.WGEAR;
+using Dalveren.Logger;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using IPC;
+using IPC.Util;
+using Dalverensystems.B2B.MessageFormats.WGEAR.CorpLink;
+
+namespace Dalveren.WGear
+{
+    partial class CoreInfo : IDisposable
+    {
+        /// <summary>
+        /// param이 DynamicObject와 기본 형식만 지원
+        /// </summary>
+        public async Task<object> CallModuleClassMethod(GearMessage gearMsg)
+        {
+            object objResult = null;
+
+            if (this.mOpenedModuleInfoList.ContainsKey(gearMsg.module))
+            {
+                dynamic param = GetCommandParameter(gearMsg);
+                if (param != null)
+                {
+                    objResult = await this.mInterfaceCore.CallModuleClass(param);
+                }
+            }
+            else
+            {
+                Console.Error.WriteLine("CallModuleClassMethod : This module(" + gearMsg.module + ") doesn't  exist.");
+                throw new Exception("CallModuleClassMethod : This module(" + gearMsg.module + ") doesn't exist.");
+            }
+
+            return objResult;
+        }
+
+        /// <summary>
+        /// 인자 값 없는 Method
+        /// </summary>
+        public async Task<object> CallModuleClassMethodNoParam(GearMessage gearMsg)
+        {
+            object objResult = null;
+
+            if (this.mOpenedModuleInfoList.ContainsKey(gearMsg.module))
+            {
+                if (IsValidProperty(gearMsg.module, gearMsg.method) == true)
+                {
+                    dynamic param = new System.Dynamic.ExpandoObject();
+                    //CallModuleClass 호출하기 위한 reserved인자들.
+                    param.nomessage = "true";
+                    param.module = gearMsg.module;
+                    param.method = gearMsg.method;
+
+                    objResult = await this.mInterfaceCore.CallModuleClass(param);
+                }
+                else
+                {
+                    Console.Error.WriteLine("CallModuleClassMethod : This method(" + gearMsg.method + ") in module(" + gearMsg.module + ") doesn't  exist.");
+                    throw new Exception("CallModuleClassMethod : This method(" + gearMsg.method + ") in module(" + gearMsg.module + ") doesn't exist.");
+                }
+            }
+            else
+            {
+                Console.Error.WriteLine("CallModuleClassMethod : This module(" + gearMsg.module + ") doesn't  exist.");
+                throw new Exception("CallModuleClassMethod : This module(" + gearMsg.module + ") doesn't exist.");
+            }
+
+            return objResult;
+        }
+    }
+}

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics.CodeAnalysis;
+using System.Dynamic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.ServiceProcess;
+using System.Threading.Tasks;
+using WGearMain;
+namespace Dalveren.WGear
+{
+    partial class CoreInfo : IDisposable
+    {
+        async Task<object> RequestOpenExternModuleAsync(GearMessage gearMsg, string session_id)
+        {
+            if (mOpenedModuleInfoList.ContainsKey(gearMsg.module))
+            {
+                if (false == IsValidEvent(gearMsg.module, gearMsg.method))
+                {
+                    Console.Error.WriteLine(StringDecryptor.D("AuUnEAg=DxoNXwZkC1AIAA8PEA==") + gearMsg.module + StringDecryptor.D("GxAHH1UnHwdKDwA=") + gearMsg.method + StringDecryptor.D("AA==")); 
+                    throw new Exception(StringDecryptor.D("AuUnEAg=DxoNXwZkC1AIAA8PEA==") + gearMsg.module + StringDecryptor.D("GxAHH1UnHwdKDwA=") + gearMsg.method + StringDecryptor.D("AA==")); 
+                }
+
+                if (false == mRegisteredEvents.ContainsKey(gearMsg.module))
+                {
+                    if (false == mRegisteredEvents.TryAdd(gearMsg.module, new() { }))
+                    {
+                        Console.Error.WriteLine(StringDecryptor.D("AuUnEAg=DxoNXwZkC1AIAA8PEA==") + gearMsg.module + StringDecryptor.D("GxAHH1UnHwdKDwA=") + gearMsg.method + StringDecryptor.D("AA==")); 
+                        throw new Exception(StringDecryptor.D("AuUnEAg=DxoNXwZkC1AIAA8PEA==") + gearMsg.module + StringDecryptor.D("GxAHH1UnHwdKDwA=") + gearMsg.method + StringDecryptor.D("AA==")); 
+                    }
+                }
+
+                if (false == mRegisteredEvents[gearMsg.module].ContainsKey(session_id))
+                {
+                    if (false == mRegisteredEvents[gearMsg.module].TryAdd(session_id, new() { }))
+                    {
+                        Console.Error.WriteLine(StringDecryptor.D("AuUnEAg=DxoNXwZkC1AIAA8PEA==") + gearMsg.module + StringDecryptor.D("GxAHH1UnHwdKDwA=") + gearMsg.method + StringDecryptor.D("AA==")); 
+                        throw new Exception(StringDecryptor.D("AuUnEAg=DxoNXwZkC1AIAA8PEA==") + gearMsg.module + StringDecryptor.D("GxAHH1UnHwdKDwA=") + gearMsg.method + StringDecryptor.D("AA==")); 
+                    }
+                }
+
+                if (false == mRegisteredEvents[gearMsg.module][session_id].Contains(gearMsg.method))
+                {
+                    // 요청한 세션 외에 타 세션에서 선점중이지 않은 경우에만 중복 등록 불가
+                    foreach (var v in mRegisteredEvents[gearMsg.module])
+                    {
+                        if (v.Value.Contains(gearMsg.method))
+                        {
+                            mRegisteredEvents[gearMsg.module][session_id].Add(gearMsg.method);
+                            return null;
+                        }
+                    }
+
+                    mRegisteredEvents[gearMsg.module][session_id].Add(gearMsg.method);
+                    
+                    dynamic args = new ExpandoObject();
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("Ew==")] = StringDecryptor.D(""); 
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("DwwWEwc=")] = gearMsg.module; 
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("CxoK")] = gearMsg.method; 
+                  
+                    string extern_name = gearMsg.module;
+                    string event_name = gearMsg.method;
+                    Task<object> func_impl(object args)
+                    {
+                        string module_name = extern_name;
+                        if (true == mRegisteredEvents.ContainsKey(module_name))
+                        {
+                            var mapping_names = Config.ExternModules.LibNames;
+                            foreach (var v in mRegisteredEvents[module_name])
+                            {
+                                if (true == v.Value.Contains(event_name))
+                                {
+                                    if (true == mapping_names.ContainsValue(module_name))
+                                    {
+                                        module_name = mapping_names.FirstOrDefault(x => x.Value == module_name).Key;
+                                    }
+                                    ProcSendMessage?.Invoke(v.Key, new object[] { module_name, event_name, args });
+                                }
+                            }
+                        }
+
+                        return null;
+                    }
+
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("")] = new Func<object, Task<object>>(func_impl);
+
+                    await mInterfaceCore.OpenModuleAsync(args);
+
+                    return null;
+                }
+                
+                return null;
+            }
+
+            Console.Error.WriteLine(StringDecryptor.D("AuUnEAg=FBcHGRoQCEYaSw==") + gearMsg.module + StringDecryptor.D("Aw==")); 
+            throw new Exception(StringDecryptor.D("AuUnEAg=FBcHGRoQCEYaSw==") + gearMsg.module + StringDecryptor.D("Aw==")); 
+        }
+
+        async Task<object> RequestCloseExternModuleAsync(GearMessage gearMsg, string session_id)
+        {
+            try
+            {
+                if (true == mOpenedModuleInfoList.ContainsKey(gearMsg.module))
+                {
+                    if (false == mRegisteredEvents.ContainsKey(gearMsg.module))
+                        return null;
+
+                    if (false == mRegisteredEvents[gearMsg.module][session_id].Contains(gearMsg.method))
+                        return null;
+
+                    mRegisteredEvents[gearMsg.module][session_id].Remove(gearMsg.method);
+                    dynamic args = new ExpandoObject();
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("Ew==")] = mCookie; 
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("DwwWEwc=")] = gearMsg.module; 
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("CxoK")] = gearMsg.method; 
+                  
+                    dynamic result = await mInterfaceCore.CloseModuleAsync(args);
+                    if (false == (bool)result.IsSuccess)
+                    {
+                        return null;
+                    }
+
+                    mRegisteredEvents[gearMsg.module].Clear();
+
+                    return null;
+                }
+
+                Console.Error.WriteLine(StringDecryptor.D("AuUnEAg=FBcHGRoQCEYaSw==") + gearMsg.module + StringDecryptor.D("Aw==")); 
+                throw new Exception(StringDecryptor.D("AuUnEAg=FBcHGRoQCEYaSw==") + gearMsg.module + StringDecryptor.D("Aw==")); 
+            }
+            catch (Exception ex)
+            {
+                throw new Exception(StringDecryptor.D("AuUnAAEiBh8NAw==") + ex.Message); 
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalveren.WGear
+{
+    class WGearEvent
+    {
+        internal delegate void MessageReceivedEventHandler (string id, object message);
+    }
+}
