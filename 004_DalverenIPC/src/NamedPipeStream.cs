@@ -8,7 +8,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using Dalveren.CommonUtil;
 using Dalveren.Message;
 
 namespace Dalveren.IPC {

@@ -565,7 +565,7 @@ namespace Dalveren.Log
                         {
                             if (!string.IsNullOrEmpty(DalverenConsole.AESKey) && DalverenConsole.mOutEncrypt)
                             {
-                                data = SecureAgent.EncryptString(data);
+                                data = Dalveren.Secure.SecureAgent.EncryptString(data);
                             }
 
                             sw.WriteLine(data);
@@ -610,7 +610,7 @@ namespace Dalveren.Log
                         {
                             if (!string.IsNullOrEmpty(DalverenConsole.AESKey) && DalverenConsole.mWebEncrypt)
                             {
-                                data = SecureAgent.EncryptString(data);
+                                data = Dalveren.Secure.SecureAgent.EncryptString(data);
                             }
 
                             sw.WriteLine(data);

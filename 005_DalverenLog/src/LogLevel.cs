@@ -4,6 +4,7 @@ namespace Dalveren.Log
     {
         Debug = 0,
         Info = 1,
-        Error = 2
+        Error = 2,
+        All = -1
     }
 }

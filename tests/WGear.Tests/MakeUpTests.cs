@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace WGear.Tests
+{
+    public class MakeUpTests
+    {
+        [Fact]
+        public void Placeholder() { }
+    }
+}
