@@ -5,5 +5,6 @@ namespace Dalveren.Common {
     /// </summary>
     public enum MsgType : int {
         NONE = 0, OPEN, STRING_MESSAGE, BINARY_MESSAGE, CLOSE, ERROR, 
+        AddSession, SessionTeminated, FromCSharp, REQ, P2P_MSG, START, STOP, producerRegistered, closeConnection, register, send, send_binary,
     }
 }

@@ -1,3 +1,5 @@
+using Dalveren.Config;
+
 namespace Dalveren.WGear {
 	internal class ConfigData {
 

@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Dalveren.WGearCore;
-using Dalveren.WGearCommon;
 
 namespace Dalveren.WGear
 {

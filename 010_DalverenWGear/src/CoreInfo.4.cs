@@ -2,12 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Dynamic;
 using System.Threading.Tasks;
-using DalverenLogger;
 using Dalveren.WGearCore;
-using Dalveren.WGear.plus;
-using Dalveren.WGear.INTERFACE;
 using Newtonsoft.Json;
-using Dalveren.WGear.MessageFormats;
 
 namespace Dalveren.WGear
 {

@@ -1,15 +1,10 @@
 using System;
 using System.Threading.Tasks;
 using Dalveren.WGearCore;
-using Dalveren.DataUtility;
 using Dalveren.WGear;
-using Dalverensystems.B2B.MessageFormats.WGEAR;
-using Dalveren.Logger;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using IPC;
-using IPC.Util;
-using Dalverensystems.B2B.MessageFormats.WGEAR.CorpLink;
 
 namespace Dalveren.WGear
 {

@@ -1,6 +1,4 @@
-using Dalveren.WGear.Agent;
 using Dalveren.WGearCore;
-using PipeMessage;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;

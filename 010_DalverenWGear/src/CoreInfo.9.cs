@@ -1,7 +1,5 @@
 using System;
 using Dalveren.WGearCore;
-using Dalveren.WGear.Message;
-using Dalveren.WGear.Log;
 
 namespace Dalveren.WGear
 {

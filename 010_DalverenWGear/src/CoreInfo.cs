@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Dalveren.WGearCore;
+using Dalveren.Config;
 
 namespace Dalveren.WGear
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Dalveren.Config;
 
 namespace Dalveren.WGear
 {
@@ -17,7 +18,7 @@ namespace Dalveren.WGear
         public bool IsHttpOnly;
         public bool RegisterRequired;
         public string LibName;
-        public Config.LogSetting Log;
+        public Dalveren.Config.LogSetting Log;
         public Dictionary<string, Object> Config;
 
         internal ExternModule()

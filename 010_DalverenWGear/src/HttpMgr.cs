@@ -8,11 +8,11 @@ using System.Windows.Forms;
 
 using System.Threading;
 using Dalveren.Common;
-using Dalveren.Common.PipeMessage;
 using WebSocketSharp.Server;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp.Net;
 using static Dalveren.WGear.HttpRequestParser;
+using Dalveren.Config;
 namespace Dalveren.WGear
 {
     class HttpMgr

@@ -1,5 +1,4 @@
 using HttpMultipartParser;
-using Dalveren.Util;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

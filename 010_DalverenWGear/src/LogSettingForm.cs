@@ -19,7 +19,7 @@ namespace Dalveren.WGear
         private Label label1;
         private Label label2;
 
-        internal LogSetting Log = new LogSetting();
+        internal Dalveren.Config.LogSetting Log = new Dalveren.Config.LogSetting();
 
         internal LogSettingForm()
         {

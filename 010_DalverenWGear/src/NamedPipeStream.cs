@@ -1,5 +1,4 @@
 using Dalveren.Common;
-using Dalveren.Logger;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;

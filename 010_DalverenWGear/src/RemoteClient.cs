@@ -1,4 +1,3 @@
-using Dalveren.WGear.Util;
 using System;
 using WebSocketSharp;
 

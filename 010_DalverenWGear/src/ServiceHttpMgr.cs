@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Dalveren.Common;
-using Dalveren.Common.PipeMessage;
 
 using Newtonsoft.Json.Linq;
 

@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using Dalveren.Common;
 using Newtonsoft.Json.Linq;
+using Dalveren.Config;
 
 namespace Dalveren.WGear
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Dalveren.Commons;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Dalveren.Logger;
 
 namespace Dalveren.WGear
 {

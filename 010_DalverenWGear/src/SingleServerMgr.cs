@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Dalveren.Logger;
-using Dalveren.Security;
 using Dalveren.WGear;
 using Newtonsoft.Json.Linq;
 using WebSocketSharp.Net;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using WGearModuleCore;
+using static Dalveren.WGear.StringTable;
 using Config;
 
 namespace Dalveren.WGear

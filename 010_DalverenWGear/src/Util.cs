@@ -9,7 +9,6 @@ using System.Security.Principal;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using Version = WGearCore.Version;
 
 namespace Dalveren.WGear
 {

@@ -1,6 +1,5 @@
 using Dalveren.Config;
 using Dalveren.Secure;
-using Dalveren.Util;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

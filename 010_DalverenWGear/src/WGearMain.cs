@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.ServiceProcess;
 using System.Windows.Forms;
+using Dalveren.Config;
 
 namespace Dalveren.WGear
 {
@@ -38,7 +39,7 @@ namespace Dalveren.WGear
 
             ArgsInfo.Parse(args);
 
-            Initialize(config, ArgsInfo.ExecMode, ArgsInfo.LogDate);
+            if (!Initialize(config, ArgsInfo.ExecMode, ArgsInfo.LogDate)) return;
 
             if (Config.ProcessType == ProcessType.Service && ArgsInfo.ExecMode == ExecMode.WGearMain)
             {
@@ -62,7 +63,7 @@ namespace Dalveren.WGear
                         ArgsInfo.RetryCnt++;
                     }
 
-                    GearConsole.WriteLog(LogLevel.INFO, string.Format(StringResource.NOT_IN_ADMINISTRATOR_MODE_RUN_WITH_ADMIN, ArgsInfo.ToString(args)));
+                    GearConsole.WriteLog(LogLevel.Info, string.Format(StringResource.NOT_IN_ADMINISTRATOR_MODE_RUN_WITH_ADMIN, ArgsInfo.ToString(args)));
 
                     Environment.ExitCode = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
                     {
@@ -208,7 +209,7 @@ namespace Dalveren.WGear
             }
         }
 
-        private void Initialize(string config, ExecMode execMode, string log_date)
+        private bool Initialize(string config, ExecMode execMode, string log_date)
         {
             if (execMode != ExecMode.EnvironmentMgr)
             {
@@ -231,7 +232,7 @@ namespace Dalveren.WGear
             if (result != ConfigStatus.SUCCESS)
             {
                 MessageBox.Show(Properties.Resources.CONFIG_IS_INVALID + StringResource.COLON_WITH_SPACE + result.ToString() + StringResource.DOUBLE_QUOTATION);
-                return;
+                return false;
             }
 
             switch (execMode)
@@ -265,6 +266,8 @@ namespace Dalveren.WGear
 
                     break;
             }
+
+            return true;
         }
 
         private string GetParentName(string parentName, string keyword)
@@ -311,9 +314,9 @@ namespace Dalveren.WGear
                     {
                         if (Config.Log.Enabled == true)
                         {
-                            GearConsole.SystemInformation(LogLevel.INFO);
-                            GearConsole.WGearInformation(LogLevel.INFO);
-                            License.ExpiryDateInformation(LogLevel.INFO);
+                            GearConsole.SystemInformation(LogLevel.Info);
+                            GearConsole.WGearInformation(LogLevel.Info);
+                            License.ExpiryDateInformation(LogLevel.Info);
                         }
                     }
 
@@ -378,9 +381,9 @@ namespace Dalveren.WGear
                     {
                         if (Config.Log.Enabled == true)
                         {
-                            GearConsole.SystemInformation(LogLevel.INFO);
-                            GearConsole.WGearInformation(LogLevel.INFO);
-                            License.ExpiryDateInformation(LogLevel.INFO);
+                            GearConsole.SystemInformation(LogLevel.Info);
+                            GearConsole.WGearInformation(LogLevel.Info);
+                            License.ExpiryDateInformation(LogLevel.Info);
                         }
                     }
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using WebSocketSharp;
 using WebSocketSharp.Net;
 using WebSocketSharp.Server;
+using Dalveren.Config;
 
 namespace Dalveren.WGear
 {

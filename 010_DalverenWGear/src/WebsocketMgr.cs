@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
+using static Dalveren.WGear.StringTable;
 using WebsocketEvent = Dalveren.WGear.WGearWebsocketServer;
 
 namespace Dalveren.WGear

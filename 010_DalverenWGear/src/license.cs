@@ -37,7 +37,7 @@ namespace Dalveren.WGear
         {
             try
             {
-                if (!File.Exists(ArgsInfo.WorkingDirectory + @"license\license.key"))
+                if (!File.Exists(ArgsInfo.WorkingDirectory + LicenseKeyFile))
                 {
                     Status = LicenseStatus.NoFile;
                     return Status;
