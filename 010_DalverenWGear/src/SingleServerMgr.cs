@@ -102,7 +102,7 @@ namespace Dalveren.WGear
 
             try
             {
-                var process = Dalveren.CommonUtil.Util.GetProcessByPort(userEndPort);
+                var process = Util.GetProcessByPort(userEndPort);
                 if (process != null)
                 {
                     Console.WriteLine(string.Format(StringDecryptor.D(""), process.ProcessName, process.Id));
@@ -156,7 +156,7 @@ namespace Dalveren.WGear
                             configData.uid = id;
                             try
                             {
-                                var process = CommonUtil.Util.GetProcessByPort(userEndPort);
+                                var process = Util.GetProcessByPort(userEndPort);
                                 if (process != null)
                                 {
                                     Console.WriteLine(string.Format(StringDecryptor.D(""), process.ProcessName, process.Id));
@@ -369,10 +369,10 @@ namespace Dalveren.WGear
                 if (HttpRequestParser.TryParsePost(e, out _params))
                 {
                     method = _params["method"] as string;
-                    module = _params["module"] as string;  // module
-                    var param = _params["param"] as object[];    //params
+                    module = _params["scope"] as string;  // module
+                    var param = _params["args"] as object[];    //params
 
-                    GearMessage gearMsg = new GearMessage(StringDecryptor.D(""), method, module, param, null, null, null);
+                    GearMessage gearMsg = new GearMessage(StringDecryptor.D(""), module, method, param, null, null, null);
                     try
                     {
                         gearMsg.result = mSingleSessionMgr.Command(StringDecryptor.D(""), gearMsg).GetAwaiter().GetResult();
@@ -568,7 +568,7 @@ namespace Dalveren.WGear
         {
             try
             {
-                var process = Dalveren.CommonUtil.Util.GetProcessByPort(endPointPort);
+                var process = Util.GetProcessByPort(endPointPort);
                 if (process == null)
                 {
                     Console.Error.WriteLine(string.Format(StringDecryptor.D(""), endPointPort));

@@ -42,7 +42,7 @@ namespace Dalveren.WGear
                         Console.WriteLine("Starting HTTPS serverName[{0}] port[{1}] protocols[{2}]...", pair.Key, pair.Value.Port, string.Join(" ", Config.SslProtocols));
                         server = new HttpServer(localaddr, pair.Value.Port, true);
                         byte[] szCrtBuf = new byte[4096];
-                        SecureAgent.ReadEncryptFile(@"\certificate\server.pfx", szCrtBuf, 4096);
+                        Dalveren.Secure.SecureAgent.ReadEncryptFile(@"\certificate\server.pfx", szCrtBuf, 4096);
                         server.SslConfiguration.EnabledSslProtocols = Config.RealSslProtocols;
                         server.SslConfiguration.ServerCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(szCrtBuf);
                     }
@@ -133,7 +133,7 @@ namespace Dalveren.WGear
                 {
                     byte[] data = File.ReadAllBytes(path);
                     byte[] rtn = new byte[data.Length];
-                    SecureAgent.DecryptData(data, data.Length, rtn, rtn.Length);
+                    Dalveren.Secure.SecureAgent.DecryptData(data, data.Length, rtn, rtn.Length);
                     e.Response.ContentLength64 = rtn.Length;
                     Stream output = e.Response.OutputStream;
                     output.Write(rtn, 0, rtn.Length);
