@@ -135,28 +135,28 @@ namespace Dalveren.WGearCore
 
                 foreach (Dictionary<string, string> item in Config.ExternList)
                 {
-                    link = Environment.ExpandEnvironmentVariables(item["link"]);
+                    link = Environment.ExpandEnvironmentVariables(item[Config.PATH]);
                     if (!String.IsNullOrEmpty(link))
                     {
                         //PC 초기화를 하는 경우에는 link에 절대 경로가 설정 되거나.
                         //그것이 아니면 ADP의 설치 경로를 기준으로 상대 경로 계산하여 처리 한다.
                         if (Path.IsPathRooted(link))
                         {
-                            file = Path.Combine(link, item["lib"]);
+                            file = Path.Combine(link, item[Config.FILENAME]);
                         }
                         else
                         {
-                            file = Path.Combine(Config.HOME_PATH, link, item["lib"]);
+                            file = Path.Combine(Config.HOME_PATH, link, item[Config.FILENAME]);
                         }
                     }
                     else
                     {
-                        file = Path.Combine(Config.HOME_PATH, item["lib"]);
+                        file = Path.Combine(Config.HOME_PATH, item[Config.FILENAME]);
                     }
 
                     if (File.Exists(file))
                     {
-                        ex_item = new ExternItem(ExternFamily.EXTERN_SERVICE, ExternLevel.none, file, item["name"]);
+                        ex_item = new ExternItem(ExternFamily.EXTERN_SERVICE, ExternLevel.none, file, item[Config.LIBNAME]);
 
                         if (ex_item.Family == ExternFamily.EXTERN_VIRTUAL)
                         {
@@ -198,11 +198,11 @@ namespace Dalveren.WGearCore
             }
             if (EventCallback.ToString() == EVENT_CALLBACK_REMOVE)
             {
-                MC_RemoveEventCallback(ExternName, EventName);
+                result_invoke = MC_RemoveEventCallback(ExternName, EventName);
             }
             else
             {
-                MC_AddEventCallback(ExternName, EventName, EventCallback);
+                result_invoke = MC_AddEventCallback(ExternName, EventName, EventCallback);
             }
             
             return result_invoke;
@@ -536,6 +536,7 @@ namespace Dalveren.WGearCore
                     if (MC_ExternList[ExternName] != null)
                     {
                         MC_ExternList[ExternName].Dispose();
+                        MC_ExternList[ExternName] = new ExternCore(ExternName, ex_item);
                     }
                     break;
                 case ExternFamily.EXTERN_DEVICE:

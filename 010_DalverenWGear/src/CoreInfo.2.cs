@@ -19,7 +19,7 @@ namespace Dalveren.WGear {
                 dynamic param = this.GetCommandParameter(gearMsg);
                 
                 if( param != null ) {
-                    result = mInterfaceCore.Command(param);
+                    result = mInterfaceCore.CommandSync(param);
                 }
 
                 return result;
@@ -30,7 +30,7 @@ namespace Dalveren.WGear {
         }
 
         private dynamic GetCommandParameter( GearMessage gearMsg ) {
-            object[] args = GearMessage.GetValue(JObject.FromObject(gearMsg), "@instance") as object[];
+            object[] args = GearMessage.GetValue(JObject.FromObject(gearMsg), GearMessage._ARGS) as object[];
 
             if( !this.IsValidMethod(mOpenedModuleInfoList[gearMsg.module], gearMsg.module, gearMsg.method, ref args) ) {
                 string method = gearMsg.method;
@@ -42,10 +42,10 @@ namespace Dalveren.WGear {
             }
 
             dynamic p = new ExpandoObject();
-            p.type = "command";
-            p.module = gearMsg.module;
-            p.method = gearMsg.method;
-            p.param = args;
+            p.type_command = "COMMAND";
+            p.extern_name = gearMsg.module;
+            p.method_name = gearMsg.method;
+            p.method_params = args;
             
             return p;
         }
@@ -53,19 +53,23 @@ namespace Dalveren.WGear {
         private async Task<object> GetProperty( GearMessage gearMsg ) {            
             object result = null;
             ModuleInfo module = mOpenedModuleInfoList[gearMsg.module];
-            string property = gearMsg.prop;
+            string property = gearMsg.method;
 
             if( this.IsValidProperty(gearMsg.module, property) ) {
-                result = module.PropertyInfoList[property];
+                dynamic p = new ExpandoObject();
+                p.type_command = "GET";
+                p.extern_name = gearMsg.module;
+                p.method_name = property;
+                result = await mInterfaceCore.Command(p);
             }
 
-            return await Task.Run(() => result);
+            return result;
         }
 
         private async Task<object> SetProperty( GearMessage gearMsg ) {
             ModuleInfo module = mOpenedModuleInfoList[gearMsg.module];
-            string property = gearMsg.prop;
-            object value = gearMsg.value;
+            string property = gearMsg.method;
+            object value = gearMsg.args[0];
 
             System.Type type = value.GetType();
             if( type == typeof(int) ) {
@@ -86,7 +90,12 @@ namespace Dalveren.WGear {
             else {
                 await Task.Run(() => value);
             }
-            return null;
+            dynamic p = new ExpandoObject();
+            p.type_command = "SET";
+            p.extern_name = gearMsg.module;
+            p.method_name = property;
+            p.method_params = new object[] { value };
+            return await mInterfaceCore.Command(p);
         }
 
         private async Task<object> AddEvent( string session_id, GearMessage gearMsg ) {
@@ -94,15 +103,13 @@ namespace Dalveren.WGear {
             if( use_session > 0 && session_id == null ) {
                 return null;
             }
-            System.IO.Pipes.NamedPipeClientStream ps = gearMsg.value as System.IO.Pipes.NamedPipeClientStream;
+            System.IO.Pipes.NamedPipeClientStream ps = gearMsg.args?[0] as System.IO.Pipes.NamedPipeClientStream;
 
             ModuleInfo info = mOpenedModuleInfoList[gearMsg.module];
             string module = gearMsg.module;
-            string eventNm = gearMsg.evnt;
+            string eventNm = gearMsg.method;
 
-            await Task.Run(() => module);
-
-            return null;
+            return await RequestOpenExternModuleAsync(gearMsg, session_id);
         }
 
         private async Task<object> RemoveEvent( string session_id, GearMessage gearMsg ) {
@@ -111,11 +118,7 @@ namespace Dalveren.WGear {
                 return null;
             }
 
-            ModuleInfo info = mOpenedModuleInfoList[gearMsg.module];
-
-            await Task.Run(() => gearMsg.module);
-
-            return null;
+            return await IPCFromExtFuncServer(gearMsg, session_id);
         }
 
         private async Task<object> SetConfig(ModuleInfo info, string extern_name) {          
@@ -127,19 +130,19 @@ namespace Dalveren.WGear {
             object result = null;
             Dictionary<string, object> args = new Dictionary<string, object>();
             object[] method_params = new object[] { args };
-            if( !IsValidMethod(info, extern_name, "@value", ref method_params) )
+            if( !IsValidMethod(info, extern_name, "SetConfig", ref method_params) )
             {
                 return result;
             }
 
             SetConfigParameters(extern_name, ref args);
             dynamic p = new ExpandoObject();
-            p.type = "config";
-            p.module = extern_name;
-            p.method = "@value";
-            p.param = new object[] { args };
+            p.type_command = "COMMAND";
+            p.extern_name = extern_name;
+            p.method_name = "SetConfig";
+            p.method_params = new object[] { args };
 
-            result = mInterfaceCore.Command(p);
+            result = mInterfaceCore.CommandSync(p);
             return result;
         }
 

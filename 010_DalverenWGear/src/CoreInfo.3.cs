@@ -50,8 +50,9 @@ namespace Dalveren.WGear
 
                 dynamic d = new System.Dynamic.ExpandoObject();
                 d.useStatic = true;
-                d.name = gearMsg.module;
-                result = await mInterfaceCore.LoadModuleCSharp(d);
+                d.type_command = "OPEN";
+                d.extern_name = gearMsg.module;
+                result = await mInterfaceCore.Command(d);
                 if (result != null)
                 {
                     object[] info = (object[])result;

@@ -23,15 +23,16 @@ namespace Dalveren.WGear
                     param = new ExpandoObject();
                     if (IsValidMethod(moduleInfo, gearMsg.module, _n, ref methodInfo))
                     {
-                        param.method = _n;
-                        param.module = gearMsg.module;
+                        param.type_command = "COMMAND";
+                        param.method_name = _n;
+                        param.extern_name = gearMsg.module;
                         param.path = _k;
                         param.args = null;
-                        ret = await mInterfaceCore.Procedure(param);
+                        ret = await mInterfaceCore.Command(param);
                     }
-                    param.method = "unload";
-                    param.module = gearMsg.module;
-                    ret = await mInterfaceCore.Procedure(param);
+                    param.type_command = "CLOSE";
+                    param.extern_name = gearMsg.module;
+                    ret = await mInterfaceCore.Command(param);
                     moduleInfo.State = ModuleState.Closed;
                     moduleInfo.Dispose();
                     param = null;

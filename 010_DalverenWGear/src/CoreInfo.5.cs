@@ -22,7 +22,7 @@ namespace Dalveren.WGear
                 dynamic param = GetCommandParameter(gearMsg);
                 if (param != null)
                 {
-                    objResult = await this.mInterfaceCore.CallModuleClass(param);
+                    objResult = await this.mInterfaceCore.Command(param);
                 }
             }
             else
@@ -48,10 +48,11 @@ namespace Dalveren.WGear
                     dynamic param = new System.Dynamic.ExpandoObject();
                     //CallModuleClass 호출하기 위한 reserved인자들.
                     param.nomessage = "true";
-                    param.module = gearMsg.module;
-                    param.method = gearMsg.method;
+                    param.type_command = "GET";
+                    param.extern_name = gearMsg.module;
+                    param.method_name = gearMsg.method;
 
-                    objResult = await this.mInterfaceCore.CallModuleClass(param);
+                    objResult = await this.mInterfaceCore.Command(param);
                 }
                 else
                 {

@@ -24,11 +24,12 @@ namespace Dalveren.WGear
 
                 dynamic jobj = new ExpandoObject();
                 jobj.session_id = StringDecryptor.D("");
-                jobj.module = gearMsg.module;
-                jobj.method = gearMsg.method;
-                jobj.args = gearMsg.args;
+                jobj.type_command = "SET";
+                jobj.extern_name = gearMsg.module;
+                jobj.method_name = gearMsg.method;
+                jobj.method_params = gearMsg.args;
 
-                await mInterfaceCore.process_request(jobj);
+                result = await mInterfaceCore.Command(jobj);
             }
             else
             {
@@ -56,7 +57,7 @@ namespace Dalveren.WGear
                             {
                                 module_name = libnames.FirstOrDefault(x => x.Value == module_name).Key;
                             }
-                            triggerSessionEvents?.Invoke(registeredSessionInfo.Key, new object[] { module_name, event_name, args });
+                            Received?.Invoke(registeredSessionInfo.Key, new object[] { module_name, event_name, args });
                         }
                     }
                 }

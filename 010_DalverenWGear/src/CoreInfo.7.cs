@@ -75,7 +75,7 @@ namespace Dalveren.WGear
                                     {
                                         module_name = mapping_names.FirstOrDefault(x => x.Value == module_name).Key;
                                     }
-                                    ProcSendMessage?.Invoke(v.Key, new object[] { module_name, event_name, args });
+                                    Received?.Invoke(v.Key, new object[] { module_name, event_name, args });
                                 }
                             }
                         }
@@ -84,8 +84,12 @@ namespace Dalveren.WGear
                     }
 
                     ((IDictionary<string, object>)args)[StringDecryptor.D("")] = new Func<object, Task<object>>(func_impl);
+                    args.type_command = "LISTENER";
+                    args.extern_name = extern_name;
+                    args.event_name = event_name;
+                    args.event_callback = new Func<object, Task<object>>(func_impl);
 
-                    await mInterfaceCore.OpenModuleAsync(args);
+                    await mInterfaceCore.Command(args);
 
                     return null;
                 }
@@ -115,8 +119,12 @@ namespace Dalveren.WGear
                     ((IDictionary<string, object>)args)[StringDecryptor.D("DwwWEwc=")] = gearMsg.module; 
                     ((IDictionary<string, object>)args)[StringDecryptor.D("CxoK")] = gearMsg.method; 
                   
-                    dynamic result = await mInterfaceCore.CloseModuleAsync(args);
-                    if (false == (bool)result.IsSuccess)
+                    args.type_command = "LISTENER";
+                    args.extern_name = gearMsg.module;
+                    args.event_name = gearMsg.method;
+                    args.event_callback = "remove";
+                    dynamic result = await mInterfaceCore.Command(args);
+                    if (false == true.Equals(result))
                     {
                         return null;
                     }

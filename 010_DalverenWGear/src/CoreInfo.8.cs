@@ -15,19 +15,19 @@ namespace Dalveren.WGear
             Dictionary<String, Object> params_ = new Dictionary<String, Object>(); //함수에 세팅될 파라미터
             Object[] state = { params_ }; //extern_name 유효성 확인 및, 추가 파라미터 셋팅
 
-            if (IsValidMethod(info, extern_name, format, ref state) == true)
+            if (IsValidMethod(info, extern_name, "SetConfig", ref state) == true)
             {
                 //추가 파라미터 셋팅.
                 SetConfigParameters(extern_name, ref params_); //extern_name 에 맞는 정보를 추가 하기 위함
 
                 //agent 함수에 필요한 데이터 셋업
                 dynamic args = new ExpandoObject();
-                args.cmd = "extfunc";
-                args.id = extern_name;
-                args.sub = "call";
-                args.parameter = new Object[] { params_ }; //config 정보가 있으면 넣어주어야 함.
+                args.type_command = "COMMAND";
+                args.extern_name = extern_name;
+                args.method_name = "SetConfig";
+                args.method_params = new Object[] { params_ }; //config 정보가 있으면 넣어주어야 함.
 
-                result = await mInterfaceCore.Invoke(args); //core 함수 실행
+                result = await mInterfaceCore.Command(args); //core 함수 실행
             }
 
             return result;
@@ -60,11 +60,11 @@ namespace Dalveren.WGear
                     }
 
                     dynamic args = new ExpandoObject();
-                    args.cmd = "unregist";
-                    args.id = gearMsg.module;
-                    args.sub = gearMsg.method;
-                    args.caller = "extfuncserver";
-                    await mInterfaceCore.Invoke(args); // core 함수 실행
+                    args.type_command = "LISTENER";
+                    args.extern_name = gearMsg.module;
+                    args.event_name = gearMsg.method;
+                    args.event_callback = "remove";
+                    await mInterfaceCore.Command(args); // core 함수 실행
                     return null;
                 }
             }

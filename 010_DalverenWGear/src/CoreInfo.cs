@@ -45,34 +45,34 @@ namespace Dalveren.WGear
             if (ExternList != null)
                 return ExternList;
             
-            PlatformType pfType = Environment.Is64BitProcess ? PlatformType.Win64 : PlatformType.Win32;
+            PlatformType pfType = Environment.Is64BitProcess ? PlatformType.x64 : PlatformType.x86;
             dynamic testObj = new ExpandoObject();
             
             testObj.platformSession = SessionId;
-            testObj.workingDirectory = ArgsInfo.WorkingDirectory + "\\";
+            testObj.HomePath = ArgsInfo.WorkingDirectory + "\\";
 
             if (Config.ExternModules.GetStaticIds(UserSessionId).Contains(SessionId))
             {
                 if (ArgsInfo.ExecMode == ExecMode.SingleServerMgr)
                 {
-                    testObj.serverModuleList = ExternModuleList.ToList(Config.ExternModules.StaticModules);
+                    testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.StaticModules);
                 }
                 else
                 {
-                    testObj.serverModuleList = ExternModuleList.ToList(Config.ExternModules.GetStaticModules(SessionId, UserSessionId));
+                    testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.GetStaticModules(SessionId, UserSessionId));
                 }
             }
             else if ("01".Equals(SessionId) || string.Format("{0}01", UserSessionId).Equals(SessionId) || string.Format("{0:0000}01", UserSessionId).Equals(SessionId))
             {
-                testObj.serverModuleList = ExternModuleList.ToList(Config.ExternModules.HttpModules);
+                testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.HttpModules);
             }
             else
             {
-                testObj.serverModuleList = ExternModuleList.ToList(Config.ExternModules.NormalModules);
+                testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.NormalModules);
             }
             
             List<string> modList = new List<string>();
-            string[] modArr = mInterfaceCore.ExternModuleCreate(testObj);
+            string[] modArr = (string[])mInterfaceCore.Create(testObj) ?? new string[0];
             var modNames = Config.ExternModules.LibNames;
             foreach (string modStr in modArr)
             {
@@ -106,13 +106,14 @@ namespace Dalveren.WGear
                     while (mOpenedModuleInfoList.Count > 0)
                     {
                         gearMsg.module = mOpenedModuleInfoList.Last().Key;
-                        Close(gearMsg).GetAwaiter();
+                        Close(gearMsg).GetAwaiter().GetResult();
                     }
                 }
 
                 dynamic destroyInfo = new ExpandoObject();
                 destroyInfo.platformSession = SessionId;
-                mInterfaceCore.ExternModuleDestroy(destroyInfo);
+                destroyInfo.HomePath = ArgsInfo.WorkingDirectory + "\\";
+                mInterfaceCore.Destroy(destroyInfo);
             }
 
             if (mRegisteredEvents != null)
@@ -140,7 +141,7 @@ namespace Dalveren.WGear
                 switch (gearMsg.type)
                 {
                     case "OPEN":
-                        cmd_ret = await Open(gearMsg);
+                        cmd_ret = await Command_OpenModule(gearMsg);
                         break;
 
                     case "CLOSE":
@@ -148,22 +149,22 @@ namespace Dalveren.WGear
                         break;
 
                     case "REQUEST":
-                        if (await Open(gearMsg) != null)
-                            cmd_ret = await CommandFunc(gearMsg);
+                        if (await Command_OpenModule(gearMsg) != null)
+                            cmd_ret = await CallModuleClassMethod(gearMsg);
                         break;
 
                     case "GET":
-                        if (await Open(gearMsg) != null)
+                        if (await Command_OpenModule(gearMsg) != null)
                             cmd_ret = await GetProperty(gearMsg);
                         break;
 
                     case "SET":
-                        if (await Open(gearMsg) != null)
+                        if (await Command_OpenModule(gearMsg) != null)
                             cmd_ret = await SetProperty(gearMsg);
                         break;
 
                     case "ADD_LISTENER":
-                        if (await Open(gearMsg) != null)
+                        if (await Command_OpenModule(gearMsg) != null)
                             cmd_ret = await AddEvent(id, gearMsg);
                         break;
 
@@ -209,8 +210,9 @@ namespace Dalveren.WGear
                 mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo);
 
                 dynamic testObj = new ExpandoObject();
-                testObj.filename = gearMsg.module;
-                object ret_obj = await mInterfaceCore.ExternLoadAppPackageAsync(testObj);
+                testObj.type_command = "OPEN";
+                testObj.extern_name = gearMsg.module;
+                object ret_obj = await mInterfaceCore.Command(testObj);
 
                 if (ret_obj != null)
                 {
@@ -248,8 +250,9 @@ namespace Dalveren.WGear
                 mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo);
 
                 dynamic testObj = new ExpandoObject();
-                testObj.filename = gearMsg.module;
-                object ret_obj = mInterfaceCore.ExternLoadAppPackageSync(testObj);
+                testObj.type_command = "OPEN";
+                testObj.extern_name = gearMsg.module;
+                object ret_obj = mInterfaceCore.Command(testObj).GetAwaiter().GetResult();
 
                 if (ret_obj != null)
                 {
@@ -286,9 +289,10 @@ namespace Dalveren.WGear
                 if (mOpenedModuleInfoList.ContainsKey(gearMsg.module) == true)
                 {
                     dynamic testObj = new ExpandoObject();
-                    testObj.filename = gearMsg.module;
-                    object ret_obj = await mInterfaceCore.ExternUnloadAppPackageAsync(testObj);
-                    if (ret_obj != null && ret_obj.Equals(true))
+                    testObj.type_command = "CLOSE";
+                    testObj.extern_name = gearMsg.module;
+                    object ret_obj = await mInterfaceCore.Command(testObj);
+                    if (ret_obj != null && ret_obj.Equals(WgearError.SUCCESS.ToString()))
                     {
                         ModuleInfo outModInfo = null;
                         if (mOpenedModuleInfoList.TryRemove(gearMsg.module, out outModInfo) == true)
@@ -326,24 +330,25 @@ namespace Dalveren.WGear
         {
             object cmd_ret = null;
             dynamic testObj = new ExpandoObject();
-            testObj.filename = gearMsg.module;
-            testObj.funcname = gearMsg.property;
+            testObj.type_command = "COMMAND";
+            testObj.extern_name = gearMsg.module;
+            testObj.method_name = gearMsg.method;
             if (gearMsg.args != null)
             {
-                testObj.arguments = gearMsg.args.ToArray<object>();
+                testObj.method_params = gearMsg.args.ToArray<object>();
             }
             else
             {
-                testObj.arguments = new object[] { };
+                testObj.method_params = new object[] { };
             }
-            object ret_obj = await mInterfaceCore.ExternRunAppPackageFunctionAsync(testObj);
+            object ret_obj = await mInterfaceCore.Command(testObj);
             if (ret_obj != null)
             {
                 cmd_ret = ret_obj;
             }
             else
             {
-                throw new Exception("[Error] ExternRunAppPackageFunction Fail [" + gearMsg.module + ", " + gearMsg.type + ", " + gearMsg.property + ", " + gearMsg.initTimeout + ", " + gearMsg.actTimeout + "]");
+                throw new Exception("[Error] ExternRunAppPackageFunction Fail [" + gearMsg.module + ", " + gearMsg.type + ", " + gearMsg.method + "]");
             }
             return cmd_ret;
         }

@@ -121,7 +121,7 @@ namespace Dalveren.WGear
             if (Key == "args")
             {
                 token = ((JObject)json_object)[Key];
-                if (token == null) { return result; }
+                if (token == null || token.Type == JTokenType.Null) { return result; }
 
                 object[] tmpResult = token.ToObject<object[]>();
                 for ( int i = 0 ; i < tmpResult.Length ; i++ )
