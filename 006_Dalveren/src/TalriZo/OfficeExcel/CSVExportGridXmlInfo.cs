@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
 using StringDecryptor = OfficeExcel.StringDecryptor;
+using Dalveren.WGear.OfficeExcel;
 
 /// <summary>
 /// @file   CSVExportGridXmlInfo.cs

@@ -77,6 +77,10 @@ namespace Dalveren.TalriZo.OfficeExcel
 
         internal Dictionary<string, object> ConvertedValues = new Dictionary<string, object>();
 
+        // ConvertedValues 키: removeColumns(출력하지 않을 컬럼), columnOrder
+        internal static readonly string COLUMN_HIDDENS = StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'");
+        internal static readonly string COLUMN_MOVE = StringDecryptor.D("Ðû+u÷!¬L`²\\");
+
         /// <summary>
         /// 생성자
         /// </summary>

@@ -67,6 +67,11 @@ namespace Dalveren.TalriZo.OfficeExcel
 
         internal Dictionary<string, object> ConvertedValues = new Dictionary<string, object>();
 
+        // ConvertedValues 키: removeColumns(건너뛸 컬럼), hiddenColumns(빈 값으로 둘 컬럼), columnOrder
+        internal static readonly string COLUMN_HIDDENS = StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'");
+        internal static readonly string COLUMN_IGNORE = StringDecryptor.D("Ûý#dÿ!\u00A0Qh¢Có'");
+        internal static readonly string COLUMN_MOVE = StringDecryptor.D("Ðû+u÷!¬L`²\\");
+
         /// <summary>
         /// 생성자
         /// </summary>

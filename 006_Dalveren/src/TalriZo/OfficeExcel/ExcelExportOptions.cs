@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Xml;
 using StringDecryptor = OfficeExcel.StringDecryptor;
+using Dalveren.WGear.OfficeExcel;
 
 /// <summary>
 /// @file   ExcelExportOptions.cs
@@ -17,6 +18,8 @@ using StringDecryptor = OfficeExcel.StringDecryptor;
 /// </summary>
 namespace Dalveren.TalriZo.OfficeExcel
 {
+    using OfficeExcel = Dalveren.WGear.OfficeExcel.OfficeExcel;
+
     /// <summary>
     /// exportGrid에서 사용하는 Options 값들을 가지고 있는 클래스
     /// </summary>

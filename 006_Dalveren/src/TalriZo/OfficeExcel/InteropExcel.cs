@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.IO;
 using OfficeExcel;
+using Dalveren.WGear.OfficeExcel;
 
 namespace Dalveren.TalriZo.OfficeExcel
 {

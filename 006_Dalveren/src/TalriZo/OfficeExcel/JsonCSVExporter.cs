@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.Text;
 using Newtonsoft.Json;
 using System.IO;
+using Dalveren.WGear.OfficeExcel;
 
 namespace Dalveren.TalriZo.OfficeExcel
 {
+    using OfficeExcel = Dalveren.WGear.OfficeExcel.OfficeExcel;
+
     internal class JsonCSVExportOption
     {
         public string fileName;
@@ -100,6 +103,28 @@ namespace Dalveren.TalriZo.OfficeExcel
             strData = null;
             try
             {
+                // value: 한 줄, values: colCount 개씩 끊은 여러 줄. colIdx 만큼 앞을 비운다.
+                string delim = string.IsNullOrEmpty(dataInfo.delim) ? "," : dataInfo.delim;
+                List<string> cells = dataInfo.values ?? dataInfo.value ?? new List<string>();
+                int colCount = (dataInfo.values != null && dataInfo.colCount > 0) ? dataInfo.colCount : Math.Max(1, cells.Count);
+                string prefix = new StringBuilder().Insert(0, delim, Math.Max(0, dataInfo.colIdx)).ToString();
+
+                StringBuilder builder = new StringBuilder();
+                for (int i = 0; i < cells.Count; i += colCount)
+                {
+                    List<string> row = new List<string>();
+                    for (int j = i; j < Math.Min(i + colCount, cells.Count); j++)
+                    {
+                        string cell = cells[j] ?? string.Empty;
+                        if (cell.Contains(delim) || cell.Contains("\"") || cell.Contains("\n") || cell.Contains("\r"))
+                        {
+                            cell = "\"" + cell.Replace("\"", "\"\"") + "\"";
+                        }
+                        row.Add(cell);
+                    }
+                    builder.Append(prefix).Append(string.Join(delim, row)).Append(Environment.NewLine);
+                }
+                strData = builder.ToString();
                 return true;
             }
             catch (Exception ex)
@@ -114,7 +139,27 @@ namespace Dalveren.TalriZo.OfficeExcel
 
         private string ComposeStrData(List<JsonCSVDataInfo> dataInfos, List<string> dataList)
         {
-            string strData = null;
+            // rowIdx 순서로 잇고, 앞 블록이 끝난 줄과 rowIdx 사이는 빈 줄로 채운다.
+            StringBuilder builder = new StringBuilder();
+            int lineIdx = 0;
+            List<int> order = new List<int>();
+            for (int i = 0; i < dataInfos.Count; i++)
+            {
+                order.Add(i);
+            }
+            order.Sort((x, y) => dataInfos[x].rowIdx != dataInfos[y].rowIdx ? dataInfos[x].rowIdx.CompareTo(dataInfos[y].rowIdx) : x.CompareTo(y));
+
+            foreach (int i in order)
+            {
+                for (; lineIdx < dataInfos[i].rowIdx; lineIdx++)
+                {
+                    builder.Append(Environment.NewLine);
+                }
+                builder.Append(dataList[i]);
+                lineIdx += dataList[i].Split(new string[] { Environment.NewLine }, StringSplitOptions.None).Length - 1;
+            }
+
+            string strData = builder.ToString();
 
             return strData;
         }

@@ -14,6 +14,7 @@ using NPOI.XSSF.Streaming;
 using NPOI.XSSF.UserModel.Charts;
 using NPOI.POIFS.FileSystem;
 using NPOI.HSSF.Util;
+using Dalveren.WGear.OfficeExcel;
 
 namespace Dalveren.TalriZo.OfficeExcel
 {

@@ -29,7 +29,7 @@ namespace Dalveren.WGear.OfficeExcel
                 }
                 if (isPOIFS)
                 {
-                    return "POIFS";
+                    return "POIFS File System";
                 }
             }
             catch (Exception ex)

@@ -17,6 +17,7 @@ using NPOI.XSSF.UserModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
+using Dalveren.TalriZo.OfficeExcel;
 
 namespace Dalveren.WGear.OfficeExcel
 {
@@ -337,7 +338,7 @@ namespace Dalveren.WGear.OfficeExcel
 
             if (builder.Length > 0)
             {
-                builder.Remove(builder.Length - 3, 3);
+                builder.Remove(builder.Length - 1, 1);
             }
 
             return builder.ToString().Replace(@"\", @"\\");
@@ -961,6 +962,10 @@ namespace Dalveren.WGear.OfficeExcel
 
         // encoding
         internal const string CSVDefaultEncoding = "UTF-8";
+
+        // import options (json) keys
+        internal const string ExcelImport_NoDialog = "noDialog";
+        internal const string ExcelImport_Path = "path";
 
         internal const string BOLD = "bold";
 

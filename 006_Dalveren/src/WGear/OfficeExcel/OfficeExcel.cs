@@ -15,6 +15,7 @@ using NPOI.SS.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Dalveren.Common;
+using Dalveren.TalriZo.OfficeExcel;
 
 namespace Dalveren.WGear.OfficeExcel {
     [Serializable()]
@@ -99,7 +100,30 @@ namespace Dalveren.WGear.OfficeExcel {
         }
 
         public virtual object ExportCSVFromJson(string jsonStr) {
-            throw new NotImplementedException();
+            try {
+                JsonCSVExportData importedData = JObject.Parse(jsonStr).ToObject<JsonCSVExportData>();
+
+                string file = null;
+                using (JsonCSVExporter exporter = new JsonCSVExporter()) {
+                    if (exporter.Make(importedData, mCSVExportEncoding, out file) == false) {
+                        return Dalveren.Common.MakeUp.MakeResult(-1, null, OfficeExcel.ErrorMessage);
+                    }
+                }
+
+                if (importedData.options.openFile && !String.IsNullOrEmpty(file)) {
+                    Util.OpenFile(file);
+                }
+
+                return Dalveren.Common.MakeUp.MakeResult(0, new {
+                    filepath = file,
+                    filesize = new FileInfo(file)?.Length
+                }, String.Empty);
+            } catch (Exception ex) {
+                Console.Error.WriteLine(ex.Message);
+                Console.Error.WriteLine(ex.StackTrace);
+
+                return MakeUp.MakeResult(-1, null, ex.Message);
+            }
         }
 
         private bool SaveFileDialog(string filter, ref string filePath) {

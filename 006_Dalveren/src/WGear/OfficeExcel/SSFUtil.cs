@@ -7,6 +7,7 @@ using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 using NPOI.XSSF.UserModel.Extensions;
+using Dalveren.TalriZo.OfficeExcel;
 
 namespace Dalveren.WGear.OfficeExcel
 {

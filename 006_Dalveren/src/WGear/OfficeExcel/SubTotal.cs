@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Dalveren.TalriZo.OfficeExcel;
 
 namespace Dalveren.WGear.OfficeExcel
 {

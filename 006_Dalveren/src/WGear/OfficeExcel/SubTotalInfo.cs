@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Dalveren.TalriZo.OfficeExcel;
 
 namespace Dalveren.WGear.OfficeExcel
 {

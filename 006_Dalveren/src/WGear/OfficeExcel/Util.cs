@@ -27,7 +27,7 @@ namespace Dalveren.WGear.OfficeExcel
             else
             {
                 if (String.IsNullOrEmpty(directoryPath))
-                    directoryPath = GetDefaultDownloadDir();
+                    directoryPath = String.IsNullOrEmpty(OfficeExcel.DownloadBaseDir) ? GetDefaultDownloadDir() : OfficeExcel.DownloadBaseDir;
 
                 exportFilePath = Path.Combine(directoryPath, fileName);
             }
