@@ -185,7 +185,7 @@ namespace Dalveren.WGear
 
                 Console.WriteLine("HTTP Recv(idx:{0}) : {1}", idx, e.Request.Url);
                 // wkf client 로 부터 받은 post data 을 메시지(GearMessage 클래스) 형태로 변환함.
-                gearMsg = new GearMessage("Body", parameters["MethodName"] as string, parameters["ModuleName"] as string, parameters["ParameterList"] as object[], null, null, null);
+                gearMsg = new GearMessage("Body", parameters["scope"] as string, parameters["method"] as string, parameters["args"] as object[], null, null, null);
                 gearMsg.options = idx;
                 data = JObject.FromObject(gearMsg).ToString();
 
@@ -238,7 +238,7 @@ namespace Dalveren.WGear
                 {
                     Post_Application_Json(requestIndex, e, ref data);
                 }
-                else if (e.Request.ContentType == "multipart/form-data")
+                else if (e.Request.ContentType?.StartsWith("multipart/form-data") == true)
                 {
                     Post_MultiPart_FormData(requestIndex, e, ref data);
                 }

@@ -47,7 +47,7 @@ namespace Dalveren.WGear
                 foreach (var id in Config.ExternModules.StaticIds)
                 {
                     ConfigData config = new ConfigData(Config.ExternModules.GetPlatformTypeByStaticId(id));
-                    AddSessionInfo(id, sessionId, null, config, true);
+                    AddSessionInfo(string.Format(id, sessionId), sessionId, null, config, true);
                 }
             }
             else
@@ -251,7 +251,7 @@ namespace Dalveren.WGear
                             }
                         }
 
-                        this.SessionStatusMonitor.OnStatusChanged(id, uid, "TERMINATED");
+                        this.SessionStatusMonitor.OnStatusChanged(id, uid, SessionStatusMonitor.SESSION_CLOSE);
                     }
 
                 }
@@ -303,7 +303,7 @@ namespace Dalveren.WGear
                         {
                             if (Config.WhiteDomain == null || Config.WhiteDomain?.Enabled == false || server.CheckAllowedSession(id) || CheckAllowedProcess(id))
                             {
-                                TryBaseCommand(ref gearMsg, ref pipeMsg);
+                                if (TryBaseCommand(ref gearMsg, ref pipeMsg)) { this.ProcMessage?.Invoke(pipeMsg); break; }
 
                                 string? staticId = null;
 
@@ -379,6 +379,13 @@ namespace Dalveren.WGear
                     }
                 }
             }
+        }
+
+        internal void Send(PipeMessage pipeMsg)
+        {
+            SessionInfo? sessionInfo = null;
+            if (this.mSessionInfoList != null && this.mSessionInfoList.TryGetValue(pipeMsg.Id, out sessionInfo))
+                sessionInfo.Send(pipeMsg);
         }
 
         private bool TryBaseCommand(ref GearMessage gearMsg, ref PipeMessage pipeMsg)
@@ -469,7 +476,7 @@ namespace Dalveren.WGear
             {
                 this.mSessionInfoList[id].UID = (string)gearMsg.args[0];
 
-                this.SessionStatusMonitor.OnStatusChanged(id, this.mSessionInfoList[id].UID, "ACTIVE");
+                this.SessionStatusMonitor.OnStatusChanged(id, this.mSessionInfoList[id].UID, SessionStatusMonitor.SESSION_OPEN);
             }
         }
 

@@ -75,7 +75,7 @@ namespace Dalveren.WGear
         private string GetStatusChangedMessage(string id, string uid, string status)
         {
             object data = new { id, uid, status };
-            return JObject.FromObject(new GearMessage(method: "onStatusChanged", type: "event", data: data)).ToString();
+            return JObject.FromObject(new GearMessage(_method: "onStatusChanged", _type: "event", _result: data)).ToString();
         }
     }
 }

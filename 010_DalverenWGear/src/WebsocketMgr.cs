@@ -90,7 +90,7 @@ namespace Dalveren.WGear
             Console.WriteLine (E["MSG_WEBSOCKET_RECEIVE_MESSAGE"], id, userSessionId, msg.Replace(Environment.NewLine, string.Empty));
 
             if (mSessionMgr != null) {
-                mSessionMgr.AddSessionInfo (id, userSessionId, msg);
+                mSessionMgr.AddSessionInfo (id, userSessionId, msg, null, false);
 
                 var pipeMsg = new Common.PipeMessage (id, Common.MsgType.send.ToString (), msg, null) {
                     UserSessionId = userSessionId
@@ -103,7 +103,7 @@ namespace Dalveren.WGear
             Console.WriteLine (E["MSG_WEBSOCKET_RECEIVE_MESSAGE"], id, userSessionId, msg?.Length);
 
             if (mSessionMgr != null) {
-                mSessionMgr.AddSessionInfo (id, userSessionId);
+                mSessionMgr.AddSessionInfo (id, userSessionId, null, null, false);
 
                 var pipeMsg = new Common.PipeMessage (null, null, null, null) {
                     Id = id,
@@ -112,6 +112,7 @@ namespace Dalveren.WGear
                     IsRaw = true,
                     RawData = msg
                 };
+                mSessionMgr.Send (pipeMsg);
             }
         }
 
