@@ -53,6 +53,18 @@ namespace OfficeExcel.Tests
             IWorkbook wb = Open(file);
             Assert.IsType<HSSFWorkbook>(wb);
             Assert.Equal("sum b", Cell(wb.GetSheetAt(0), 6, 0));
+            Assert.True(DateUtil.IsCellDateFormatted(wb.GetSheetAt(0).GetRow(2).GetCell(2)));
+        }
+
+        [Fact]
+        public void Export_PasswordNeedsExcelAndFails()
+        {
+            // the password and the macro options are set through COM Excel (InteropExcel), which is not here
+            string options = ExportOptions(Path.Combine(NewDir(), "pwd.xlsx")).Replace("}", ",\"pwd\":\"secret\"}");
+            var result = (Dictionary<string, object>)Module().Export(GridXml, options);
+
+            Assert.Equal(false, result["result"]);
+            Assert.Equal("fail to set password or macro options with Excel", result["msg"]);
         }
 
         [Fact]
