@@ -38,7 +38,7 @@ namespace Dalveren.WGear
             TrayLogSettingMenuItem.Visible = logMenu;
 
             Text = string.Format("WGear {0} [{1}]", Config.Version, ArgsInfo.ExecMode);
-            TrayIcon.Text = Text;
+            TrayIcon.Text = string.Format("WGear [{0}]", ArgsInfo.ExecMode);
         }
 
         protected override void OnLoad(EventArgs e)
@@ -103,7 +103,7 @@ namespace Dalveren.WGear
             {
                 ProcessStartInfo info = new ProcessStartInfo()
                 {
-                    FileName = Application.ExecutablePath,
+                    FileName = System.Reflection.Assembly.GetExecutingAssembly().Location,
                     Arguments = GetManagerArguments(execMode),
                     WorkingDirectory = Environment.CurrentDirectory,
                     UseShellExecute = false,
