@@ -5,6 +5,7 @@ namespace Dalveren.WGearCore
     using System.Linq;
     using System.Linq.Expressions;
     using System.Reflection;
+    using System.Threading;
     using System.Threading.Tasks;
     using System.Windows.Forms;
 
@@ -31,8 +32,14 @@ namespace Dalveren.WGearCore
         /// </summary>
         private Func<object, Task<object>> mMessageFunction = null;
 
+        /// <summary>
+        /// 폼을 만든 쓰레드의 SynchronizationContext (폼은 자신의 STA 쓰레드에서 돌므로, 만든 쓰레드에 WinForms 컨텍스트를 남기지 않는다)
+        /// </summary>
+        private readonly SynchronizationContext mCreatorContext = SynchronizationContext.Current;
+
         internal ExternForm(string name, ExternItem item)
         {
+            SynchronizationContext.SetSynchronizationContext(mCreatorContext);
             mName = name;
             mExternItem = item;
             ShowInTaskbar = false;
