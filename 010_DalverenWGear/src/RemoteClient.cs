@@ -64,7 +64,7 @@ namespace Dalveren.WGear
             this.mClient.OnError += OnError;
             this.mClient.OnClose += OnClose;
             this.mClient.SetCookie(new WebSocketSharp.Net.Cookie("WGEAR_UID", hash));
-            this.mClient.SslConfiguration.EnabledSslProtocols = Config.RealSslProtocols;
+            if (this.mClient.IsSecure) this.mClient.SslConfiguration.EnabledSslProtocols = Config.RealSslProtocols;
             this.mClient.Connect();
         }
 

@@ -42,9 +42,8 @@ namespace Dalveren.WGear
             client.BinaryMessage += mBinaryMessage;
             client.Close += mClose;
             client.Error += mError;
-            mClients[id] = client;
-
             client.Connect(url, hash);
+            mClients[id] = client;
             client.Send(json);
         }
 

@@ -25,6 +25,9 @@ namespace Dalveren.WGear
 
             base.OnLoad(e);
 
+            // Mono 은 ShowInTaskbar 로 핸들을 다시 만들 때 Load 를 한 번 더 부른다
+            if (mSingleServerMgr != null) return;
+
             mSingleServerMgr = new SingleServerMgr(this);
             if (!mSingleServerMgr.StartServer())
             {
@@ -33,11 +36,15 @@ namespace Dalveren.WGear
             }
         }
 
-        protected override void OnClosed(EventArgs e)
+        // 숨은 폼은 핸들 없이 닫히면 OnClosed 없이 Dispose 된다: 서버는 여기서 멈춘다
+        protected override void Dispose(bool disposing)
         {
-            mSingleServerMgr?.Dispose();
-            mSingleServerMgr = null;
-            base.OnClosed(e);
+            if (disposing && mSingleServerMgr != null)
+            {
+                mSingleServerMgr.Dispose();
+                mSingleServerMgr = null;
+            }
+            base.Dispose(disposing);
         }
     }
 }

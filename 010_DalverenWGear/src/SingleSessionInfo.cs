@@ -52,17 +52,15 @@ namespace Dalveren.WGear
         /// </summary>
         internal void UpdateSessionInfo(string id, GearMessage gearMsg)
         {
-            Task.Run(async () =>
+            // 기다린다: 같은 모듈을 페이지의 호출과 동시에 열지 않도록
+            try
             {
-                try
-                {
-                    await Command(id, gearMsg);
-                }
-                catch (Exception e)
-                {
-                    Console.Error.WriteLine("[{0}] UpdateSessionInfo {1}.{2} [{3}] : {4}", mId, gearMsg.module, gearMsg.method, id, e.Message);
-                }
-            });
+                Command(id, gearMsg).GetAwaiter().GetResult();
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("[{0}] UpdateSessionInfo {1}.{2} [{3}] : {4}", mId, gearMsg.module, gearMsg.method, id, e.Message);
+            }
         }
 
         internal Task<object> Command(string id, GearMessage gearMsg)

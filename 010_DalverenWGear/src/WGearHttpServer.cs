@@ -191,7 +191,7 @@ namespace Dalveren.WGear
 
             byte[] buffer = System.Text.Encoding.UTF8.GetBytes(result.ToString(Newtonsoft.Json.Formatting.None));
             e.Response.ContentLength64 = buffer.Length;
-            e.Response.AddHeader("Content-Type", "application/json");
+            e.Response.ContentType = "application/json";
             Stream output = e.Response.OutputStream;
             output.Write(buffer, 0, buffer.Length);
             output.Close();
