@@ -106,7 +106,7 @@ namespace Dalveren.WGear
         }
 
         /// <summary>
-        /// 세션의 Origin 이 화이트 도메인에 있는지 확인한다.
+        /// 세션의 Origin (또는 그 호스트) 이 화이트 도메인에 있는지 확인한다.
         /// </summary>
         internal bool CheckAllowedSession(string id)
         {
@@ -115,11 +115,14 @@ namespace Dalveren.WGear
             if (sessions == null || !sessions.TryGetSession(id, out session)) { return false; }
 
             string origin = session.Context.Origin;
+            Uri uri;
+            string host = Uri.TryCreate(origin, UriKind.Absolute, out uri) ? uri.Host : null;
             if (!string.IsNullOrEmpty(origin) && Config.WhiteDomain?.Domain != null)
             {
                 foreach (var d in Config.WhiteDomain.Domain)
                 {
-                    if (string.Equals(origin, d, StringComparison.OrdinalIgnoreCase))
+                    // 도메인은 Origin 전체 또는 그 호스트와 같아야 한다
+                    if (string.Equals(origin, d, StringComparison.OrdinalIgnoreCase) || string.Equals(host, d, StringComparison.OrdinalIgnoreCase))
                     {
                         Console.WriteLine("Allowed domain [" + d + "]");
                         return true;

@@ -57,7 +57,8 @@ namespace WGear.Tests
             var json = JObject.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Config).Assembly.Location), Config.FILE_NAME)));
             json["WebSocketServerList"]["WS"]["Port"] = wsPort;
             json["HttpServerList"]["HTTP"]["Port"] = httpPort;
-            json["WhiteDomain"] = JObject.FromObject(new { Enabled = whiteDomain, Domain = new[] { "http://localhost" }, Process = new[] { "chrome.exe" } });
+            json["WhiteDomain"]["Enabled"] = whiteDomain;   // the shipped domains: 127.0.0.1, localhost
+            json["WhiteDomain"]["Process"] = new JArray("chrome.exe");
             json["ExternModules"]["OfficeExcel"]["Path"] = Bin;
             json["ExternModules"]["TestModule"] = JObject.FromObject(new { FileName = "TestModule.dll", Path = Bin, IsStatic = staticModule, StaticSessionId = staticModule ? "00" : "" });
             File.WriteAllText(Path.Combine(dir, Config.FILE_NAME), json.ToString());
