@@ -60,7 +60,12 @@ namespace WGear.Tests
 
         private static object Run(SingleSessionInfo session, string type, string module, string method = null, params object[] args)
         {
-            Task<object> task = session.Command("session-1", new GearMessage(type, module, method, args.Length == 0 ? null : args));
+            return RunAs("session-1", session, type, module, method, args);
+        }
+
+        private static object RunAs(string id, SingleSessionInfo session, string type, string module, string method = null, params object[] args)
+        {
+            Task<object> task = session.Command(id, new GearMessage(type, module, method, args.Length == 0 ? null : args));
             Assert.True(task.Wait(TimeSpan.FromSeconds(60)), type + " " + module + "." + method + " did not finish");
             return task.Result;
         }
@@ -82,7 +87,9 @@ namespace WGear.Tests
         {
             Assert.Equal(new[] { "OfficeExcel", "StaticProbe", "TestModule" }, Session().Create().OrderBy(x => x));
             Assert.Equal(new[] { "HttpProbe" }, Session("101").Create());
-            Assert.Equal(new[] { "StaticProbe" }, Session(string.Format("{0:0000}77", 1)).Create());
+            SingleSessionInfo shared = Session(string.Format("{0:0000}77", 1));
+            Assert.Equal(new[] { "StaticProbe" }, shared.Create());
+            Assert.Equal(true, ((Dictionary<string, object>)Run(shared, "OPEN", "StaticProbe"))["ISSTATIC"]);
         }
 
         [Fact]
@@ -158,6 +165,25 @@ namespace WGear.Tests
             lock (mMessages) Assert.Single(mMessages);
 
             Assert.Contains("NoSuchEvent", Fails(session, "ADD_LISTENER", "TestModule", "NoSuchEvent").Message);
+        }
+
+        [Fact]
+        public void Listener_SharedByTwoPagesStaysUntilTheLastRemovesIt()
+        {
+            SingleSessionInfo shared = Session(string.Format("{0:0000}77", 1));
+            RunAs("a", shared, "ADD_LISTENER", "StaticProbe", "Changed");
+            RunAs("b", shared, "ADD_LISTENER", "StaticProbe", "Changed");
+            RunAs("a", shared, "REQUEST", "StaticProbe", "Raise", "one");
+            RunAs("a", shared, "REMOVE_LISTENER", "StaticProbe", "Changed");
+            RunAs("a", shared, "REQUEST", "StaticProbe", "Raise", "two");
+            RunAs("b", shared, "REMOVE_LISTENER", "StaticProbe", "Changed");
+            RunAs("b", shared, "REQUEST", "StaticProbe", "Raise", "three");
+
+            lock (mMessages)
+            {
+                Assert.Equal(new[] { "a:one", "b:one", "b:two" },
+                    mMessages.Select(m => m.Key + ":" + JObject.Parse(m.Value)["args"][0]).OrderBy(x => x));
+            }
         }
 
         [Fact]
