@@ -194,22 +194,16 @@ namespace Dalveren.WGear
         }
 
         /// <summary>
-        /// 로그 레벨, 암호화, 필터를 로그 설정에 적용하고, 로그가 실행 중이면 다시 시작한다
+        /// 로그 레벨, 암호화, 필터를 로그 설정에 적용한다 (레벨은 실행 중인 로그에 바로, 암호화와 필터는 다음 로그 시작부터)
         /// </summary>
         internal static void ApplyLogSetting(Dalveren.Config.LogSetting log)
         {
             Config.Log.Level = log.Level;
             Config.Log.Encrypt = log.Encrypt;
             Config.Log.Filter = log.Filter;
+            DalverenConsole.Level = log.Level;
 
             Console.WriteLine("Log setting : Level={0} Encrypt={1} Filter={2}", log.Level, log.Encrypt, string.Join(",", log.Filter ?? new string[0]));
-
-            DalverenConsole.Level = log.Level;
-            if (DalverenConsole.LogStartTime != default(DateTime))
-            {
-                DalverenConsole.StopLog();
-                GearConsole.StartLog(ArgsInfo.LogDate);
-            }
         }
 
         private void LogSettingMenuItem_Click(object sender, EventArgs e)
