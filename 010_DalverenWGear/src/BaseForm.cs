@@ -30,6 +30,9 @@ namespace Dalveren.WGear
                 mParent = null;
             }
 
+            // 핸들 생성 후 바꾸면 핸들이 다시 만들어져 (Mono) OnLoad 가 한 번 더 불린다
+            ShowInTaskbar = false;
+
             mParentMonitor = new Timer { Interval = 1000 };
             mParentMonitor.Tick += OnParentMonitor;
         }

@@ -33,13 +33,19 @@ namespace Dalveren.WGear
 
             base.OnLoad(e);
 
-            mRequestScheduler = new RequestScheduler();
-            mCoreInfo = new CoreInfo(ArgsInfo.SessionID, Process.GetCurrentProcess().SessionId);
-            mCoreInfo.Received += OnCoreReceived;
-
+            CreateCore();
             mPipeStream = new NamedPipeStream(ArgsInfo.SessionID, ArgsInfo.PipeBaseName, ArgsInfo.PipeBaseName + ".m", ArgsInfo.PipeBaseName + ".c", 0);
             mPipeStream.PipeMessageReceived += OnPipeMessageReceived;
             mPipeStream.RunThreads();
+        }
+
+        internal void CreateCore()
+        {
+            mRequestScheduler = new RequestScheduler();
+            // HttpMgr 의 세션은 HTTP 모듈 세션(CoreInfo.Create 가 HttpModules 를 싣는 ID)으로 연다
+            string coreId = ArgsInfo.ParentName == ExecMode.HttpMgr.ToString() ? StringTable.E["MSG_ID_NW_NODE_HTTP_SERVER"] : ArgsInfo.SessionID;
+            mCoreInfo = new CoreInfo(coreId, Process.GetCurrentProcess().SessionId);
+            mCoreInfo.Received += OnCoreReceived;
         }
 
         /// <summary>
@@ -108,17 +114,18 @@ namespace Dalveren.WGear
             }
         }
 
-        // 모듈 이벤트 (msg: module, event, args)를 페이지로 전달
+        // 모듈 이벤트 { module, event, args } 를 페이지로 보낼 Listener 메시지로 전달
         void OnCoreReceived(string id, object[] msg)
         {
-            var gearMsg = new GearMessage("event", msg[0] as string, msg[1] as string, null, null, msg.Length > 2 ? msg[2] : null, null);
+            var gearMsg = new GearMessage(GearMessage.TYPE_LISTENER, msg?.Length > 0 ? msg[0] as string : null,
+                msg?.Length > 1 ? msg[1] as string : null, msg?.Length > 2 ? new object[] { msg[2] } : null);
             Reply(new PipeMessage(id, MsgType.send.ToString(), JObject.FromObject(gearMsg).ToString(), null));
         }
 
         protected override void OnClosed(EventArgs e)
         {
             mRequestScheduler?.Dispose();
-            mCoreInfo?.Destroy();
+            mCoreInfo?.Dispose();    // CoreInfo.Dispose 가 Destroy 를 호출한다
             mPipeStream?.Dispose();
             base.OnClosed(e);
         }

@@ -192,7 +192,7 @@ namespace Dalveren.WGear
                 cookie.Path = "/";
 
                 e.Response.AppendCookie(cookie);
-                e.Response.AddHeader("Content-Type", "application/json");
+                e.Response.ContentType = "application/json";
                 e.Response.AddHeader("charset", "UTF-8");
                 e.Response.AddHeader("X-Content-Type-Options", "nosniff");
             }

@@ -98,12 +98,13 @@ namespace Dalveren.WGear
             {
                 UseShellExecute = false,
                 WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory,
-                Arguments = string.Format("{0}={1} {2}={3} {4}={5} {6}={7} \"{8}={9}\"",
+                Arguments = string.Format("{0}={1} {2}={3} {10}={11} {4}={5} {6}={7} \"{8}={9}\"",
                     Parameter.ExecMode, ExecMode.ClientSession,
                     Parameter.ParentId, parentId,
                     Parameter.PipeBaseName, baseName,
                     Parameter.SessionId, mId,
-                    Parameter.WorkingDirectory, workingDirectory),
+                    Parameter.WorkingDirectory, workingDirectory,
+                    Parameter.ParentName, ArgsInfo.ExecMode),
             };
             if (!string.IsNullOrEmpty(ArgsInfo.LogDate))
             {

@@ -1,0 +1,390 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Dalveren.Common;
+using Dalveren.WGear;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace WGear.Tests
+{
+    using Config = Dalveren.WGear.Config;
+
+    /// <summary>
+    /// WebSocketMgr / HttpMgr → SessionManager / SessionInfo → ClientSession (ClientSessionForm → CoreInfo).
+    /// On this platform the pipe client cannot connect (its server name is a hidden string: "remote named pipes"),
+    /// so each ClientSession child is killed as soon as it starts; the tests cover every step up to the pipe.
+    /// </summary>
+    [Collection("WGear statics")]
+    public class MultiProcessTests : IDisposable
+    {
+        private const string BASE = "wGearBaseCommandModule";
+        private static readonly string Bin = Path.GetDirectoryName(typeof(MultiProcessTests).Assembly.Location);
+        private static readonly string Exe = typeof(Config).Assembly.Location;
+        private readonly string mDir = Path.Combine(Path.GetTempPath(), "wgear-multi-" + Guid.NewGuid().ToString("N"));
+        private readonly int mWsPort = FreePort(), mHttpPort = FreePort();
+
+        public MultiProcessTests()
+        {
+            Directory.CreateDirectory(mDir);
+            File.Copy(Path.Combine(Bin, "TestModule.dll"), Path.Combine(mDir, "HttpProbe.dll"));
+            ArgsInfo.Parse(new[] { "ExecMode=WebSocketMgr", "WorkingDirectory=" + mDir });
+            Settings(false, true);
+        }
+
+        public void Dispose()
+        {
+            ArgsInfo.Parse(new[] { "ParentId=0", "WorkingDirectory=" + mDir });
+            try { Directory.Delete(mDir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        private void Settings(bool whiteDomain, bool httpModule)
+        {
+            var modules = new JObject { ["TestModule"] = new JObject { ["FileName"] = "TestModule.dll", ["Path"] = Bin } };
+            if (httpModule) modules["HttpProbe"] = new JObject { ["FileName"] = "HttpProbe.dll", ["Path"] = "", ["IsHttpOnly"] = true };
+            File.WriteAllText(Path.Combine(mDir, Config.FILE_NAME), new JObject
+            {
+                ["WhiteDomain"] = new JObject { ["Enabled"] = whiteDomain, ["Domain"] = new JArray("http://allowed.test"), ["Process"] = new JArray() },
+                ["WebSocketServerList"] = new JObject { ["WS"] = new JObject { ["Enabled"] = true, ["IP"] = "127.0.0.1", ["Port"] = mWsPort, ["Secure"] = false } },
+                ["HttpServerList"] = new JObject { ["HTTP"] = new JObject { ["Enabled"] = true, ["IP"] = "127.0.0.1", ["Port"] = mHttpPort, ["Secure"] = false } },
+                ["ExternModules"] = modules,
+            }.ToString());
+            Assert.Equal(ConfigStatus.SUCCESS, Config.LoadConfig());
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
+
+        private static void SetField(object owner, string name, object value)
+        {
+            owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(owner, value);
+        }
+
+        private static string Gear(string type, string module, string method, params object[] args)
+        {
+            return JObject.FromObject(new GearMessage(type, module, method, args.Length == 0 ? null : args)).ToString();
+        }
+
+        /// <summary>
+        /// A page's SessionInfo as SessionManager holds it, with its pipe (not connected) but without a child process,
+        /// so that the routing can be followed without the child being killed underneath.
+        /// </summary>
+        private static SessionInfo PipeOnlySession(string id, string uid, out NamedPipeStream pipe)
+        {
+            var info = (SessionInfo)FormatterServices.GetUninitializedObject(typeof(SessionInfo));
+            pipe = new NamedPipeStream(id, "test", "test.c", "test.m", 0);
+            SetField(info, "mId", id);
+            SetField(info, "mConfig", new ConfigData("", "", false, Dalveren.Config.PlatformType.AnyCPU, uid, 0));
+            SetField(info, "mPipeStream", pipe);
+            return info;
+        }
+
+        private static NamedPipeStream AddPage(SessionManager mgr, string id, string uid = "")
+        {
+            NamedPipeStream pipe;
+            ((ConcurrentDictionary<string, SessionInfo>)Field(mgr, "mSessionInfoList")).TryAdd(id, PipeOnlySession(id, uid, out pipe));
+            mgr.AddSessionId(id);
+            return pipe;
+        }
+
+        private static List<PipeMessage> Queued(NamedPipeStream pipe)
+        {
+            return ((ConcurrentDictionary<string, ConcurrentQueue<PipeMessage>>)Field(pipe, "mClientQueueList")).Values.SelectMany(q => q).ToList();
+        }
+
+        private static void Command(SessionManager mgr, WGearWebsocketServer server, string id, string data)
+        {
+            mgr.Command(new PipeMessage(id, MsgType.send.ToString(), data, null) { UserSessionId = 0 }, id, 0, server);
+        }
+
+        [Fact]
+        public void WebSocketMgr_PageMessageStartsItsClientSessionWhichEndsThePageWhenThePipeFails()
+        {
+            var mgr = new WebsocketMgr(null);
+            Assert.True(mgr.Start());
+            try
+            {
+                using (var ws = new ClientWebSocket())
+                {
+                    Assert.True(ws.ConnectAsync(new Uri("ws://127.0.0.1:" + mWsPort + "/"), CancellationToken.None).Wait(30000));
+                    byte[] msg = Encoding.UTF8.GetBytes(Gear("REQUEST", BASE, "GetUID"));
+                    ws.SendAsync(new ArraySegment<byte>(msg), WebSocketMessageType.Text, true, CancellationToken.None).Wait(30000);
+
+                    var texts = new List<string>();
+                    var buffer = new byte[65536];
+                    WebSocketReceiveResult result;
+                    do
+                    {
+                        Task<WebSocketReceiveResult> receive = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                        Assert.True(receive.Wait(60000), "the page was not closed");
+                        result = receive.Result;
+                        if (result.MessageType == WebSocketMessageType.Text) texts.Add(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    } while (result.MessageType != WebSocketMessageType.Close);
+
+                    // SessionInfo started `WGear.exe ExecMode=ClientSession`; the pipe failed, the child was killed
+                    // and SessionManager closed the page with the reason SessionInfo.Exited carries.
+                    Assert.Equal("ClientSession exited", ws.CloseStatusDescription);
+                    foreach (string text in texts) Assert.Equal("GetUID", (string)JObject.Parse(text)["method"]);
+                }
+            }
+            finally { mgr.Stop(); }
+        }
+
+        [Fact]
+        public void SessionManager_AnswersBaseCommandsAndSendsModuleCallsDownThePipe()
+        {
+            using (var mgr = new SessionManager())
+            {
+                var answers = new List<PipeMessage>();
+                mgr.ProcMessage += m => answers.Add(m);
+                var server = new WGearWebsocketServer();
+                NamedPipeStream pipeA = AddPage(mgr, "page-a");
+                AddPage(mgr, "page-b", "bob");
+
+                Command(mgr, server, "page-a", Gear("REQUEST", BASE, "SetUID", "alice"));
+                Command(mgr, server, "page-a", Gear("REQUEST", BASE, "GetUID"));
+                Command(mgr, server, "page-a", Gear("REQUEST", BASE, "GetUIDList"));
+                Command(mgr, server, "page-a", Gear("REQUEST", BASE, "GetConnectedList"));
+                Assert.All(answers, m => Assert.Equal("page-a", m.Id));
+                Assert.Equal("alice", (string)JObject.Parse(answers[1].Data)["result"]);
+                Assert.Equal(new[] { "alice", "bob" }, ((JObject)JObject.Parse(answers[2].Data)["result"]).Properties().Select(p => p.Name).OrderBy(n => n));
+                Assert.Equal("alice", (string)JObject.Parse(answers[3].Data)["result"]["page-a"]["uid"]);
+                Assert.Empty(Queued(pipeA));   // base commands never reach the child
+
+                // Send: the message goes to the pages whose UID is listed, the sender learns which UIDs got it
+                answers.Clear();
+                Command(mgr, server, "page-a", Gear("REQUEST", BASE, "Send", "text", new JArray("bob", "nobody"), "hello"));
+                Assert.Equal("page-b", answers[0].Id);
+                Assert.Equal("hello", (string)JObject.Parse(answers[0].Data)["result"]);
+                Assert.Equal(new[] { "bob" }, JObject.Parse(answers[1].Data)["result"].ToObject<string[]>());
+
+                // a module call goes down the page's pipe to its ClientSession, with no answer yet
+                answers.Clear();
+                Command(mgr, server, "page-a", Gear("REQUEST", "TestModule", "Raise", "x"));
+                Assert.Empty(answers);
+                Assert.Equal("page-a", Queued(pipeA).Single().Id);
+
+                // no module: error answer; unknown page: nothing; unknown base command: the fault is reported
+                Command(mgr, server, "page-a", Gear("REQUEST", "", "Raise"));
+                Assert.Equal("service error", (string)JObject.Parse(answers.Single().Data)["error"]);
+                Command(mgr, server, "page-z", Gear("REQUEST", "TestModule", "Raise"));
+                Assert.Single(answers);
+                Assert.Throws<Exception>(() => Command(mgr, server, "page-a", Gear("REQUEST", BASE, "NoSuchCommand")));
+            }
+        }
+
+        [Fact]
+        public void SessionManager_RefusesModuleCallsFromPagesOutsideTheWhiteDomain()
+        {
+            Settings(true, true);
+            using (var mgr = new SessionManager())
+            {
+                var answers = new List<PipeMessage>();
+                mgr.ProcMessage += m => answers.Add(m);
+                NamedPipeStream pipe = AddPage(mgr, "page-a");
+
+                Command(mgr, new WGearWebsocketServer(), "page-a", Gear("REQUEST", "TestModule", "Raise", "x"));
+                Assert.Equal(string.Format(WGearResource.ERROR_BASE_COMMAND_01, "TestModule", "Raise"), (string)JObject.Parse(answers.Single().Data)["error"]);
+                Assert.Empty(Queued(pipe));
+            }
+        }
+
+        [Fact]
+        public void SessionManager_SendsStatusEventsToRegisteredPagesOnly()
+        {
+            using (var mgr = new SessionManager())
+            {
+                var events = new List<KeyValuePair<string[], JObject>>();
+                mgr.SessionStatusMonitor.StatusChanged += (ids, msg) => events.Add(new KeyValuePair<string[], JObject>(ids, JObject.Parse(msg)));
+                var server = new WGearWebsocketServer();
+                AddPage(mgr, "page-a");
+                AddPage(mgr, "page-b");
+                AddPage(mgr, "page-c");
+
+                Command(mgr, server, "page-b", Gear("register", BASE, "setStatusChanged"));
+                Command(mgr, server, "page-c", Gear("register", BASE, "setStatusChanged"));
+                Command(mgr, server, "page-a", Gear("REQUEST", BASE, "SetUID", "alice"));
+                JObject open = events.Last().Value;
+                Assert.Equal(new[] { "page-b", "page-c" }, events.Last().Key);
+                Assert.Equal("onStatusChanged", (string)open["method"]);
+                Assert.Equal("event", (string)open["type"]);
+                Assert.Equal("page-a", (string)open["result"]["id"]);
+                Assert.Equal("alice", (string)open["result"]["uid"]);
+                Assert.Equal(SessionStatusMonitor.SESSION_OPEN, (string)open["result"]["status"]);
+
+                // a registered page that closes leaves the list; the others hear of it
+                mgr.RemoveSessionInfo("page-c", 0);
+                Assert.Equal(new[] { "page-b" }, events.Last().Key);
+                Assert.Equal(SessionStatusMonitor.SESSION_CLOSE, (string)events.Last().Value["result"]["status"]);
+
+                Command(mgr, server, "page-b", Gear("unregister", BASE, "setStatusChanged"));
+                mgr.RemoveSessionInfo("page-a", 0);
+                Assert.Empty(events.Last().Key);
+            }
+        }
+
+        [Fact]
+        public void HttpMgr_MatchesEachAnswerToItsRequestByIndex()
+        {
+            // started without HTTP-only modules (no ClientSession child), then given the module and a platform session
+            Settings(false, false);
+            var mgr = new HttpMgr(null);
+            Assert.True(mgr.Start());
+            Settings(false, true);
+            NamedPipeStream pipe;
+            ((ConcurrentDictionary<Dalveren.Config.PlatformType, SessionInfo>)Field(mgr, "mSessionInfoList"))
+                .TryAdd(Dalveren.Config.PlatformType.x64, PipeOnlySession("WKF_Magic_PIPE_x64", "", out pipe));
+            try
+            {
+                var responses = (ConcurrentDictionary<string, string>)Field(mgr, "mResponseList");
+                using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(60) })
+                {
+                    Func<string, Task<string>> post = arg =>
+                    {
+                        var content = new StringContent(arg);
+                        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                        return http.PostAsync("http://127.0.0.1:" + mHttpPort + "/HttpProbe/Raise", content).ContinueWith(t => t.Result.Content.ReadAsStringAsync().Result);
+                    };
+                    Task<string> first = post("one");
+                    Assert.True(SpinWait.SpinUntil(() => responses.Count == 1, 30000));
+                    Task<string> second = post("two");
+                    Assert.True(SpinWait.SpinUntil(() => responses.Count == 2, 30000));
+                    string[] keys = responses.Keys.OrderBy(k => int.Parse(k)).ToArray();
+                    Assert.True(SpinWait.SpinUntil(() => Queued(pipe).Count == 2, 30000));
+                    List<PipeMessage> sent = Queued(pipe);
+                    Assert.All(sent, m => Assert.Equal(MsgType.REQ.ToString(), m.Type));
+                    JObject request = sent.Select(m => JObject.Parse(m.Data)).Single(j => (string)j["options"] == keys[1]);
+                    Assert.Equal(new[] { "HttpProbe", "Raise", "two", keys[1] }, new[] { (string)request["module"], (string)request["method"], (string)request["args"][0], (string)request["options"] });
+
+                    // answers come back from the ClientSession in the other order, each with its request's index
+                    MethodInfo answer = typeof(HttpMgr).GetMethod("OnProcPipeMessage", BindingFlags.NonPublic | BindingFlags.Instance);
+                    foreach (var pair in new[] { new { Key = keys[1], Result = "r-two" }, new { Key = keys[0], Result = "r-one" } })
+                    {
+                        var gearMsg = new GearMessage("REQUEST", "HttpProbe", "Raise", null, pair.Key, new JObject { ["value"] = pair.Result });
+                        answer.Invoke(mgr, new object[] { new PipeMessage("WKF_Magic_PIPE_x64", MsgType.send.ToString(), JObject.FromObject(gearMsg).ToString()) });
+                    }
+                    Assert.True(Task.WaitAll(new Task[] { first, second }, 60000));
+                    Assert.Equal("r-one", (string)JObject.Parse(first.Result)["value"]);
+                    Assert.Equal("r-two", (string)JObject.Parse(second.Result)["value"]);
+                    Assert.Empty(responses);
+                }
+            }
+            finally { mgr.Stop(); }
+        }
+
+        [Fact]
+        public void ClientSessionForm_RunsEachPipeMessageThroughCoreInfo()
+        {
+            using (var form = new ClientSessionForm())
+            {
+                ArgsInfo.Parse(new[] { "ExecMode=ClientSession", "SessionId=page-a", "WorkingDirectory=" + mDir });
+                form.CreateCore();
+                var pipe = new NamedPipeStream("page-a", "test", "test.m", "test.c", 0);
+                SetField(form, "mPipeStream", pipe);
+                try
+                {
+                    Func<string, bool, JObject> handle = (data, reply) =>
+                    {
+                        // as on the scheduler's thread in ClientSession: no UI synchronization context
+                        Task<PipeMessage> task = Task.Run(() => form.Handle(new PipeMessage("page-a", MsgType.send.ToString(), data) { UserSessionId = 0, needToReturn = reply }));
+                        Assert.True(task.Wait(60000), data);
+                        PipeMessage answer = task.Result;
+                        if (answer == null) return null;
+                        Assert.Equal("page-a", answer.Id);
+                        Assert.Equal(MsgType.send.ToString(), answer.Type);
+                        return JObject.Parse(answer.Data);
+                    };
+
+                    Assert.Equal("ping", (string)handle(Gear("REQUEST", "TestModule", "Raise", "ping"), true)["result"]);
+                    Assert.Contains("TestModule", handle(Gear("BaseCommand", BASE, "Init", new JObject()), true)["result"].ToObject<string[]>());
+
+                    // HttpMgr's "Body" is a module call; its index travels back in options
+                    var body = new GearMessage("Body", "TestModule", "Raise", new object[] { "http" }, "7");
+                    JObject http = handle(JObject.FromObject(body).ToString(), true);
+                    Assert.Equal("http", (string)http["result"]);
+                    Assert.Equal("7", (string)http["options"]);
+
+                    JObject failed = handle(Gear("REQUEST", "NoSuchModule", "Raise"), true);
+                    Assert.Null((string)failed["result"]);
+                    Assert.Contains("NoSuchModule", (string)failed["error"]);
+                    Assert.Null(handle(Gear("REQUEST", "TestModule", "Raise", "quiet"), false));
+
+                    // module events go back up the pipe as Listener messages of the page
+                    handle(Gear("ADD_LISTENER", "TestModule", "Changed"), true);
+                    handle(Gear("REQUEST", "TestModule", "Raise", "event"), true);
+                    Assert.True(SpinWait.SpinUntil(() => Queued(pipe).Count == 1, 30000));
+                    PipeMessage evt = Queued(pipe).Single();
+                    Assert.Equal("page-a", evt.Id);
+                    Assert.Equal(GearMessage.TYPE_LISTENER, (string)JObject.Parse(evt.Data)["type"]);
+                    Assert.Equal("event", (string)JObject.Parse(evt.Data)["args"][0]);
+                }
+                finally { ((CoreInfo)Field(form, "mCoreInfo")).Dispose(); }
+            }
+        }
+
+        [Fact]
+        public void ClientSession_StartsFromItsArgumentsAndEndsWhenItsPipeCannotConnect()
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" ExecMode=ClientSession ParentId=" + Process.GetCurrentProcess().Id
+                + " PipeBaseName=WGear_test_" + mWsPort + " SessionId=page-a WorkingDirectory=" + mDir)
+            {
+                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = mDir
+            };
+            using (var p = Process.Start(psi))
+            {
+                Task<string> err = p.StandardError.ReadToEndAsync();
+                p.StandardOutput.ReadToEndAsync();
+                bool ended = p.WaitForExit(90000);
+                if (!ended) p.Kill();
+                Assert.True(ended, "ClientSession did not end");
+                Assert.Contains("WGear_test_" + mWsPort + ".m", err.Result);
+                Assert.Contains("remote named pipes", err.Result);
+            }
+        }
+
+        [Fact]
+        public void BaseForm_ClosesWhenItsParentProcessIsGone()
+        {
+            using (var parent = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false }))
+            {
+                ArgsInfo.Parse(new[] { "ExecMode=WebSocketMgr", "WorkingDirectory=" + mDir, "ParentId=" + parent.Id });
+                bool closed = false;
+                var thread = new Thread(() =>
+                {
+                    var form = new BaseForm();
+                    form.Shown += (s, e) => parent.Kill();
+                    Application.Run(form);
+                    closed = true;
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                Assert.True(thread.Join(60000), "the form stayed open after its parent ended");
+                Assert.True(closed);
+            }
+        }
+    }
+}
