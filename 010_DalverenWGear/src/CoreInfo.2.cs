@@ -103,7 +103,7 @@ namespace Dalveren.WGear {
             if( use_session > 0 && session_id == null ) {
                 return null;
             }
-            System.IO.Pipes.NamedPipeClientStream ps = gearMsg.args?[0] as System.IO.Pipes.NamedPipeClientStream;
+            System.IO.Pipes.NamedPipeClientStream ps = gearMsg.args?.FirstOrDefault() as System.IO.Pipes.NamedPipeClientStream;
 
             ModuleInfo info = mOpenedModuleInfoList[gearMsg.module];
             string module = gearMsg.module;

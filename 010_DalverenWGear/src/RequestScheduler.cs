@@ -42,7 +42,7 @@ namespace Dalveren.WGear
 
         void DoDequeue (string id)
         {
-            while (mThreadList.ContainsKey (id)) {
+            while (mThreadList?.ContainsKey (id) == true) {
                 try {
                     Action action;
                     if (mQueueList [id].TryDequeue (out action)) {

@@ -111,6 +111,7 @@ namespace Dalveren.WGear
             if (mSessionInfoList != null)
             {
                 mSessionInfoList.TryRemove(strChaeSessionId, out sessionInfo);
+                sessionInfo?.Dispose();
             }
         }
 
