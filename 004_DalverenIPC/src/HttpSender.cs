@@ -104,6 +104,7 @@ namespace Dalveren.IPC
 				httpRequest.ServicePoint.Expect100Continue = false;//100-Continue응답 대기하지 않고 바로 전송 
 				httpRequest.SendChunked = true;//대용량 데이터 전송 
 				httpRequest.Credentials = CredentialCache.DefaultCredentials;//기본 인증 유저 정보 사용
+				httpRequest.Method = POST;
 
 				foreach (KeyValuePair<string, object> header in headers)
 				{

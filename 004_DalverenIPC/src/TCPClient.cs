@@ -247,6 +247,12 @@ namespace Dalveren.IPC
 				{
 					Array.Clear(sizeBytes, 0, sizeBytes.Length);
 					size = mSocket.Receive(sizeBytes, sizeBytes.Length, SocketFlags.None);
+					if (size == 0)
+					{
+						mStopped = true;
+						Disconnect();
+						break;
+					}
 					if (size > 0)
 					{
 						dataBytes = new byte[long.Parse(Encoding.UTF8.GetString(sizeBytes))];

@@ -33,8 +33,9 @@ namespace Dalveren.IPC
 
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			Throttle(count);
-			int read = mBaseStream.Read(buffer, offset, (int)Math.Min(count, Math.Max(1, mMaxBytesPerSecond)));
+			int chunk = (int)Math.Min(count, Math.Max(1, mMaxBytesPerSecond));
+			Throttle(chunk);
+			int read = mBaseStream.Read(buffer, offset, chunk);
 			mByteCount += read;
 			return read;
 		}

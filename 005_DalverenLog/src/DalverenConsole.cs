@@ -190,12 +190,14 @@ namespace Dalveren.Log
             DalverenConsole.OutResetEvent = new ManualResetEvent(false);
             DalverenConsole.OutLogQueue = new ConcurrentQueue<string>();
             DalverenConsole.OutLogBGWorker = new BackgroundWorker();
+            DalverenConsole.OutLogBGWorker.WorkerSupportsCancellation = true;
             DalverenConsole.OutLogBGWorker.DoWork += OutLogDoWork;
             DalverenConsole.OutLogBGWorker.RunWorkerAsync();
 
             DalverenConsole.WebResetEvent = new ManualResetEvent(false);
             DalverenConsole.WebLogQueue = new ConcurrentQueue<string>();
             DalverenConsole.WebLogBGWorker = new BackgroundWorker();
+            DalverenConsole.WebLogBGWorker.WorkerSupportsCancellation = true;
             DalverenConsole.WebLogBGWorker.DoWork += WebLogDoWork;
             DalverenConsole.WebLogBGWorker.RunWorkerAsync();
 
@@ -511,7 +513,7 @@ namespace Dalveren.Log
                                 {
                                     filtered[filter] = null;
                                 }
-                                value = value.Substring(0, jsonStart - 1) + filtered.ToString().Replace(Environment.NewLine, "").Replace("    ", "") + value.Substring(jsonEnd + 1);
+                                value = value.Substring(0, jsonStart) + filtered.ToString().Replace(Environment.NewLine, "").Replace("    ", "") + value.Substring(jsonEnd + 1);
                                 applied = true;
                             }
                         }
@@ -524,7 +526,7 @@ namespace Dalveren.Log
                                 filtered[filter] = null;
                             }
 
-                            value = value.Substring(0, jsonStart - 1) + filtered.ToString().Replace(Environment.NewLine, "").Replace("    ", "") + value.Substring(jsonEnd + 1);
+                            value = value.Substring(0, jsonStart) + filtered.ToString().Replace(Environment.NewLine, "").Replace("    ", "") + value.Substring(jsonEnd + 1);
                         }
                     }
 
