@@ -52,7 +52,7 @@ namespace Dalveren.IPC {
             mDestModule = destModule;
 
             mServerPipeName = String.Format("{0}_{1}_{2}_server_{3}", project, opMode, destName, srcName);
-            mClientPipeName = String.Format("{0}_{1}_{2}_client_{3}", project, opMode, srcName, destName);
+            mClientPipeName = String.Format("{0}_{1}_{2}_server_{3}", project, opMode, srcName, destName);
 
             mIsService = isService;
             mServerFirst = serverFirst;
@@ -254,7 +254,7 @@ namespace Dalveren.IPC {
                             mServerPipeName,
                             PipeDirection.In,
                             MaxNumberOfServerInstances,
-                            PipeTransmissionMode.Message);
+                            PipeTransmissionMode.Byte);
                     }
 
                     mPipeServer.WaitForConnection();

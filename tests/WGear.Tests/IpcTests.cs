@@ -218,5 +218,39 @@ namespace WGear.Tests
                 Assert.True(closed.TryTake(out SocketCloseEventArgs ended, 5000));
             }
         }
+
+        [Fact]
+        public void NamedPipeStreamsExchangePlusMessages()
+        {
+            string project = "WGearTest" + Guid.NewGuid().ToString("N");
+            var toA = new BlockingCollection<PlusMessage>();
+            var toB = new BlockingCollection<PlusMessage>();
+            using (var a = new NamedPipeStream(project, "Test", "B", "A", ModuleType.WGear, ModuleType.ClientSession, false, true))
+            using (var b = new NamedPipeStream(project, "Test", "A", "B", ModuleType.ClientSession, ModuleType.WGear, false, false))
+            {
+                a.MessageReceived += m => toA.Add(m);
+                b.MessageReceived += m => toB.Add(m);
+                a.Start();
+                b.Start();
+
+                // each side first gets the other's registration
+                Assert.True(toA.TryTake(out PlusMessage registration, 5000));
+                Assert.Equal(MessageType.REGISTRATION, registration.type);
+                Assert.Equal(ModuleType.ClientSession.ToString(), registration.source);
+                Assert.True(toB.TryTake(out registration, 5000));
+                Assert.Equal(ModuleType.WGear.ToString(), registration.source);
+
+                var message = new PlusMessage("A", "B", MessageType.REQUEST_UNREGISTERION);
+                a.Send(message);
+                Assert.True(toB.TryTake(out PlusMessage got, 5000));
+                Assert.Equal(message.msgId, got.msgId);
+                Assert.Equal(MessageType.RECEIVE, got.type);
+                Assert.Equal(Process.GetCurrentProcess().Id, got.handle);
+
+                b.Send(new PlusMessage("B", "A", MessageType.RECEIVE));
+                Assert.True(toA.TryTake(out got, 5000));
+                Assert.Equal("B", got.source);
+            }
+        }
     }
 }
