@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
 using Dalveren.Log;
 using Xunit;
 
@@ -21,7 +20,10 @@ namespace WGear.Tests
         // started off the test's SynchronizationContext: xunit waits for the log's endless BackgroundWorkers otherwise
         void StartLog(Dictionary<string, object> moduleFilters = null)
         {
-            Task.Run(() => DalverenConsole.StartLog(LogDir, moduleFilters: moduleFilters)).Wait();
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try { DalverenConsole.StartLog(LogDir, moduleFilters: moduleFilters); }
+            finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
 
         public void Dispose()
@@ -33,6 +35,12 @@ namespace WGear.Tests
             if (Directory.Exists(mDir)) Directory.Delete(mDir, true);
         }
 
+        static string[] ReadLines(string file)
+        {
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         // waits until the log file holds a line ending with the text, and returns all its lines
         string[] WaitForLine(string text)
         {
@@ -40,7 +48,8 @@ namespace WGear.Tests
             for (Stopwatch sw = Stopwatch.StartNew(); sw.ElapsedMilliseconds < 10000; Thread.Sleep(20))
             {
                 string[] files = Directory.Exists(LogDir) ? Directory.GetFiles(LogDir, "*.log", SearchOption.AllDirectories) : new string[0];
-                try { lines = files.SelectMany(File.ReadAllLines).ToArray(); } catch (IOException) { continue; }
+                // read with FileShare.ReadWrite: a plain read makes the log writer's own open fail and drop the line
+                try { lines = files.SelectMany(ReadLines).ToArray(); } catch (IOException) { continue; }
                 if (lines.Any(l => l.EndsWith(text))) return lines;
             }
             throw new Exception("not logged: " + text + "\n" + string.Join("\n", lines));
