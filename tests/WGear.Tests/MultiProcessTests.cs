@@ -342,7 +342,12 @@ namespace WGear.Tests
                     Assert.Equal(GearMessage.TYPE_LISTENER, (string)JObject.Parse(evt.Data)["type"]);
                     Assert.Equal("event", (string)JObject.Parse(evt.Data)["args"][0]);
                 }
-                finally { ((CoreInfo)Field(form, "mCoreInfo")).Dispose(); }
+                finally
+                {
+                    ((CoreInfo)Field(form, "mCoreInfo")).Dispose();
+                    // a pipe that fails later in ClientSession mode kills its own process: the test runner
+                    ArgsInfo.Parse(new[] { "WorkingDirectory=" + mDir });
+                }
             }
         }
 
