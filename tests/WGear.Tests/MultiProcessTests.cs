@@ -301,7 +301,8 @@ namespace WGear.Tests
         {
             using (var form = new ClientSessionForm())
             {
-                ArgsInfo.Parse(new[] { "ExecMode=ClientSession", "SessionId=page-a", "WorkingDirectory=" + mDir });
+                // not ExecMode=ClientSession: a pipe of an earlier test that fails in that mode kills this process, the test runner
+                ArgsInfo.Parse(new[] { "SessionId=page-a", "WorkingDirectory=" + mDir });
                 form.CreateCore();
                 var pipe = new NamedPipeStream("page-a", "test", "test.m", "test.c", 0);
                 SetField(form, "mPipeStream", pipe);
@@ -342,12 +343,7 @@ namespace WGear.Tests
                     Assert.Equal(GearMessage.TYPE_LISTENER, (string)JObject.Parse(evt.Data)["type"]);
                     Assert.Equal("event", (string)JObject.Parse(evt.Data)["args"][0]);
                 }
-                finally
-                {
-                    ((CoreInfo)Field(form, "mCoreInfo")).Dispose();
-                    // a pipe that fails later in ClientSession mode kills its own process: the test runner
-                    ArgsInfo.Parse(new[] { "WorkingDirectory=" + mDir });
-                }
+                finally { ((CoreInfo)Field(form, "mCoreInfo")).Dispose(); }
             }
         }
 
