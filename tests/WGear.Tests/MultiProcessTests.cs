@@ -25,8 +25,8 @@ namespace WGear.Tests
 
     /// <summary>
     /// WebSocketMgr / HttpMgr → SessionManager / SessionInfo → ClientSession (ClientSessionForm → CoreInfo).
-    /// On this platform the pipe client cannot connect (its server name is a hidden string: "remote named pipes"),
-    /// so each ClientSession child is killed as soon as it starts; the tests cover every step up to the pipe.
+    /// Under Mono the pipe client connects only where the machine bears its server's (hidden) name: the whole chain
+    /// runs on a machine so named, the other tests follow the routing with pipes that are not connected.
     /// </summary>
     [Collection("WGear statics")]
     public class MultiProcessTests : IDisposable
@@ -121,37 +121,96 @@ namespace WGear.Tests
             mgr.Command(new PipeMessage(id, MsgType.send.ToString(), data, null) { UserSessionId = 0 }, id, 0, server);
         }
 
-        [Fact]
-        public void WebSocketMgr_PageMessageStartsItsClientSessionWhichEndsThePageWhenThePipeFails()
+        /// <summary>
+        /// WGear.exe as a child process on a machine named as 010's NamedPipeStream names its pipe server (the hidden
+        /// string as it stands), that name resolving to 127.0.0.1: a UTS and mount namespace of its own (unshare, as root).
+        /// The display's cookie is copied for any host name, since X looks it up by the new one.
+        /// </summary>
+        private Process StartOnNamedMachine(string mode, int port, StringBuilder log)
         {
-            var mgr = new WebsocketMgr(null);
-            Assert.True(mgr.Start());
+            const string host = "aiaz";
+            File.WriteAllText(Path.Combine(mDir, "hosts"), File.ReadAllText("/etc/hosts") + "\n127.0.0.1 " + host + "\n");
+            File.WriteAllText(Path.Combine(mDir, "named.sh"), "if [ -n \"$XAUTHORITY\" ]; then xauth nlist \"$DISPLAY\" | sed 's/^..../ffff/' | xauth -f \"$1/xauth\" nmerge -; export XAUTHORITY=\"$1/xauth\"; fi\n"
+                + "mount --bind \"$1/hosts\" /etc/hosts && hostname " + host + " || exit 1\n"
+                + "shift; exec mono \"$@\"\n");
+            var psi = new ProcessStartInfo("unshare", "-u -m sh named.sh \"" + mDir + "\" \"" + Exe + "\" \"WorkingDirectory=" + mDir + "\" ExecMode=" + mode
+                + " ParentId=" + Process.GetCurrentProcess().Id)
+            {
+                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = mDir
+            };
+            var p = Process.Start(psi);
+            DataReceivedEventHandler add = (s, e) => { lock (log) log.AppendLine(e.Data); };
+            p.OutputDataReceived += add;
+            p.ErrorDataReceived += add;
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            bool listening = SpinWait.SpinUntil(() =>
+            {
+                if (p.HasExited) return true;
+                try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { Thread.Sleep(200); return false; }
+            }, 90000);
+            Assert.True(listening && !p.HasExited, mode + " did not start: " + log);
+            return p;
+        }
+
+        private static void End(Process p)
+        {
+            if (!p.HasExited) p.Kill();
+            p.WaitForExit(30000);
+            p.Dispose();
+        }
+
+        [Fact]
+        public void WholeChain_PagesAndHttpReachOfficeExcelInTheirClientSessions()
+        {
+            // the shipped settings, with this run's ports and the modules' folder
+            var json = JObject.Parse(File.ReadAllText(Path.Combine(Bin, Config.FILE_NAME)));
+            json["WebSocketServerList"]["WS"]["Port"] = mWsPort;
+            json["HttpServerList"]["HTTP"]["Port"] = mHttpPort;
+            json["ExternModules"]["OfficeExcel"]["Path"] = Bin;
+            File.WriteAllText(Path.Combine(mDir, Config.FILE_NAME), json.ToString());
+            string file = Path.Combine(mDir, "chain.xlsx");
+            var log = new StringBuilder();
+
+            // WebSocketMgr: the page's first message starts its ClientSession, which answers through the pipe
+            Process mgr = StartOnNamedMachine("WebSocketMgr", mWsPort, log);
             try
             {
-                using (var ws = new ClientWebSocket())
+                using (var page = new SingleServerTests.Page(mWsPort, "http://localhost"))
                 {
-                    Assert.True(ws.ConnectAsync(new Uri("ws://127.0.0.1:" + mWsPort + "/"), CancellationToken.None).Wait(30000));
-                    byte[] msg = Encoding.UTF8.GetBytes(Gear("REQUEST", BASE, "GetUID"));
-                    ws.SendAsync(new ArraySegment<byte>(msg), WebSocketMessageType.Text, true, CancellationToken.None).Wait(30000);
-
-                    var texts = new List<string>();
-                    var buffer = new byte[65536];
-                    WebSocketReceiveResult result;
-                    do
+                    Func<string, JObject> call = msg => { page.Ws.Send(msg); return page.Next(90000); };
+                    var init = JObject.FromObject(new { type = "BaseCommand", args = new[] { new { ip = "127.0.0.1", port = "0", uid = "ceo" } } });
+                    Assert.Equal(new[] { "OfficeExcel" }, call(init.ToString())["result"].ToObject<string[]>());
+                    Assert.Equal("ceo", (string)call(Gear("REQUEST", BASE, "GetUID"))["result"]);
+                    Assert.Contains("ExportFromJson", ((JObject)call(Gear("OPEN", "OfficeExcel", ""))["result"]["METHODINFO"]).Properties().Select(p => p.Name));
+                    string export = new JObject
                     {
-                        Task<WebSocketReceiveResult> receive = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                        Assert.True(receive.Wait(60000), "the page was not closed");
-                        result = receive.Result;
-                        if (result.MessageType == WebSocketMessageType.Text) texts.Add(Encoding.UTF8.GetString(buffer, 0, result.Count));
-                    } while (result.MessageType != WebSocketMessageType.Close);
-
-                    // SessionInfo started `WGear.exe ExecMode=ClientSession`; the pipe failed, the child was killed
-                    // and SessionManager closed the page with the reason SessionInfo.Exited carries.
-                    Assert.Equal("ClientSession exited", ws.CloseStatusDescription);
-                    foreach (string text in texts) Assert.Equal("GetUID", (string)JObject.Parse(text)["method"]);
+                        ["options"] = new JObject { ["fileName"] = file, ["showDialog"] = false, ["openFile"] = false, ["sheetName"] = "Chain" },
+                        ["cells"] = new JArray(new JObject { ["row"] = 0, ["col"] = 0, ["value"] = "A1" })
+                    }.ToString();
+                    // MakeUp.MakeResult's keys are hidden strings: data is the last
+                    JObject result = (JObject)call(Gear("REQUEST", "OfficeExcel", "ExportFromJson", export))["result"];
+                    Assert.Equal(file, (string)result.Properties().Last().Value["filepath"]);
+                    Assert.True(File.Exists(file));
                 }
             }
-            finally { mgr.Stop(); }
+            finally { End(mgr); }
+
+            // HttpMgr: an HTTP-only module is served by the platform's ClientSession
+            json["ExternModules"]["OfficeExcel"]["IsHttpOnly"] = true;
+            File.WriteAllText(Path.Combine(mDir, Config.FILE_NAME), json.ToString());
+            mgr = StartOnNamedMachine("HttpMgr", mHttpPort, log);
+            try
+            {
+                using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(90) })
+                {
+                    var body = new StringContent(new JObject { ["options"] = new JObject { ["fileName"] = file, ["showDialog"] = false } }.ToString());
+                    body.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                    string answer = http.PostAsync("http://127.0.0.1:" + mHttpPort + "/OfficeExcel/GetExcelSheetNames", body).Result.Content.ReadAsStringAsync().Result;
+                    Assert.Equal(new[] { "Chain" }, JObject.Parse(answer).Properties().Last().Value.ToObject<string[]>());
+                }
+            }
+            finally { End(mgr); }
         }
 
         [Fact]
@@ -344,26 +403,6 @@ namespace WGear.Tests
                     Assert.Equal("event", (string)JObject.Parse(evt.Data)["args"][0]);
                 }
                 finally { ((CoreInfo)Field(form, "mCoreInfo")).Dispose(); }
-            }
-        }
-
-        [Fact]
-        public void ClientSession_StartsFromItsArgumentsAndEndsWhenItsPipeCannotConnect()
-        {
-            var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" ExecMode=ClientSession ParentId=" + Process.GetCurrentProcess().Id
-                + " PipeBaseName=WGear_test_" + mWsPort + " SessionId=page-a WorkingDirectory=" + mDir)
-            {
-                UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true, WorkingDirectory = mDir
-            };
-            using (var p = Process.Start(psi))
-            {
-                Task<string> err = p.StandardError.ReadToEndAsync();
-                p.StandardOutput.ReadToEndAsync();
-                bool ended = p.WaitForExit(90000);
-                if (!ended) p.Kill();
-                Assert.True(ended, "ClientSession did not end");
-                Assert.Contains("WGear_test_" + mWsPort + ".m", err.Result);
-                Assert.Contains("remote named pipes", err.Result);
             }
         }
 

@@ -98,7 +98,7 @@ namespace WGear.Tests
             return true;
         }
 
-        class Page : IDisposable
+        internal class Page : IDisposable
         {
             internal readonly WebSocket Ws;
             internal readonly BlockingCollection<string> Messages = new BlockingCollection<string>();
