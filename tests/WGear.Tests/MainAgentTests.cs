@@ -137,9 +137,12 @@ namespace WGear.Tests
             Assert.Equal(2, ArgsInfo.RetryCnt);
             Assert.Equal(dir, ArgsInfo.WorkingDirectory); // 공백이 있는 폴더
 
-            // 부모에 로그 일자가 없으면 오늘 날짜 폴더를 넘긴다
-            Load("ExecMode=SingleWGearMain");
-            Assert.Contains("LogDate=" + DateTime.Now.ToString("yyyyMMdd"), MainForm.GetManagerArguments(ExecMode.SingleServerMgr));
+            // 부모에 로그 일자가 없으면 로그 시작 일자 폴더를 넘긴다 (Parse 는 LogDate 를 지우지 않는다)
+            ArgsInfo.LogDate = null;
+            DalverenConsole.DateFolder = "yyyyMMdd";
+            DalverenConsole.LogStartTime = new DateTime(2026, 1, 2);
+            try { Assert.Contains("LogDate=20260102 ", MainForm.GetManagerArguments(ExecMode.SingleServerMgr)); }
+            finally { DalverenConsole.LogStartTime = default(DateTime); }
         }
 
         [Fact]
