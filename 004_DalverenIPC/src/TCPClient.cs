@@ -33,7 +33,7 @@ namespace Dalveren.IPC
 		/// 메시지 요청 리스트
 		/// </summary>
 		private ConcurrentDictionary<string, PlusMessage> mRequestList = new ConcurrentDictionary<string, PlusMessage>();
-		private BinaryFormatter mBinaryFormatter = new BinaryFormatter();
+		private BinaryFormatter mBinaryFormatter = new BinaryFormatter { Binder = new PlusMessageBinder() };
 		#endregion
 
 		#region [Constructor]
@@ -88,6 +88,7 @@ namespace Dalveren.IPC
 
 					if (mSocket.Connected)
 					{
+						mStopped = false;
 						Receive();
 						Open?.Invoke(new SocketOpenEventArgs());
 					}
@@ -156,11 +157,11 @@ namespace Dalveren.IPC
 				Console.Error.WriteLine("Failed to send data.");
 				return false;
 			}
-			while (mRequestList[sendMsg.msgId] is null)
+			while (mRequestList[sendMsg.msgId] is null && !mStopped)
 			{
 				Thread.Sleep(1);
 			}
-			return mRequestList.TryRemove(sendMsg.msgId, out receivedMsg);
+			return mRequestList.TryRemove(sendMsg.msgId, out receivedMsg) && receivedMsg != null;
 		}
 
 		public bool Send(PlusMessage plusMsg)
@@ -246,7 +247,12 @@ namespace Dalveren.IPC
 				try
 				{
 					Array.Clear(sizeBytes, 0, sizeBytes.Length);
-					size = mSocket.Receive(sizeBytes, sizeBytes.Length, SocketFlags.None);
+					offset = 0;
+					do
+					{
+						size = mSocket.Receive(sizeBytes, offset, sizeBytes.Length - offset, SocketFlags.None);
+						offset += size;
+					} while (size > 0 && offset < sizeBytes.Length);
 					if (size == 0)
 					{
 						mStopped = true;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using Dalveren.Message;
 
@@ -28,6 +29,21 @@ namespace Dalveren.IPC
 				plusMsg.msgId = PlusMessage.GenerateMsgId();
 			if (string.IsNullOrEmpty(plusMsg.generatedTicks))
 				plusMsg.generatedTicks = DateTime.Now.Ticks.ToString();
+		}
+	}
+
+	/// <summary>
+	/// 수신한 바이트의 역직렬화는 PlusMessage 와 그 필드의 타입만 허용
+	/// </summary>
+	internal sealed class PlusMessageBinder : SerializationBinder
+	{
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			if (typeName == typeof(PlusMessage).FullName)
+				return typeof(PlusMessage);
+			if (typeName == typeof(MessageType).FullName)
+				return typeof(MessageType);
+			throw new SerializationException("Unexpected type: " + typeName);
 		}
 	}
 
