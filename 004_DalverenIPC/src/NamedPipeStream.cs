@@ -204,7 +204,7 @@ namespace Dalveren.IPC {
 
         private void RunPipeServerStream() {
 
-            IFormatter formatter = new BinaryFormatter();
+            IFormatter formatter = new BinaryFormatter { Binder = new PlusMessageBinder() };
 
             PlusMessage plusMessage = null;
 
@@ -236,7 +236,7 @@ namespace Dalveren.IPC {
                             PipeAccessRights.CreateNewInstance |
                             PipeAccessRights.ReadPermissions,
                             AccessControlType.Allow));
-                        pipeSs.AddAccessRule(new PipeAccessRule(@"LOCAL\Authenticated Users", PipeAccessRights.FullControl, AccessControlType.Allow));
+                        pipeSs.AddAccessRule(new PipeAccessRule(@"LOCAL\Authenticated Users", PipeAccessRights.ReadWrite, AccessControlType.Allow));
                         pipeSs.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Name, PipeAccessRights.FullControl, AccessControlType.Allow));
 
                         mPipeServer = new NamedPipeServerStream(
@@ -272,6 +272,7 @@ namespace Dalveren.IPC {
                     using (BinaryReader br = new BinaryReader(mPipeServer)) {
 
                         // SERVER : FIRST DATA IS REGISTERION
+                        plusMessage = null;
                         try {
                             size = 0;
                             size = br.ReadInt32();
@@ -314,6 +315,7 @@ namespace Dalveren.IPC {
                             }
                             catch (IOException) {
                                 Console.WriteLine("[TRACE-B052] SERVER. Pipe was ended. PipeName[{0}]", mServerPipeName);
+                                break;
                             }
                             catch (Exception e) {
                                 Console.Error.WriteLine("[TRACE-B054] SERVER. Unexpected error occurred. PipeName[{0}]", mServerPipeName);
@@ -324,10 +326,14 @@ namespace Dalveren.IPC {
 
                         _isAlive = false;
 
-                        plusMessage.type = MessageType.REQUEST_UNREGISTERION;
-                        plusMessage.msgId = PlusMessage.GenerateMsgId();
-                        plusMessage.generatedTicks = DateTime.Now.Ticks.ToString();
-                        MessageReceived?.Invoke(plusMessage);
+                        if (plusMessage != null) {
+                            // 큐에 남은 마지막 메시지를 바꾸지 않도록 복사본으로 알린다
+                            plusMessage = new PlusMessage(plusMessage.source, plusMessage.destination, plusMessage.type) { handle = plusMessage.handle };
+                            plusMessage.type = MessageType.REQUEST_UNREGISTERION;
+                            plusMessage.msgId = PlusMessage.GenerateMsgId();
+                            plusMessage.generatedTicks = DateTime.Now.Ticks.ToString();
+                            MessageReceived?.Invoke(plusMessage);
+                        }
                     }
 
                     mPipeServer.Dispose();
