@@ -63,7 +63,7 @@ namespace Dalveren.IPC
         /// </summary>
         public HttpSender()
         {
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             System.Net.ServicePointManager.ServerCertificateValidationCallback = (System.Net.Security.RemoteCertificateValidationCallback)OnCertificateValidationCallback;
         }
 
@@ -151,6 +151,8 @@ namespace Dalveren.IPC
                         }
                     }
                 }
+                else
+                    httpResponse.Close();
                 return new HttpResult { StatusCode = httpResponse.StatusCode, Response = responseMsg };
             }
             catch (Exception re)
@@ -263,6 +265,8 @@ namespace Dalveren.IPC
                         }
                     }
                 }
+                else
+                    httpResponse.Close();
                 return new HttpResult { StatusCode = httpResponse.StatusCode, Response = responseMsg };
             }
             catch (Exception re)
@@ -292,8 +296,9 @@ namespace Dalveren.IPC
                 string boundary = "---------------------" + DateTime.Now.Ticks.ToString("x");
                 byte[] boundaryBytes = encoding.GetBytes("--" + boundary + "\r\n");
 
-                webRequest.ContentType = DefaultContentType + "; boundary=" + boundary;
+                webRequest.ContentType = "multipart/form-data; boundary=" + boundary;
                 webRequest.Method = POST;
+                if (timeout > 0) webRequest.Timeout = timeout;
                 webRequest.KeepAlive = true;
                 webRequest.Credentials = CredentialCache.DefaultCredentials;
 
@@ -311,7 +316,7 @@ namespace Dalveren.IPC
                                 FormFile file = kvp.Value as FormFile;
 
                                 //파일 헤더 부분 전송
-                                string fileHeaderTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\";\r\n Content-Type: {2}\r\n\r\n";
+                                string fileHeaderTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\";\r\nContent-Type: {2}\r\n\r\n";
                                 string formatedFileHeader = string.Format(fileHeaderTemplate, kvp.Key, file.Name, file.ContentType);
 
 
@@ -340,12 +345,13 @@ namespace Dalveren.IPC
                                         tmpInFileStream.Close();
                                     }
                                 }
+                                requestStream.Write(encoding.GetBytes("\r\n"), 0, 2);
 
                             }
                             else
                             {
                                 //문자열 헤더 전송 및 문자열 전송
-                                string textHeaderTemplate = "Content-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}";
+                                string textHeaderTemplate = "Content-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}\r\n";
                                 string formatedTextHeader = string.Format(textHeaderTemplate, kvp.Key, kvp.Value == null ? null : kvp.Value.ToString());
                                 byte[] rFormHeaderBytes = encoding.GetBytes(formatedTextHeader);
                                 requestStream.Write(rFormHeaderBytes, 0, rFormHeaderBytes.Length);
@@ -353,7 +359,7 @@ namespace Dalveren.IPC
                         }
 
                         //Epilogue 전송 (Footer 전송)
-                        byte[] boundaryBytes2 = encoding.GetBytes("\r\n--" + boundary + "--\r\n");
+                        byte[] boundaryBytes2 = encoding.GetBytes("--" + boundary + "--\r\n");
                         requestStream.Write(boundaryBytes2, 0, boundaryBytes2.Length);
                         requestStream.Close();
                     }
@@ -381,6 +387,8 @@ namespace Dalveren.IPC
                         }
                     }
                 }
+                else
+                    webResponse.Close();
                 return new HttpResult { StatusCode = webResponse.StatusCode, Response = responseMsg };
             }
             catch (Exception re)
