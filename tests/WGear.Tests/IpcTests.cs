@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
@@ -61,6 +63,7 @@ namespace WGear.Tests
             {
                 var sender = new HttpSender();
                 string request;
+                Assert.Equal(SecurityProtocolType.Tls12, ServicePointManager.SecurityProtocol);
 
                 HttpResult result = sender.PostRequest(url, new Dictionary<string, object> { { "ContentType", "application/json" }, { "UserAgent", "WGearTest" } }, "{\"a\":1}");
                 Assert.Equal(HttpStatusCode.OK, result.StatusCode);
@@ -88,9 +91,26 @@ namespace WGear.Tests
                 result = sender.MultiPartPostRequest(url, parameters, 5000);
                 Assert.Equal(HttpStatusCode.OK, result.StatusCode);
                 Assert.True(requests.TryDequeue(out request));
-                Assert.Contains("Content-Disposition: form-data; name=\"name\";\r\n\r\nvalue", request);
-                Assert.Contains("name=\"upload\"; filename=\"a.txt\"", request);
-                Assert.Contains("file content", request);
+                Assert.StartsWith("POST multipart/form-data; boundary=", request);
+                Assert.Contains("Content-Disposition: form-data; name=\"name\";\r\n\r\nvalue\r\n--", request);
+                Assert.Contains("name=\"upload\"; filename=\"a.txt\";\r\nContent-Type: text/plain\r\n\r\nfile content\r\n--", request);
+            }
+        }
+
+        [Fact]
+        public void HttpSenderReleasesResponsesOtherThanOk()
+        {
+            // each call's response must be released: else the host's few pooled connections stay taken and later calls time out
+            using (StartHttp(out string url, new ConcurrentQueue<string>(), 201))
+            {
+                var sender = new HttpSender();
+                var form = new Dictionary<string, object> { { "name", "value" } };
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.Equal(HttpStatusCode.Created, sender.PostRequest(url, new Dictionary<string, object> { { "Timeout", 3000 } }, "a").StatusCode);
+                    Assert.Equal(HttpStatusCode.Created, sender.PostRequest(url, "b", "application/json", 3000).StatusCode);
+                    Assert.Equal(HttpStatusCode.Created, sender.MultiPartPostRequest(url, form, 3000).StatusCode);
+                }
             }
         }
 
@@ -116,6 +136,14 @@ namespace WGear.Tests
                 Assert.Equal(HttpExceptionCode.ResponseException, result.ErrorCode);
                 Assert.Contains("500", result.Message);
             }
+
+            // a server that takes the request and never answers: the multipart call ends after its timeout
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            Task<HttpResult> call = Task.Run(() => sender.MultiPartPostRequest("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/", new Dictionary<string, object> { { "name", "value" } }, 1000));
+            Assert.True(call.Wait(10000));
+            Assert.Equal(HttpExceptionCode.ResponseException, call.Result.ErrorCode);
+            silent.Stop();
         }
 
         // a listener in the TCPClient's peer role: reads each PlusMessage after the sender's length header
@@ -195,6 +223,70 @@ namespace WGear.Tests
             }
         }
 
+        // a serializable type other than PlusMessage; it counts the times it is read
+        [Serializable]
+        public class Probe
+        {
+            public static int Made;
+            [OnDeserialized]
+            void Done(StreamingContext context) { Made++; }
+        }
+
+        static byte[] Serialize(object o)
+        {
+            var ms = new MemoryStream();
+            new BinaryFormatter().Serialize(ms, o);
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void TCPClientEndsAWaitOnCloseReconnectsAndReadsOnlyWholePlusMessages()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TCPClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            {
+                var closed = new BlockingCollection<SocketCloseEventArgs>();
+                var pushed = new BlockingCollection<PlusMessage>();
+                client.Close += e => closed.Add(e);
+                client.MessageReceived += e => pushed.Add(e.PlusMsg);
+
+                // the peer reads the request and closes without an answer: the call ends with false
+                client.Connect();
+                Socket peer = listener.AcceptSocket();
+                PlusMessage answer = null;
+                Task<bool> call = Task.Run(() => client.TrySendAndReceive(new PlusMessage("client", "peer", MessageType.RECEIVE), out answer));
+                peer.Receive(new byte[4096]);
+                peer.Close();
+                Assert.True(call.Wait(5000));
+                Assert.False(call.Result);
+                Assert.True(closed.TryTake(out SocketCloseEventArgs ended, 5000));
+                Thread.Sleep(100);
+
+                // connected again: a message whose length header comes in two pieces is read; another type is not
+                client.Connect();
+                peer = listener.AcceptSocket();
+                peer.NoDelay = true;
+                byte[] data = Serialize(new PlusMessage("peer", "client", MessageType.RECEIVE));
+                byte[] header = Encoding.UTF8.GetBytes(data.Length.ToString("D8"));
+                peer.Send(header, 0, 4, SocketFlags.None);
+                Thread.Sleep(200);
+                peer.Send(header, 4, 4, SocketFlags.None);
+                peer.Send(data);
+                Assert.True(pushed.TryTake(out PlusMessage got, 5000));
+                Assert.Equal("peer", got.source);
+
+                Probe.Made = 0;
+                data = Serialize(new Probe());
+                peer.Send(Encoding.UTF8.GetBytes(data.Length.ToString("D8")));
+                peer.Send(data);
+                Assert.True(closed.TryTake(out ended, 5000));
+                Assert.Equal(0, Probe.Made);
+                peer.Close();
+            }
+            listener.Stop();
+        }
+
         [Fact]
         public void TCPClientReportsClosedAndMissingConnections()
         {
@@ -250,6 +342,40 @@ namespace WGear.Tests
                 b.Send(new PlusMessage("B", "A", MessageType.RECEIVE));
                 Assert.True(toA.TryTake(out got, 5000));
                 Assert.Equal("B", got.source);
+
+                // B ends: A's unregistration is a message of its own, the last one received keeps its type
+                b.Dispose();
+                Assert.True(toA.TryTake(out PlusMessage bye, 5000));
+                Assert.Equal(MessageType.REQUEST_UNREGISTERION, bye.type);
+                Assert.Equal(MessageType.RECEIVE, got.type);
+            }
+        }
+
+        [Fact]
+        public void NamedPipeStreamReadsOnlyPlusMessages()
+        {
+            string project = "WGearTest" + Guid.NewGuid().ToString("N");
+            var toA = new BlockingCollection<PlusMessage>();
+            using (var a = new NamedPipeStream(project, "Test", "B", "A", ModuleType.WGear, ModuleType.ClientSession, false, true))
+            using (var pipe = new NamedPipeClientStream(".", project + "_Test_B_server_A", PipeDirection.Out))
+            {
+                a.MessageReceived += m => toA.Add(m);
+                a.Start();
+                pipe.Connect(5000);
+                var writer = new BinaryWriter(pipe);
+                Probe.Made = 0;
+                foreach (object o in new object[] { new PlusMessage("B", "A", MessageType.RECEIVE), new Probe(), new PlusMessage("B", "A", MessageType.RECEIVE) })
+                {
+                    byte[] data = Serialize(o);
+                    writer.Write(data.Length);
+                    writer.Write(data);
+                }
+                writer.Flush();
+                Assert.True(toA.TryTake(out PlusMessage got, 5000));
+                Assert.Equal(MessageType.REGISTRATION, got.type);
+                Assert.True(toA.TryTake(out got, 5000));
+                Assert.Equal(MessageType.RECEIVE, got.type);
+                Assert.Equal(0, Probe.Made);
             }
         }
     }
