@@ -43,16 +43,22 @@ namespace Dalveren.WGear
         async private Task<object> Command_OpenModule(GearMessage gearMsg)
         {
             object result = null;
-            if (mOpenedModuleInfoList.ContainsKey(gearMsg.module) == false)
+            ModuleInfo mi = new ModuleInfo() { State = ModuleState.Loading };
+            if (mOpenedModuleInfoList.TryAdd(gearMsg.module, mi))
             {
-                ModuleInfo mi = new ModuleInfo() { State = ModuleState.Loading };
-                mOpenedModuleInfoList.TryAdd(gearMsg.module, mi);
-
                 dynamic d = new System.Dynamic.ExpandoObject();
                 d.useStatic = true;
                 d.type_command = "OPEN";
                 d.extern_name = gearMsg.module;
-                result = await mInterfaceCore.Command(d);
+                try
+                {
+                    result = await mInterfaceCore.Command(d);
+                }
+                catch
+                {
+                    mOpenedModuleInfoList.TryRemove(gearMsg.module, out mi);
+                    throw;
+                }
                 if (result != null)
                 {
                     object[] info = (object[])result;

@@ -114,6 +114,12 @@ namespace Dalveren.WGear
                         return null;
 
                     mRegisteredEvents[gearMsg.module][session_id].Remove(gearMsg.method);
+                    foreach (var v in mRegisteredEvents[gearMsg.module])
+                    {
+                        if (v.Value.Contains(gearMsg.method))
+                            return null;
+                    }
+
                     dynamic args = new ExpandoObject();
                     ((IDictionary<string, object>)args)[StringDecryptor.D("Ew==")] = mCookie; 
                     ((IDictionary<string, object>)args)[StringDecryptor.D("DwwWEwc=")] = gearMsg.module; 
@@ -128,8 +134,6 @@ namespace Dalveren.WGear
                     {
                         return null;
                     }
-
-                    mRegisteredEvents[gearMsg.module].Clear();
 
                     return null;
                 }

@@ -106,7 +106,15 @@ namespace Dalveren.WGear
                     while (mOpenedModuleInfoList.Count > 0)
                     {
                         gearMsg.module = mOpenedModuleInfoList.Last().Key;
-                        Close(gearMsg).GetAwaiter().GetResult();
+                        try
+                        {
+                            Close(gearMsg).GetAwaiter().GetResult();
+                        }
+                        catch (Exception e)
+                        {
+                            Console.Error.WriteLine(e.Message);
+                            mOpenedModuleInfoList.TryRemove(gearMsg.module, out _);
+                        }
                     }
                 }
 
@@ -203,16 +211,23 @@ namespace Dalveren.WGear
 
         private async Task<object> Open(GearMessage gearMsg)
         {
-            if (mOpenedModuleInfoList.ContainsKey(gearMsg.module) == false)
+            ModuleInfo modInfo = new ModuleInfo();
+            modInfo.State = ModuleState.Loading;
+            if (mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo) == true)
             {
-                ModuleInfo modInfo = new ModuleInfo();
-                modInfo.State = ModuleState.Loading;
-                mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo);
-
                 dynamic testObj = new ExpandoObject();
                 testObj.type_command = "OPEN";
                 testObj.extern_name = gearMsg.module;
-                object ret_obj = await mInterfaceCore.Command(testObj);
+                object ret_obj = null;
+                try
+                {
+                    ret_obj = await mInterfaceCore.Command(testObj);
+                }
+                catch
+                {
+                    mOpenedModuleInfoList.TryRemove(gearMsg.module, out modInfo);
+                    throw;
+                }
 
                 if (ret_obj != null)
                 {
@@ -243,16 +258,23 @@ namespace Dalveren.WGear
 
         private object OpenSync(GearMessage gearMsg)
         {
-            if (mOpenedModuleInfoList.ContainsKey(gearMsg.module) == false)
+            ModuleInfo modInfo = new ModuleInfo();
+            modInfo.State = ModuleState.Loading;
+            if (mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo) == true)
             {
-                ModuleInfo modInfo = new ModuleInfo();
-                modInfo.State = ModuleState.Loading;
-                mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo);
-
                 dynamic testObj = new ExpandoObject();
                 testObj.type_command = "OPEN";
                 testObj.extern_name = gearMsg.module;
-                object ret_obj = mInterfaceCore.Command(testObj).GetAwaiter().GetResult();
+                object ret_obj = null;
+                try
+                {
+                    ret_obj = mInterfaceCore.Command(testObj).GetAwaiter().GetResult();
+                }
+                catch
+                {
+                    mOpenedModuleInfoList.TryRemove(gearMsg.module, out modInfo);
+                    throw;
+                }
 
                 if (ret_obj != null)
                 {

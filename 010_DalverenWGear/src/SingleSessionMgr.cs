@@ -55,7 +55,8 @@ namespace Dalveren.WGear
         void UpdateSessionInfo (string id, Common.MsgType type)
         {
             if (E["MSG_ID_NW_NODE_WS_SERVER"].Equals (id) ||
-                E["MSG_ID_NW_NODE_HTTP_SERVER"].Equals (id)) {
+                E["MSG_ID_NW_NODE_HTTP_SERVER"].Equals (id) ||
+                !mSessionInfoList.ContainsKey (E["MSG_ID_NW_NODE_WS_SERVER"])) {
                 return;
             }
 
@@ -141,7 +142,7 @@ namespace Dalveren.WGear
                 if (!string.IsNullOrEmpty (item.Value.UID)
                         && !E["MSG_ID_NW_NODE_WS_SERVER"].Equals (item.Key)
                         && !E["MSG_ID_NW_NODE_HTTP_SERVER"].Equals (item.Key)) {
-                    list.Add (item.Value.UID, item.Value.GetSessionInfo ());
+                    list [item.Value.UID] = item.Value.GetSessionInfo ();
                 }
             }
 
@@ -177,8 +178,8 @@ namespace Dalveren.WGear
                             Console.WriteLine (E["MSG_CHECK_PROCESS"] + aId + E["MSG_CHECK_PROCESS2"]);
 
                             string aIdWithoutExtension = System.IO.Path.GetFileNameWithoutExtension (aId.ToLower ());
-                            if (mSessionInfoList [id].ProcessName.ToLower ().Contains (aId.ToLower ())
-                                || mSessionInfoList [id].ProcessName.ToLower ().Contains (aIdWithoutExtension.ToLower ())) {
+                            if (mSessionInfoList [id].ProcessName.ToLower ().Equals (aId.ToLower ())
+                                || mSessionInfoList [id].ProcessName.ToLower ().Equals (aIdWithoutExtension.ToLower ())) {
                                 return true;
                             }
                         }

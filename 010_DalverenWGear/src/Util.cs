@@ -230,7 +230,7 @@ namespace Dalveren.WGear
 
                     foreach (string line in resultList)
                     {
-                        string[] lineArray = Regex.Split(line, @"(\s){1,}");
+                        string[] lineArray = Regex.Split(line, @"\s{1,}");
 
                         if (lineArray.Length > 4)
                         {

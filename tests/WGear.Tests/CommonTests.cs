@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading;
+using Dalveren.WGear;
 using Dalveren.Common;
 using Xunit;
 
@@ -49,6 +51,18 @@ namespace WGear.Tests
             var dict = (Dictionary<string, object>)MakeUp.MakeDictionary(new object[] { "k", 1, "last" });
             Assert.Equal(1, dict["k"]);
             Assert.Null(dict["last"]);
+        }
+
+        [Fact]
+        public void RequestSchedulerWorkerEndsAfterDispose()
+        {
+            var scheduler = new RequestScheduler();
+            Thread worker = null;
+            scheduler.AddSession("a");
+            scheduler.Enqueue("a", () => worker = Thread.CurrentThread);
+            Assert.True(SpinWait.SpinUntil(() => worker != null, 10000));
+            scheduler.Dispose();
+            Assert.True(worker.Join(10000), "the session's worker did not end");
         }
     }
 }

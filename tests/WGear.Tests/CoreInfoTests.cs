@@ -211,5 +211,44 @@ namespace WGear.Tests
             session.Destroy();
             Assert.True(host.Join(TimeSpan.FromSeconds(30)), "Destroy left the module open");
         }
+
+        private static GearMessage Base(string method, params object[] args)
+        {
+            return new GearMessage("", GearMessage.MODULE_WGEARBASE, method, args.Length == 0 ? null : args);
+        }
+
+        [Fact]
+        public void SessionMgr_UidListAllowedProcessAndHttpOnlyNewSession()
+        {
+            Dalveren.Config.WhiteDomainSetting old = Dalveren.WGear.Config.WhiteDomain;
+            Dalveren.WGear.Config.WhiteDomain = new Dalveren.Config.WhiteDomainSetting { Process = new[] { "chrome.exe" } };
+            try
+            {
+                using (var mgr = new SingleSessionMgr((sid, message) => { }))
+                {
+                    // two pages that set the same UID
+                    mgr.Command("a", Base("SetUID", "same")).Wait();
+                    mgr.Command("b", Base("SetUID", "same")).Wait();
+                    Assert.Equal(new[] { "same" }, ((Dictionary<string, object>)mgr.Command("a", Base("GetUIDList")).Result).Keys);
+
+                    // the allowlist names chrome.exe: chrome is allowed, a process whose name only contains it is not
+                    mgr.Add("c", new ConfigData { process = "chrome" });
+                    mgr.Add("d", new ConfigData { process = "notchrome" });
+                    Assert.True(mgr.CheckAllowedProcess("c"));
+                    Assert.False(mgr.CheckAllowedProcess("d"));
+                }
+            }
+            finally
+            {
+                Dalveren.WGear.Config.WhiteDomain = old;
+            }
+
+            // HTTP-only: no websocket node; a new page is registered all the same
+            using (var httpOnly = new SingleSessionMgr(true))
+            {
+                httpOnly.Command("e", Base("SetUID", "e-uid")).Wait();
+                Assert.Equal("e-uid", httpOnly.Command("e", Base("GetUID")).Result);
+            }
+        }
     }
 }
