@@ -146,6 +146,7 @@ namespace Dalveren.WGear
                 if(Config.ExternModules.HttpModules.ContainsKey(gearMsg.module))
                 {
                     var platformType = Config.ExternModules.HttpModules[gearMsg.module].Platform;
+                    if (platformType == PlatformType.AnyCPU) platformType = PlatformType.x64;   // Start 에서 AnyCPU 는 x64 세션으로 등록됨
                     if (mSessionInfoList.TryGetValue(platformType, out sessionInfo))
                     {
                         Console.WriteLine("Send to '{0}'", platformType);
@@ -194,12 +195,13 @@ namespace Dalveren.WGear
                     mResponseList.TryAdd(idx, null);
                     Send(gearMsg, data);
 
-                    while (mResponseList[idx] == null)
+                    var until = DateTime.Now.AddMilliseconds(NamedPipeStream.PipeTimeout);
+                    while (mResponseList[idx] == null && DateTime.Now < until)
                     {
                         Thread.Sleep(1);
                     }
 
-                    if (mResponseList.TryRemove(idx, out response))
+                    if (mResponseList.TryRemove(idx, out response) && response != null)
                     {
                         gearMsg = GearMessage.Convert(response);
                     }
@@ -234,7 +236,7 @@ namespace Dalveren.WGear
             else
             {
                 int requestIndex = Interlocked.Increment(ref mRequestIndex);
-                if (e.Request.ContentType == "application/json")
+                if (e.Request.ContentType?.Split(';')[0].Trim() == "application/json")
                 {
                     Post_Application_Json(requestIndex, e, ref data);
                 }
@@ -285,12 +287,17 @@ namespace Dalveren.WGear
                     data = JObject.FromObject(gearMsg).ToString();
                     mResponseList.TryAdd(key, null);
                     Send(gearMsg, data);
-                    while (mResponseList[key] == null)
+                    var until = DateTime.Now.AddMilliseconds(NamedPipeStream.PipeTimeout);
+                    while (mResponseList[key] == null && DateTime.Now < until)
                     {
                         Thread.Sleep(1);
                     }
 
-                    mResponseList.TryRemove(key, out data);
+                    if (!mResponseList.TryRemove(key, out data) || data == null)
+                    {
+                        data = string.Empty;
+                        return false;
+                    }
                 }
                 return true;
             }
@@ -321,12 +328,17 @@ namespace Dalveren.WGear
                     data = JObject.FromObject(gearMsg).ToString();
                     mResponseList.TryAdd(key, null);
                     Send(gearMsg, data);
-                    while (mResponseList[key] == null)
+                    var until = DateTime.Now.AddMilliseconds(NamedPipeStream.PipeTimeout);
+                    while (mResponseList[key] == null && DateTime.Now < until)
                     {
                         Thread.Sleep(1);
                     }
 
-                    mResponseList.TryRemove(key, out data);
+                    if (!mResponseList.TryRemove(key, out data) || data == null)
+                    {
+                        data = string.Empty;
+                        return false;
+                    }
                 }
                 return true;
             }
@@ -357,13 +369,18 @@ namespace Dalveren.WGear
                     data = JObject.FromObject(gearMsg).ToString();
                     mResponseList.TryAdd(key, null);
                     Send(gearMsg, data);
-                    while (mResponseList[key] == null)
+                    var until = DateTime.Now.AddMilliseconds(NamedPipeStream.PipeTimeout);
+                    while (mResponseList[key] == null && DateTime.Now < until)
                     {
                         Thread.Sleep(1);
                     }
 
                     data = mResponseList[key];
-                    mResponseList.TryRemove(key, out data);
+                    if (!mResponseList.TryRemove(key, out data) || data == null)
+                    {
+                        data = string.Empty;
+                        return false;
+                    }
                 }
                 return true;
             }

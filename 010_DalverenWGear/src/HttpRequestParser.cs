@@ -60,7 +60,7 @@ namespace Dalveren.WGear
                 parsedData.Add("scope", scope);
                 parsedData.Add("method", method);
 
-                if (e.Request.ContentType == "application/json")
+                if (e.Request.ContentType?.Split(';')[0].Trim() == "application/json")
                 {
                     args = TextPlain(method, e);
                 }

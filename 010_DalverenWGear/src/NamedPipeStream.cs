@@ -22,7 +22,7 @@ namespace Dalveren.WGear
         private bool Logging = false;
 
         
-        private const int PipeTimeout = 120000; // 2분, 프로세스 Connect 타임아웃
+        internal const int PipeTimeout = 120000; // 2분, 프로세스 Connect 타임아웃 (HTTP 요청의 응답 대기에도 사용)
         private const int MaxNumberOfServerInstances = 1;
 
         private bool bStop = false;
@@ -267,6 +267,7 @@ namespace Dalveren.WGear
 
                 if (Logging) Console.WriteLine(string.Format(StringDecryptor.D("aYaeOaIJbKaIJYbIEagcOeOfM_VPLBaa"), ArgsInfo.ExecMode, mBaseName));
                 mServerResetEvent.Set();
+                mClientResetEvent.Set();    // 연결이 끊겼으니 클라이언트 스래드도 깨워서 종료시킨다
             }
             catch (Exception ex)
             {
@@ -484,7 +485,7 @@ namespace Dalveren.WGear
                 mServerQueueList.TryAdd(pipeMsg.Id, new ConcurrentQueue<PipeMessage>());
             }
 
-            mServerQueueList[pipeMsg.Id].Enqueue(pipeMsg);
+            mServerQueueList.GetOrAdd(pipeMsg.Id, _ => new ConcurrentQueue<PipeMessage>()).Enqueue(pipeMsg);
             if (Logging) Console.WriteLine(string.Format(StringDecryptor.D("aYaeO_bJQOKMGPUGRGOaaLaa"), ArgsInfo.ExecMode, mBaseName));
 
             mServerResetEvent.Set();
@@ -528,7 +529,7 @@ namespace Dalveren.WGear
                 mClientQueueList.TryAdd(pipeMsg.Id, new ConcurrentQueue<PipeMessage>());
             }
 
-            mClientQueueList[pipeMsg.Id].Enqueue(pipeMsg);
+            mClientQueueList.GetOrAdd(pipeMsg.Id, _ => new ConcurrentQueue<PipeMessage>()).Enqueue(pipeMsg);
             if (Logging) Console.WriteLine(string.Format(StringDecryptor.D("aYaeOVKOGPUGRGOaaLaa"), ArgsInfo.ExecMode, mBaseName));
             mClientResetEvent.Set();
         }

@@ -165,12 +165,13 @@ namespace Dalveren.WGear
                 SessionInfo sessionInfo = mSessionInfoList[key];
                 sessionInfo.Send(new PipeMessage(key, MsgType.REQ.ToString(), data));
 
-                while (mResponseList[idx] == null)
+                var until = DateTime.Now.AddMilliseconds(NamedPipeStream.PipeTimeout);
+                while (mResponseList[idx] == null && DateTime.Now < until)
                 {
                     Thread.Sleep(1);
                 }
 
-                if (mResponseList.TryRemove(idx, out response))
+                if (mResponseList.TryRemove(idx, out response) && response != null)
                 {
                     gearMsg = GearMessage.Convert(response);
                 }

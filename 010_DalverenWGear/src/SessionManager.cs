@@ -239,7 +239,9 @@ namespace Dalveren.WGear
                             {
                                 try
                                 {
-                                    this.mSessionInfoList[key].Send(msgObj);
+                                    SessionInfo? staticInfo = null;
+                                    if (this.mSessionInfoList.TryGetValue(key, out staticInfo))   // 이미 종료된 static 세션은 건너뜀
+                                        staticInfo.Send(msgObj);
                                 }
                                 catch(Exception ex)
                                 {

@@ -143,7 +143,7 @@ namespace WGear.Tests
             p.ErrorDataReceived += add;
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();
-            bool listening = SpinWait.SpinUntil(() =>
+            bool listening = port == 0 || SpinWait.SpinUntil(() =>
             {
                 if (p.HasExited) return true;
                 try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { Thread.Sleep(200); return false; }
@@ -210,6 +210,27 @@ namespace WGear.Tests
                 }
             }
             finally { End(mgr); }
+        }
+
+        [Fact]
+        public void ClientSession_EndsWhenThePipeFromItsParentCloses()
+        {
+            // this process as the parent: the pipes' names start with the (hidden) server name, a path needs none
+            string name = "aiaz" + Guid.NewGuid().ToString("N");
+            var log = new StringBuilder();
+            using (var fromChild = new System.IO.Pipes.NamedPipeServerStream(name + ".m", System.IO.Pipes.PipeDirection.In))
+            {
+                Task connected = Task.Run(() => fromChild.WaitForConnection());
+                Process child = StartOnNamedMachine("ClientSession SessionId=page-a PipeBaseName=" + name.Substring(4), 0, log);
+                try
+                {
+                    Assert.True(connected.Wait(90000), "the ClientSession did not connect: " + log);
+                    using (var toChild = new System.IO.Pipes.NamedPipeClientStream(".", name + ".c", System.IO.Pipes.PipeDirection.Out))
+                        toChild.Connect(90000);
+                    Assert.True(child.WaitForExit(30000), "the ClientSession stayed after its parent's pipe closed: " + log);
+                }
+                finally { End(child); }
+            }
         }
 
         [Fact]
@@ -313,9 +334,10 @@ namespace WGear.Tests
             var mgr = new HttpMgr(null);
             Assert.True(mgr.Start());
             Settings(false, true);
-            NamedPipeStream pipe;
-            ((ConcurrentDictionary<Dalveren.Config.PlatformType, SessionInfo>)Field(mgr, "mSessionInfoList"))
-                .TryAdd(Dalveren.Config.PlatformType.x64, PipeOnlySession("WKF_Magic_PIPE_x64", "", out pipe));
+            NamedPipeStream pipe, pipe86;
+            var platforms = (ConcurrentDictionary<Dalveren.Config.PlatformType, SessionInfo>)Field(mgr, "mSessionInfoList");
+            platforms.TryAdd(Dalveren.Config.PlatformType.x86, PipeOnlySession("WKF_Magic_PIPE_x86", "", out pipe86));
+            platforms.TryAdd(Dalveren.Config.PlatformType.x64, PipeOnlySession("WKF_Magic_PIPE_x64", "", out pipe));
             try
             {
                 var responses = (ConcurrentDictionary<string, string>)Field(mgr, "mResponseList");
@@ -324,7 +346,8 @@ namespace WGear.Tests
                     Func<string, Task<string>> post = arg =>
                     {
                         var content = new StringContent(arg);
-                        content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
+                        // the second as most clients send JSON: with a charset
+                        content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(arg == "two" ? "application/json; charset=utf-8" : "application/json");
                         return http.PostAsync("http://127.0.0.1:" + mHttpPort + "/HttpProbe/Raise", content).ContinueWith(t => t.Result.Content.ReadAsStringAsync().Result);
                     };
                     Task<string> first = post("one");
@@ -332,7 +355,9 @@ namespace WGear.Tests
                     Task<string> second = post("two");
                     Assert.True(SpinWait.SpinUntil(() => responses.Count == 2, 30000));
                     string[] keys = responses.Keys.OrderBy(k => int.Parse(k)).ToArray();
+                    // the module's platform is AnyCPU (the default): its session is the x64 one, not the first
                     Assert.True(SpinWait.SpinUntil(() => Queued(pipe).Count == 2, 30000));
+                    Assert.Empty(Queued(pipe86));
                     List<PipeMessage> sent = Queued(pipe);
                     Assert.All(sent, m => Assert.Equal(MsgType.REQ.ToString(), m.Type));
                     JObject request = sent.Select(m => JObject.Parse(m.Data)).Single(j => (string)j["options"] == keys[1]);
@@ -352,6 +377,72 @@ namespace WGear.Tests
                 }
             }
             finally { mgr.Stop(); }
+        }
+
+        [Fact]
+        public void HttpMgrs_AnswerWhenTheSessionNeverReplies_AfterThePipeTimeout()
+        {
+            Settings(false, false);
+            var mgr = new HttpMgr(null);
+            var service = new ServiceHttpMgr();
+            int servicePort = FreePort();
+            try
+            {
+                Assert.True(mgr.Start());   // no HTTP-only module yet: no ClientSession child
+                Settings(false, true);
+                NamedPipeStream pipe;
+                ((ConcurrentDictionary<Dalveren.Config.PlatformType, SessionInfo>)Field(mgr, "mSessionInfoList"))
+                    .TryAdd(Dalveren.Config.PlatformType.x64, PipeOnlySession("WKF_Magic_PIPE_x64", "", out pipe));
+                Config.HttpServerList["HTTP"].Port = servicePort;
+                Assert.True(service.Start());
+                var sessions = (ConcurrentDictionary<string, SessionInfo>)Field(service, "mSessionInfoList");
+                foreach (int user in new[] { 0, Process.GetCurrentProcess().SessionId })
+                    sessions.TryAdd("CHAE_Server_Pipe_" + user, PipeOnlySession("CHAE_Server_Pipe_" + user, "", out pipe));
+
+                using (var http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(NamedPipeStream.PipeTimeout + 60000) })
+                {
+                    Task<HttpResponseMessage>[] posts = new[] { mHttpPort, servicePort }.Select(port => http.PostAsync("http://127.0.0.1:" + port + "/HttpProbe/Raise",
+                        new StringContent("x") { Headers = { ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json") } })).ToArray();
+                    foreach (var post in posts) Assert.Equal(HttpStatusCode.OK, post.Result.StatusCode);
+                }
+                Assert.Empty((ConcurrentDictionary<string, string>)Field(mgr, "mResponseList"));
+                Assert.Empty((ConcurrentDictionary<string, string>)Field(service, "mResponseList"));
+            }
+            finally { mgr.Stop(); service.Stop(); }
+        }
+
+        [Fact]
+        public void SessionManager_PageExitAfterAStaticSessionIsGone_IsStillReported()
+        {
+            using (var mgr = new SessionManager())
+            {
+                // TestModule served by the static session "00", which has already exited
+                Config.ExternModules.Modules["TestModule"].IsStatic = true;
+                Config.ExternModules.Modules["TestModule"].StaticSessionId = "00";
+                var answers = new List<PipeMessage>();
+                var events = new List<string>();
+                mgr.ProcMessage += m => answers.Add(m);
+                mgr.SessionStatusMonitor.StatusChanged += (ids, msg) => events.Add(msg);
+                AddPage(mgr, "page-a");
+
+                typeof(SessionManager).GetMethod("OnSessionExited", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(mgr, new object[] { new PipeMessage("page-a", MsgType.closeConnection.ToString(), "exited", null) { UserSessionId = 0 } });
+                Assert.Equal("page-a", answers.Single().Id);
+                Assert.Equal(SessionStatusMonitor.SESSION_CLOSE, (string)JObject.Parse(events.Single())["result"]["status"]);
+            }
+        }
+
+        [Fact]
+        public void WebsocketMgr_SendsBinaryFramesDownThePagesPipe()
+        {
+            var mgr = new WebsocketMgr(null);
+            NamedPipeStream pipe = AddPage((SessionManager)Field(mgr, "mSessionMgr"), "page-a");
+            typeof(WebsocketMgr).GetMethod("OnBinaryMessage", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(mgr, new object[] { "page-a", 0, 0, new byte[] { 1, 2, 3 } });
+            PipeMessage sent = Queued(pipe).Single();
+            Assert.Equal(MsgType.send_binary.ToString(), sent.Type);
+            Assert.Equal(new byte[] { 1, 2, 3 }, sent.RawData);
+            mgr.Stop();
         }
 
         [Fact]
