@@ -129,7 +129,7 @@ namespace Dalveren.WGear
                     return;
                 }
 
-                OnMessage(id, GearMessage.Convert(msg), userEndPort);
+                OnMessage(id, GearMessage.Convert(msg), userEndPort).GetAwaiter().GetResult();
             });
 
         }
@@ -141,7 +141,7 @@ namespace Dalveren.WGear
         }
 
 
-        private async void OnMessage(string id, GearMessage gearMsg, int userEndPort)
+        private async Task OnMessage(string id, GearMessage gearMsg, int userEndPort)
         {
             if (gearMsg.type == StringDecryptor.D(""))
             {
@@ -476,7 +476,7 @@ namespace Dalveren.WGear
                     json_object = await mSingleSessionMgr.Command(StringDecryptor.D(""), gearMsg);
                 }
 
-                return (string) json_object;
+                return json_object == null ? string.Empty : JToken.FromObject(json_object).ToString();
             }
             catch (Exception ex)
             {
@@ -501,7 +501,7 @@ namespace Dalveren.WGear
                     json_object = await mSingleSessionMgr.Command(StringDecryptor.D(""), gearMsg);
                 }
 
-                return (string) json_object;
+                return json_object == null ? string.Empty : JToken.FromObject(json_object).ToString();
             }
             catch (Exception ex)
             {

@@ -329,6 +329,45 @@ namespace WGear.Tests
             }
         }
 
+        // a POST whose content type is the one SingleServerMgr takes for JSON (hidden: empty), on a path that is not /<module>/<method>
+        string PostJson(object msg)
+        {
+            using (var client = new TcpClient("127.0.0.1", httpPort))
+            {
+                byte[] body = Encoding.UTF8.GetBytes(JObject.FromObject(msg).ToString());
+                byte[] head = Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: 127.0.0.1:" + httpPort + "\r\nContent-Type: \r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                var stream = client.GetStream();
+                stream.Write(head, 0, head.Length);
+                stream.Write(body, 0, body.Length);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void Http_PostJson_AnswersCommandsThatReturnNullOrAnObject()
+        {
+            Start();
+            string none = PostJson(new GearMessage("REQUEST", E.IWD, "SetUID", new object[] { "h" }));
+            Assert.StartsWith("HTTP/1.1 200", none);
+            Assert.EndsWith("\r\n\r\n", none);
+            string list = PostJson(new GearMessage("REQUEST", E.IWD, "GetUIDList"));
+            Assert.StartsWith("HTTP/1.1 200", list);
+            JObject.Parse(list.Substring(list.IndexOf("\r\n\r\n") + 4));
+        }
+
+        [Fact]
+        public void PageMessages_RunOneAfterTheOther_AndAreAnsweredInTheOrderSent()
+        {
+            Start();
+            var page = Open();
+            Assert.Equal("idle", (string)page.Call(new { type = "GET", module = "TestModule", method = "Mode" })["result"]);
+            // a slow call (OfficeExcel opens and writes a workbook), then a quick one that must wait its turn
+            page.Ws.Send(JObject.FromObject(Request("OfficeExcel", "ExportFromJson", ExportJson(Path.Combine(dir, "order.xlsx"), "O"))).ToString());
+            page.Ws.Send(JObject.FromObject(new { type = "GET", module = "TestModule", method = "Mode" }).ToString());
+            Assert.Equal("ExportFromJson", (string)page.Next()["method"]);
+            Assert.Equal("Mode", (string)page.Next()["method"]);
+        }
+
         [Fact]
         public void StaticModule_IsServedByTheSharedSession_WhichHearsOfSessionsComingAndGoing()
         {
