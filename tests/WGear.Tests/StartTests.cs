@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Dalveren.WGear;
 using Xunit;
 
@@ -49,6 +51,26 @@ namespace WGear.Tests
             Assert.Equal("127.0.0.1", Config.WebSocketServerList["WS"].IP);
             Assert.Equal("OfficeExcel.dll", Config.ExternModules.Modules["OfficeExcel"].FileName);
             Assert.Equal("OfficeExcel", Config.ExternModules.Modules["OfficeExcel"].Name);
+        }
+
+        [Fact]
+        public void InvalidSettingsEndTheStartAfterTheMessage()
+        {
+            var err = new StringWriter();
+            TextWriter old = Console.Error;
+            string home = Environment.GetEnvironmentVariable(EnvironmentUtil.WGEAR_HOME);
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); };   // the message
+            timer.Start();
+            Console.SetError(err);
+            try
+            {
+                using (var main = new Dalveren.WGear.WGearMain())
+                    main.Start(new[] { "ExecMode=ServiceMonitor", "WorkingDirectory=" + dir }, "{ \"HttpServerList\": [1, 2] }");
+            }
+            finally { timer.Dispose(); Console.SetError(old); Environment.SetEnvironmentVariable(EnvironmentUtil.WGEAR_HOME, home); }
+            // the service monitor is not run: it would check the licence next
+            Assert.DoesNotContain(string.Format(StringResource.LICENSE_IS_INVALID, LicenseStatus.NoFile), err.ToString());
         }
 
         [Fact]
