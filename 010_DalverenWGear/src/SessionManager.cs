@@ -240,7 +240,7 @@ namespace Dalveren.WGear
                                 try
                                 {
                                     SessionInfo? staticInfo = null;
-                                    if (this.mSessionInfoList.TryGetValue(key, out staticInfo))   // 이미 종료된 static 세션은 건너뜀
+                                    if (this.mSessionInfoList.TryGetValue(string.Format(key, userSessionId), out staticInfo))   // 이미 종료된 static 세션은 건너뜀
                                         staticInfo.Send(msgObj);
                                 }
                                 catch(Exception ex)

@@ -416,19 +416,26 @@ namespace WGear.Tests
         {
             using (var mgr = new SessionManager())
             {
-                // TestModule served by the static session "00", which has already exited
+                // TestModule served by the static session "{0}s" of user session 0: "0s"
                 Config.ExternModules.Modules["TestModule"].IsStatic = true;
-                Config.ExternModules.Modules["TestModule"].StaticSessionId = "00";
+                Config.ExternModules.Modules["TestModule"].StaticSessionId = "{0}s";
                 var answers = new List<PipeMessage>();
                 var events = new List<string>();
                 mgr.ProcMessage += m => answers.Add(m);
                 mgr.SessionStatusMonitor.StatusChanged += (ids, msg) => events.Add(msg);
+                NamedPipeStream shared = AddPage(mgr, "0s");
                 AddPage(mgr, "page-a");
+                AddPage(mgr, "page-b");
+                Action<string> exit = id => typeof(SessionManager).GetMethod("OnSessionExited", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(mgr, new object[] { new PipeMessage(id, MsgType.closeConnection.ToString(), "exited", null) { UserSessionId = 0 } });
 
-                typeof(SessionManager).GetMethod("OnSessionExited", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(mgr, new object[] { new PipeMessage("page-a", MsgType.closeConnection.ToString(), "exited", null) { UserSessionId = 0 } });
-                Assert.Equal("page-a", answers.Single().Id);
-                Assert.Equal(SessionStatusMonitor.SESSION_CLOSE, (string)JObject.Parse(events.Single())["result"]["status"]);
+                exit("page-a");
+                Assert.Contains(Queued(shared), m => m.Id == "page-a" && m.Type == MsgType.SessionTeminated.ToString());
+                exit("0s");
+                exit("page-b");   // after the static session has gone
+                Assert.Equal(new[] { "page-a", "0s", "page-b" }, answers.Select(m => m.Id));
+                Assert.All(events, e => Assert.Equal(SessionStatusMonitor.SESSION_CLOSE, (string)JObject.Parse(e)["result"]["status"]));
+                Assert.Equal(3, events.Count);
             }
         }
 
