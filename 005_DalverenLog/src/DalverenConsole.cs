@@ -51,6 +51,9 @@ namespace Dalveren.Log
         //로그파일명
         public static string LogFileName { get; set; }
 
+        //StartLog 시 로그파일명이 주어졌는지 여부 (날짜 변경 시에도 유지)
+        private static bool mCustomLogFileName = false;
+
         //로그전역 레벨
         public static LogLevel Level = LogLevel.Debug;
 
@@ -156,6 +159,7 @@ namespace Dalveren.Log
             }
             string logDateString = LogStartTime.ToString(DalverenConsole.DateFormat);
 
+            DalverenConsole.mCustomLogFileName = !string.IsNullOrEmpty(DalverenConsole.LogFileName);
             if (string.IsNullOrEmpty(DalverenConsole.LogFileName))
             {
                 if (DalverenConsole.MultiUser)
@@ -320,7 +324,10 @@ namespace Dalveren.Log
 
                 //date 폴더 수정, 만들기
                 DalverenConsole.LogStartTime = DateTime.Now;
-                dirName = Path.Combine(dirName, DalverenConsole.LogStartTime.ToString("yyyyMMdd"));
+                if (!string.IsNullOrEmpty(DalverenConsole.DateFolder))
+                {
+                    dirName = Path.Combine(dirName, DalverenConsole.LogStartTime.ToString(DalverenConsole.DateFolder));
+                }
                 if (!Directory.Exists(dirName))
                 {
                     Directory.CreateDirectory(dirName);
@@ -330,14 +337,20 @@ namespace Dalveren.Log
 
                 if (DalverenConsole.MultiUser)
                 {
-                    DalverenConsole.LogFileName = string.Format("{0}_{1}_{2}_{3}", process.ProcessName, Environment.UserName, process.SessionId, 
-                        loglDateString);
+                    if (!DalverenConsole.mCustomLogFileName)
+                    {
+                        DalverenConsole.LogFileName = string.Format("{0}_{1}_{2}_{3}", process.ProcessName, Environment.UserName, process.SessionId, 
+                            loglDateString);
+                    }
                     DalverenConsole.WebLogFileName = string.Format("{0}\\{1}_{2}_{3}_{4}", dirName, process.ProcessName, Environment.UserName, 
                         process.SessionId, loglDateString);
                 }
                 else
                 {
-                    DalverenConsole.LogFileName = string.Format("{0}_{1}", process.ProcessName, loglDateString);
+                    if (!DalverenConsole.mCustomLogFileName)
+                    {
+                        DalverenConsole.LogFileName = string.Format("{0}_{1}", process.ProcessName, loglDateString);
+                    }
                     DalverenConsole.WebLogFileName = string.Format("{0}\\{1}_{2}", dirName, process.ProcessName, 
                         loglDateString);
                 }
@@ -467,6 +480,10 @@ namespace Dalveren.Log
 
         internal static void Log(LogLevel level , string value)
         {
+            if (value == null)
+            {
+                return;
+            }
             if (value.IndexOf(Constants.BrowserConsoleLog) == 0)
             {
                 value = DateTime.Now.ToString(TimeFormat) + value.Substring(Constants.BrowserConsoleLog.Length);
@@ -517,17 +534,17 @@ namespace Dalveren.Log
                                 applied = true;
                             }
                         }
-                        //메인 필터
-                        if (!applied && mMainFilter != null && mMainFilter.Log.Filter.Length > 0)
+                    }
+                    //메인 필터
+                    if (!applied && !string.IsNullOrEmpty(msg.module) && mMainFilter != null && mMainFilter.Log.Filter.Length > 0)
+                    {
+                        JObject filtered = JObject.FromObject(msg);
+                        foreach (string filter in mMainFilter.Log.Filter)
                         {
-                            JObject filtered = JObject.FromObject(msg);
-                            foreach (string filter in mMainFilter.Log.Filter)
-                            {
-                                filtered[filter] = null;
-                            }
-
-                            value = value.Substring(0, jsonStart) + filtered.ToString().Replace(Environment.NewLine, "").Replace("    ", "") + value.Substring(jsonEnd + 1);
+                            filtered[filter] = null;
                         }
+
+                        value = value.Substring(0, jsonStart) + filtered.ToString().Replace(Environment.NewLine, "").Replace("    ", "") + value.Substring(jsonEnd + 1);
                     }
 
                 }

@@ -38,6 +38,10 @@ namespace Dalveren.Log
 
         public override void Write(object value)
         {
+            if (value == null)
+            {
+                return;
+            }
             if (value.GetType() == typeof(LogMessage))
             {
                 LogMessage msg = (LogMessage)value;
@@ -67,6 +71,11 @@ namespace Dalveren.Log
 
         public override void WriteLine(object value)
         {
+            if (value == null)
+            {
+                WriteLine();
+                return;
+            }
             if (value.GetType() == typeof(LogMessage))
             {
                 LogMessage msg = (LogMessage)value;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Dalveren.Log;
@@ -18,11 +19,12 @@ namespace WGear.Tests
         string LogDir => Path.Combine(mDir, "log");
 
         // started off the test's SynchronizationContext: xunit waits for the log's endless BackgroundWorkers otherwise
-        void StartLog(Dictionary<string, object> moduleFilters = null)
+        // the main filter is kept until a StartLog is given another one: each start gives one, as GearConsole does
+        void StartLog(Dictionary<string, object> moduleFilters = null, string logFileName = null, string[] mainFilter = null)
         {
             SynchronizationContext context = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
-            try { DalverenConsole.StartLog(LogDir, moduleFilters: moduleFilters); }
+            try { DalverenConsole.StartLog(LogDir, logFileName, moduleFilters: moduleFilters, mainLogSetting: new { Enabled = true, Filter = mainFilter ?? new string[0] }); }
             finally { SynchronizationContext.SetSynchronizationContext(context); }
         }
 
@@ -32,6 +34,7 @@ namespace WGear.Tests
             DalverenConsole.Level = LogLevel.Debug;
             DalverenConsole.LogDir = null;
             DalverenConsole.LogFileName = null;
+            DalverenConsole.DateFolder = "yyyyMMdd";
             if (Directory.Exists(mDir)) Directory.Delete(mDir, true);
         }
 
@@ -112,6 +115,41 @@ namespace WGear.Tests
             Assert.DoesNotContain("secret", first);
             Assert.Matches(@"\]-req \{.*""m2"".*\} end$", lines.Single(l => l.Contains("\"m2\"")));
             Assert.DoesNotContain(lines, l => l.Contains("secret"));
+        }
+
+        [Fact]
+        public void MainFilterBlanksFieldsOfModulesWithoutAFilterOfTheirOwn()
+        {
+            StartLog(mainFilter: new[] { "args" });
+            Console.WriteLine("{\"module\":\"OtherModule\",\"method\":\"m4\",\"args\":[\"secret4\"]}");
+            Console.WriteLine("text {0} kept");
+            string[] lines = WaitForLine("text {0} kept");
+            Assert.Contains("\"args\": null", lines.Single(l => l.Contains("\"m4\"")));
+            Assert.DoesNotContain(lines, l => l.Contains("secret4"));
+        }
+
+        [Fact]
+        public void NullWrittenToTheConsoleDoesNotThrow()
+        {
+            StartLog();
+            Console.Write((object)null);
+            Console.WriteLine((object)null);
+            Console.WriteLine((string)null);
+            Console.Error.WriteLine((object)null);
+            Console.WriteLine("after nulls");
+            WaitForLine("after nulls");
+        }
+
+        [Fact]
+        public void DayChangeKeepsTheGivenFileNameAndDateFolder()
+        {
+            DalverenConsole.DateFolder = "'kept'";
+            StartLog(logFileName: "custom");
+            DalverenConsole.LogStartTime = DateTime.Now.AddDays(-1);
+            typeof(DalverenConsole).GetMethod("OnCheckLogFile", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { null, null });   // the minute timer's check
+            Console.WriteLine("next day");
+            WaitForLine("next day");
+            Assert.Equal(Path.Combine(LogDir, "kept", "custom.log"), Directory.GetFiles(LogDir, "*.log", SearchOption.AllDirectories).Single());
         }
     }
 }
