@@ -151,5 +151,12 @@ namespace WGear.Tests
             WaitForLine("next day");
             Assert.Equal(Path.Combine(LogDir, "kept", "custom.log"), Directory.GetFiles(LogDir, "*.log", SearchOption.AllDirectories).Single());
         }
+
+        [Fact]
+        public void ReadLogStringGivesTheTextBackWhenTheNativeDecryptFails()
+        {
+            // SecureAgent.x64.dll is not here: every native call returns -1
+            Assert.Equal("QUJD", Dalveren.Secure.SecureAgent.ReadLogString("QUJD"));
+        }
     }
 }

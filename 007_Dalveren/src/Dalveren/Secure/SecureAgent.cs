@@ -144,7 +144,7 @@ namespace Dalveren.Secure
                 byte[] buffer = new byte[bufferSize];
                 int ret = SecureAgentInst.ReadConfigFile(fileName, buffer, bufferSize);
                 if (ret > 0)
-                    return Encoding.UTF8.GetString(buffer);
+                    return Encoding.UTF8.GetString(buffer, 0, ret);
             }
             catch (Exception ex)
             {
@@ -211,7 +211,7 @@ namespace Dalveren.Secure
                 int cipherDataSize = arrCipherData.Length + 32;
                 byte[] plainData = new byte[cipherDataSize];
                 int ret = SecureAgentInst.ReadLogData(arrCipherData, arrCipherData.Length, plainData, cipherDataSize);
-                return Encoding.UTF8.GetString(plainData);
+                return Encoding.UTF8.GetString(plainData, 0, ret);
             }
             catch (Exception ex)
             {
