@@ -309,7 +309,7 @@ namespace Dalveren.WGearCore
 
 		private bool IF_DestroyModuleCore()
 		{
-			if (this.IF_ModuleCore.MC_InitStatus == false)
+			if (this.IF_ModuleCore == null || this.IF_ModuleCore.MC_InitStatus == false)
 			{
 				return false;
 			}
@@ -317,6 +317,7 @@ namespace Dalveren.WGearCore
 			if( this.IF_ModuleCore != null )
 			{
 				this.IF_ModuleCore.Dispose();
+				this.IF_ModuleCore = null;
 			}
 			return true;
 		}
@@ -376,7 +377,7 @@ namespace Dalveren.WGearCore
 						object value = ParamType.GetType().GetProperty(PropertyName).GetValue(ParamType);
 						if (value != null)
 						{
-							obj = value.ToString();
+							obj = value;
 						}
 					}
 					break;

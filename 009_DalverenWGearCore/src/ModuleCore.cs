@@ -213,13 +213,13 @@ namespace Dalveren.WGearCore
             {
                 return null;
             }
-            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(PropertyName))
+            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(PropertyName) || !MC_ExternList.ContainsKey(ExternName))
             {
                 return null;
             }
             Object result_invoke = null;
             ExternForm extern_lib = MC_ExternList[ExternName].mExternForm;
-            ExternItem ex_item = extern_lib.mExternItem;
+            ExternItem ex_item = MC_ExternList[ExternName].mExternItem;
 
             try
             {
@@ -290,13 +290,13 @@ namespace Dalveren.WGearCore
             {
                 return null;
             }
-            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(PropertyName))
+            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(PropertyName) || !MC_ExternList.ContainsKey(ExternName))
             {
                 return null;
             }
             Object result_invoke = null;
             ExternForm extern_lib = MC_ExternList[ExternName].mExternForm;
-            ExternItem ex_item = extern_lib.mExternItem;
+            ExternItem ex_item = MC_ExternList[ExternName].mExternItem;
 
             try
             {
@@ -368,13 +368,13 @@ namespace Dalveren.WGearCore
             {
                 return null;
             }
-            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(MethodName))
+            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(MethodName) || !MC_ExternList.ContainsKey(ExternName))
             {
                 return null;
             }
             Object result_invoke = null;
             ExternForm extern_lib = MC_ExternList[ExternName].mExternForm;
-            ExternItem ex_item = extern_lib.mExternItem;
+            ExternItem ex_item = MC_ExternList[ExternName].mExternItem;
 
             try
             {
@@ -438,13 +438,13 @@ namespace Dalveren.WGearCore
             {
                 return null;
             }
-            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(MethodName))
+            if (String.IsNullOrEmpty(ExternName) || String.IsNullOrEmpty(MethodName) || !MC_ExternList.ContainsKey(ExternName))
             {
                 return null;
             }
             Object result_invoke = null;
             ExternForm extern_lib = MC_ExternList[ExternName].mExternForm;
-            ExternItem ex_item = extern_lib.mExternItem;
+            ExternItem ex_item = MC_ExternList[ExternName].mExternItem;
 
             try
             {
