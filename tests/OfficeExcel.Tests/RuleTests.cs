@@ -1,9 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using Dalveren.TalriZo.OfficeExcel;
 using Dalveren.WGear.OfficeExcel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
+using NPOI.XSSF.UserModel.Extensions;
 using Xunit;
 using static OfficeExcel.Tests.TestFiles;
 
@@ -84,6 +86,40 @@ namespace OfficeExcel.Tests
             Assert.False(ExportUtil.TrySetColumnOrder(new List<int> { 1 }, 2, ref rows));
             Assert.True(ExportUtil.TrySetColumnOrder(new List<int> { 1, 0 }, 2, ref rows));
             Assert.Equal("b;a" + System.Environment.NewLine, ExportUtil.ToString(rows, ";"));
+        }
+
+        [Fact]
+        public void ExportFromJson_ANumberFormatStaysOnItsOwnCell()
+        {
+            // .xls cells share the default style, the cells of a styleName share its style
+            foreach (string name in new[] { "d.xls", "s.xlsx" })
+            {
+                string file = Path.Combine(NewDir(), name);
+                string json = @"{""options"":{""fileName"":""" + file + @""",""openFile"":false,""sheetName"":""S""},""styles"":{""s"":{""cellType"":""Text""}},
+ ""cells"":[{""row"":0,""col"":0,""value"":""a""},{""row"":1,""col"":0,""value"":""5"",""cellType"":""Number""},
+  {""row"":0,""col"":1,""value"":""b"",""styleName"":""s""},{""row"":1,""col"":1,""value"":""6"",""styleName"":""s"",""cellType"":""Number""}]}";
+                Assert.Equal(0, Code(Module().ExportFromJson(json)));
+
+                ISheet sheet = Open(file).GetSheet("S");
+                Func<int, int, string> format = (r, c) => sheet.GetRow(r).GetCell(c).CellStyle.GetDataFormatString();
+                Assert.Equal(new[] { "General", "#,##0.00", "General", "#,##0.00" }, new[] { format(0, 0), format(1, 0), format(0, 1), format(1, 1) });
+            }
+        }
+
+        [Fact]
+        public void ExportFromJson_ReusesOnlyAStyleThatMatches()
+        {
+            string file = Path.Combine(NewDir(), "m.xlsx");
+            string json = @"{""options"":{""fileName"":""" + file + @""",""openFile"":false,""sheetName"":""S""},
+ ""cells"":[{""row"":0,""col"":0,""value"":""x"",""style"":{""isBold"":true}},{""row"":0,""col"":1,""value"":""y"",""style"":{""isBold"":true}},
+  {""row"":1,""col"":0,""value"":""r"",""style"":{""borderLeftColor"":""#FF0000""}}]}";
+            Assert.Equal(0, Code(Module().ExportFromJson(json)));
+
+            ISheet sheet = Open(file).GetSheet("S");
+            // a style without fontSize matches the same style
+            Assert.Equal(sheet.GetRow(0).GetCell(0).CellStyle.Index, sheet.GetRow(0).GetCell(1).CellStyle.Index);
+            // a per-side border color without a general one is not met by the default style
+            Assert.Equal(new byte[] { 255, 0, 0 }, ((XSSFCellStyle)sheet.GetRow(1).GetCell(0).CellStyle).GetBorderColor(BorderSide.LEFT)?.RGB);
         }
     }
 }

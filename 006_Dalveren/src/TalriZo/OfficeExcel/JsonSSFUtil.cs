@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Resources;
+using System.Runtime.CompilerServices;
 using System.Text;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
@@ -20,6 +22,9 @@ namespace Dalveren.TalriZo.OfficeExcel
 {
     class JsonSSFUtil
     {
+        // 워크북마다, 셀 스타일에 형식만 바꿔 만든 스타일 ("스타일 index:형식" 키)
+        private static readonly ConditionalWeakTable<IWorkbook, Dictionary<string, ICellStyle>> FormatStyles = new ConditionalWeakTable<IWorkbook, Dictionary<string, ICellStyle>>();
+
         internal static bool TrySetCellValue(string value, JsonCellType type, string dataFormat, IWorkbook workBook, ref ICell cell)
         {
             switch (type)
@@ -132,7 +137,23 @@ namespace Dalveren.TalriZo.OfficeExcel
                     cell.CellStyle = workBook.CreateCellStyle();
 
                 if (!string.IsNullOrEmpty(dataFormat))
-                    cell.CellStyle.DataFormat = workBook.CreateDataFormat().GetFormat(dataFormat);
+                {
+                    // 스타일은 다른 셀과 공유될 수 있으므로 바꾸지 않고, 형식만 다른 스타일을 이 셀에 쓴다.
+                    short format = workBook.CreateDataFormat().GetFormat(dataFormat);
+                    if (cell.CellStyle.DataFormat != format)
+                    {
+                        Dictionary<string, ICellStyle> formatStyles = FormatStyles.GetOrCreateValue(workBook);
+                        string key = cell.CellStyle.Index + ":" + format;
+                        if (!formatStyles.ContainsKey(key))
+                        {
+                            ICellStyle formatStyle = workBook.CreateCellStyle();
+                            formatStyle.CloneStyleFrom(cell.CellStyle);
+                            formatStyle.DataFormat = format;
+                            formatStyles.Add(key, formatStyle);
+                        }
+                        cell.CellStyle = formatStyles[key];
+                    }
+                }
             }
 
             return true;
@@ -380,17 +401,13 @@ namespace Dalveren.TalriZo.OfficeExcel
                 }
             }
 
-            if (!EqualsBorderColor(style.borderColor, BorderSide.LEFT, cellStyle, workBook)
-                && !EqualsBorderColor(style.borderLeftColor, BorderSide.LEFT, cellStyle, workBook))
+            if (!EqualsBorderColor(string.IsNullOrEmpty(style.borderLeftColor) ? style.borderColor : style.borderLeftColor, BorderSide.LEFT, cellStyle, workBook))
                 return false;
-            if (!EqualsBorderColor(style.borderColor, BorderSide.RIGHT, cellStyle, workBook)
-                && !EqualsBorderColor(style.borderRightColor, BorderSide.RIGHT, cellStyle, workBook))
+            if (!EqualsBorderColor(string.IsNullOrEmpty(style.borderRightColor) ? style.borderColor : style.borderRightColor, BorderSide.RIGHT, cellStyle, workBook))
                 return false;
-            if (!EqualsBorderColor(style.borderColor, BorderSide.TOP, cellStyle, workBook)
-                && !EqualsBorderColor(style.borderTopColor, BorderSide.TOP, cellStyle, workBook))
+            if (!EqualsBorderColor(string.IsNullOrEmpty(style.borderTopColor) ? style.borderColor : style.borderTopColor, BorderSide.TOP, cellStyle, workBook))
                 return false;
-            if (!EqualsBorderColor(style.borderColor, BorderSide.BOTTOM, cellStyle, workBook)
-                && !EqualsBorderColor(style.borderBottomColor, BorderSide.BOTTOM, cellStyle, workBook))
+            if (!EqualsBorderColor(string.IsNullOrEmpty(style.borderBottomColor) ? style.borderColor : style.borderBottomColor, BorderSide.BOTTOM, cellStyle, workBook))
                 return false;
 
             if (!string.IsNullOrEmpty(style.dataFormat))
@@ -533,7 +550,7 @@ namespace Dalveren.TalriZo.OfficeExcel
                     else if (font.FontName != style.fontName)
                         return false;
 
-                    if (font.FontHeightInPoints != style.fontSize)
+                    if (font.FontHeightInPoints != (style.fontSize > 0 ? style.fontSize : orgFont.FontHeightInPoints))
                         return false;
                     if (font.IsItalic != style.isItalic)
                         return false;
