@@ -121,5 +121,12 @@ namespace OfficeExcel.Tests
             // a per-side border color without a general one is not met by the default style
             Assert.Equal(new byte[] { 255, 0, 0 }, ((XSSFCellStyle)sheet.GetRow(1).GetCell(0).CellStyle).GetBorderColor(BorderSide.LEFT)?.RGB);
         }
+
+        [Fact]
+        public void Calculate_AnUnparsableTokenFailsInsteadOfGivingThePartialValue()
+        {
+            // the operators are hidden strings, so no export reaches PostfixNotation: its own method on plain input
+            Assert.Throws<FormatException>(() => PostfixNotation.Calculate(new List<string> { "1", "x" }));
+        }
     }
 }

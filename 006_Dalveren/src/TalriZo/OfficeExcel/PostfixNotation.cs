@@ -69,8 +69,8 @@ namespace Dalveren.TalriZo.OfficeExcel
                 List<string> output = new List<string>();
                 foreach (string token in Split(expression))
                 {
-                    int number;
-                    if (int.TryParse(token.ToString(), out number))
+                    decimal number;
+                    if (decimal.TryParse(token.ToString(), out number))
                     {
                         output.Add(token);
                     }
@@ -262,20 +262,16 @@ namespace Dalveren.TalriZo.OfficeExcel
                                     stack.Push(leftOp * rightOp);
                                     break;
                                 case '/':
-                                    string opStr = rightOp.ToString();
-                                    string denStr = "";
-                                    if(opStr.Length >= 3)
-                                    {
-                                        denStr = opStr.Substring(0, 2);
-                                    }   
-
-                                    if (opStr.Equals(StringDecryptor.D("")) || denStr.Equals(StringDecryptor.D(""))) {
+                                    if (rightOp == 0) {
                                         stack.Push(0);  //0으로 나누게 될 경우 0으로 리턴
                                     }
                                     else
                                     {
                                         stack.Push(leftOp / rightOp);
                                     }
+                                    break;
+                                case '^':
+                                    stack.Push((decimal)Math.Pow((double)leftOp, (double)rightOp));
                                     break;
                             }
                         }
@@ -290,6 +286,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
+                throw;
             }
 
             return stack.Pop();
