@@ -497,6 +497,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
+                throw;
             }
         }
 
