@@ -44,6 +44,15 @@ namespace OfficeExcel.Tests
         }
 
         [Fact]
+        public void Export_NumberFormatWithDecimalsKeepsOneDecimalPart()
+        {
+            string file = Path.Combine(NewDir(), "dec.xlsx");
+            Module().Export(GridXml.Replace("#,##0\"", "#,##0.00\""), ExportOptions(file));
+
+            Assert.Equal("#,##0.00", Open(file).GetSheetAt(0).GetRow(2).GetCell(1).CellStyle.GetDataFormatString());
+        }
+
+        [Fact]
         public void Export_ToXlsWritesABiffWorkbook()
         {
             string file = Path.Combine(NewDir(), "grid.xls");

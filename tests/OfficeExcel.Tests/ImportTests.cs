@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using NPOI.SS.UserModel;
@@ -96,6 +97,18 @@ namespace OfficeExcel.Tests
         }
 
         [Fact]
+        public void ImportCSV_QuotesAndEitherLineEndingStayInTheirCells()
+        {
+            byte[] csv = Encoding.ASCII.GetBytes("h1,h2,h3\r\n5\" pipe,1,x\nb,2,y\r\n");
+
+            string js = Module().ImportCSV("{\"header\":true,\"headerRows\":1,\"columnNum\":3,\"delim\":\",\"}", GridStyle, csv);
+
+            // the script's object literal reads as JSON
+            JToken data = JObject.Parse(js.Substring(js.IndexOf('{')).TrimEnd().TrimEnd(';'))["body_data"][0]["data"];
+            Assert.Equal("^^5\" pipe^^^1^^^x^^^b^^^2^^^y", (string)data);
+        }
+
+        [Fact]
         public void ImportCSV_RemoveColumnsAndColumnOrder()
         {
             byte[] csv = Encoding.ASCII.GetBytes("a,b,c\n");
@@ -125,6 +138,30 @@ namespace OfficeExcel.Tests
             Assert.Contains(result.Properties(), p => p.Value.ToString() == "<sheet><row><cell>e</cell><cell>f</cell></row><row><cell>h</cell><cell>&lt;i&gt;</cell></row></sheet>");
             Assert.Equal(new FileInfo(file).Length, (long)result["filesize"]);
             Assert.Equal(-1, Code(Module().ConvertExcelToXml("{\"options\":{\"fileName\":\"" + file + "\",\"selectSheet\":true}}")));
+        }
+
+        [Fact]
+        public void ConvertExcelToXml_ReadsToTheLastRow_SkipsAMissingSheetAndShortRows()
+        {
+            var wb = new XSSFWorkbook();
+            ISheet s1 = wb.CreateSheet("S1");
+            s1.CreateRow(0).CreateCell(0).SetCellValue("a");
+            s1.CreateRow(3).CreateCell(0).SetCellValue("d");
+            ISheet s2 = wb.CreateSheet("S2");
+            IRow top = s2.CreateRow(0);
+            for (int c = 0; c < 3; c++) top.CreateCell(c).SetCellValue("abc".Substring(c, 1));
+            s2.CreateRow(1).CreateCell(0).SetCellValue("d");
+            string file = Path.Combine(NewDir(), "rows.xlsx");
+            using (FileStream fs = File.Create(file)) wb.Write(fs);
+            string Xml(string json) => ((JObject)Module().ConvertExcelToXml(json)).Properties().Select(p => p.Value.ToString()).FirstOrDefault(v => v.StartsWith("<sheet"));
+
+            // no end row: every row to the last (a gap is an empty row), none past it
+            Assert.Equal("<sheet><row><cell>a</cell></row><row></row><row></row><row><cell>d</cell></row></sheet>"
+                + "<sheet><row><cell>a</cell><cell>b</cell><cell>c</cell></row><row><cell>d</cell></row></sheet>",
+                Xml("{\"options\":{\"fileName\":\"" + file + "\"}}"));
+            // a start column past a row's last cell, and a sheet name the workbook lacks
+            Assert.Equal("<sheet><row><cell>c</cell></row><row></row></sheet>",
+                Xml("{\"options\":{\"fileName\":\"" + file + "\",\"selectSheet\":true},\"sheets\":[{\"sheetName\":\"S2\",\"startColumn\":2},{\"sheetName\":\"None\"}]}"));
         }
 
         [Fact]

@@ -184,11 +184,11 @@ namespace Dalveren.WGear.OfficeExcel
         {
             if (option == null)
             {
-                return workSheet.PhysicalNumberOfRows;
+                return workSheet.LastRowNum;
             }
             if (option.endRow < 0)
             {
-                return workSheet.PhysicalNumberOfRows;
+                return workSheet.LastRowNum;
             }
 
             return Math.Min(option.endRow, workSheet.LastRowNum);
@@ -246,7 +246,7 @@ namespace Dalveren.WGear.OfficeExcel
                 return 0;
             }
 
-            return Math.Min(endColIdx - beginColIdx, (row.LastCellNum - beginColIdx));
+            return Math.Max(0, Math.Min(endColIdx - beginColIdx, (row.LastCellNum - beginColIdx)));
         }
 
         internal void Initialize()

@@ -76,6 +76,8 @@ namespace Dalveren.WGear.OfficeExcel {
 
                         int sheetIndex = mWorkBook.GetSheetIndex(item.sheetName);
                         Console.WriteLine("Convert-Work Sheet : " + sheetIndex + ", " + item.sheetName);
+                        if (sheetIndex < 0)
+                            continue;
                         string xmlData;
                         result = ConvertWorksheetToXml(mWorkBook.GetSheetAt(sheetIndex), item, out xmlData);
                         if (result) {

@@ -431,7 +431,7 @@ namespace Dalveren.WGear.OfficeExcel
 
                 string parsed = null;
 
-                if (TryParseData(encoding.GetString(csvData).Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries), dataRowIdx, out parsed))
+                if (TryParseData(encoding.GetString(csvData).Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries), dataRowIdx, out parsed))
                 {
                     return ImportUtil.ComposeData(parsed);
                 }
@@ -513,7 +513,7 @@ namespace Dalveren.WGear.OfficeExcel
                     ImportUtil.TrySetColumnOrder(mOptions.ConvertedValues[CSVImportOptions.COLUMN_MOVE] as List<int>, mOptions.columnNum, ref dataList);
                 }
 
-                parsed = ImportUtil.ToString(dataList);
+                parsed = ImportUtil.ToString(dataList).Replace("\"", "\\\"");
                 return true;
             }
             catch (Exception e)

@@ -203,7 +203,7 @@ namespace Dalveren.WGear.OfficeExcel
                         else
                         {
                             TryConvertNumberDataFormat(ref dataFormat);
-                            if (!dataFormat.EndsWith("%"))
+                            if (!dataFormat.EndsWith("%") && !dataFormat.Contains("."))
                             {
                                 if (dataFormat.EndsWith("0"))
                                 {
