@@ -65,7 +65,7 @@ namespace Dalveren.WGear.OfficeExcel
             {
                 if (TryGetID(spostfix, out id))
                 {
-                    IDCoordinateList.Add(id, null);
+                    IDCoordinateList[id] = null;
                 }
             }
         }
@@ -730,7 +730,7 @@ namespace Dalveren.WGear.OfficeExcel
                         }
                         else if (mOptions.removeNewLine == 1)
                         {
-                            bodyData[i, j] = bodyArray[(i * colCount) + j].ToString().Replace("\r", "").Replace(Environment.NewLine, "");
+                            bodyData[i, j] = bodyArray[(i * colCount) + j].ToString().Replace(Environment.NewLine, "").Replace("\r", "");
                         }
                         else
                         {

@@ -460,6 +460,7 @@ namespace Dalveren.WGear.OfficeExcel {
 
                         xmlData = importer.GetData(csvData, mCSVImportEncoding);
                         if (String.IsNullOrEmpty(xmlData) != false) {
+                            errorString = "[importCSV] error occurred while generating xml data";
                             Console.WriteLine(options);
                             Console.WriteLine(gridStyle);
                             return Util.ComposeErrorString(errorString, true);
@@ -509,6 +510,7 @@ namespace Dalveren.WGear.OfficeExcel {
 
                     xmlData = importer.GetData(File.ReadAllBytes(filePath), mCSVImportEncoding);
                     if (String.IsNullOrEmpty(xmlData) != false) {
+                        errorString = "[importCSV] error occurred while generating xml data";
                         Console.WriteLine(options);
                         Console.WriteLine(gridStyle);
                         return Util.ComposeErrorString(errorString, true);

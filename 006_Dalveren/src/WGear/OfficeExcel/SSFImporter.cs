@@ -246,7 +246,9 @@ namespace Dalveren.WGear.OfficeExcel
                                             rowData[colIndex] = cell.BooleanCellValue.ToString();
                                             break;
                                         case CellType.String:
-                                            rowData[colIndex] = cell.StringCellValue;
+                                            rowData[colIndex] = cell.StringCellValue.Replace(Environment.NewLine, StringDecryptor.D("")).Replace(StringDecryptor.D("¹"), StringDecryptor.D("ïú")).Replace(StringDecryptor.D("ï"), StringDecryptor.D("ïÈ"));
+                                            if (mOptions.trim.HasValue && mOptions.trim.Value)
+                                                rowData[colIndex] = rowData[colIndex].Trim();
                                             break;
                                         default:
                                             break;

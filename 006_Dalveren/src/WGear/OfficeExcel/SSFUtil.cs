@@ -770,7 +770,7 @@ namespace Dalveren.WGear.OfficeExcel
         /// </summary>
         internal static string CreateDisplayFormat(string cellValue)
         {
-            string displayFormat = "yyyy-mm-dd";
+            string displayFormat = cellValue.Contains(":") ? "yyyy-mm-dd hh:mm:ss" : "yyyy-mm-dd";
 
             string symbole = "";
             int cnt, lastIdx, idx;
@@ -792,7 +792,7 @@ namespace Dalveren.WGear.OfficeExcel
                     symbole = ".";
                 }
 
-                symbole += "s";
+                symbole += "0";
 
                 idx++;
             }

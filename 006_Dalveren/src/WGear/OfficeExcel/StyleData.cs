@@ -19,16 +19,17 @@ namespace Dalveren.WGear.OfficeExcel
         {
             try
             {
+                bool parsed = true;
                 if (jobject != null)
                 {
-                    TryParse(jobject[StringDecryptor.D("Áû0")] as JObject, true, ref mBodyRow);
-                    TryParse(jobject[StringDecryptor.D("Ðû+")] as JObject, true, ref mBodyCol);
-                    TryParse(jobject[StringDecryptor.D("Ðñ+l")] as JObject, true, ref mBodyCell);
-                    TryParse(jobject[StringDecryptor.D("Ûñ&dÿ=")] as JObject, false, ref mHeader);
-                    TryParse(jobject[StringDecryptor.D("Õû(tÿ=")] as JObject, false, ref mFooter);
+                    parsed &= TryParse(jobject[StringDecryptor.D("Áû0")] as JObject, true, ref mBodyRow);
+                    parsed &= TryParse(jobject[StringDecryptor.D("Ðû+")] as JObject, true, ref mBodyCol);
+                    parsed &= TryParse(jobject[StringDecryptor.D("Ðñ+l")] as JObject, true, ref mBodyCell);
+                    parsed &= TryParse(jobject[StringDecryptor.D("Ûñ&dÿ=")] as JObject, false, ref mHeader);
+                    parsed &= TryParse(jobject[StringDecryptor.D("Õû(tÿ=")] as JObject, false, ref mFooter);
                 }
                 
-                return true;
+                return parsed;
             }
             catch (Exception e)
             {
@@ -133,7 +134,7 @@ namespace Dalveren.WGear.OfficeExcel
                     string[] sa = s.Split(':');
                     if (sa.Length == 2)
                     {
-                        Values.Add(sa[0], sa[1]);
+                        Values.Add(sa[0].Trim(), sa[1].Trim());
                     }
                 }
             }

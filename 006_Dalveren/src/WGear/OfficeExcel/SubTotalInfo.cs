@@ -129,7 +129,7 @@ namespace Dalveren.WGear.OfficeExcel
                         }
                     } while (isInSpan);
 
-                    if (curColIdx + parsedColCnt > firstRowGridColSpan)
+                    if (curColIdx + parsedColCnt >= firstRowGridColSpan)
                     {
                         break;
                     }

@@ -207,7 +207,7 @@ namespace Dalveren.WGear.OfficeExcel
             int startCommentIdx = 0, endCommentIdx = 0;
             startCommentIdx = xmlData.IndexOf(startTag);
 
-            while (startCommentIdx > 0)
+            while (startCommentIdx >= 0)
             {
                 endCommentIdx = xmlData.IndexOf(endTag, startCommentIdx + startTag.Length);
                 xmlData = xmlData.Remove(startCommentIdx, (endCommentIdx + endTag.Length) - startCommentIdx);
