@@ -65,7 +65,7 @@ namespace Dalveren.WGear.OfficeExcel
             {
                 if (TryGetID(spostfix, out id))
                 {
-                    IDCoordinateList.Add(id, null);
+                    IDCoordinateList[id] = null;
                 }
             }
         }
@@ -431,7 +431,7 @@ namespace Dalveren.WGear.OfficeExcel
 
                 string parsed = null;
 
-                if (TryParseData(encoding.GetString(csvData).Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries), dataRowIdx, out parsed))
+                if (TryParseData(encoding.GetString(csvData).Split(new string[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries), dataRowIdx, out parsed))
                 {
                     return ImportUtil.ComposeData(parsed);
                 }
@@ -513,7 +513,7 @@ namespace Dalveren.WGear.OfficeExcel
                     ImportUtil.TrySetColumnOrder(mOptions.ConvertedValues[CSVImportOptions.COLUMN_MOVE] as List<int>, mOptions.columnNum, ref dataList);
                 }
 
-                parsed = ImportUtil.ToString(dataList);
+                parsed = ImportUtil.ToString(dataList).Replace("\"", "\\\"");
                 return true;
             }
             catch (Exception e)
@@ -730,7 +730,7 @@ namespace Dalveren.WGear.OfficeExcel
                         }
                         else if (mOptions.removeNewLine == 1)
                         {
-                            bodyData[i, j] = bodyArray[(i * colCount) + j].ToString().Replace("\r", "").Replace(Environment.NewLine, "");
+                            bodyData[i, j] = bodyArray[(i * colCount) + j].ToString().Replace(Environment.NewLine, "").Replace("\r", "");
                         }
                         else
                         {
