@@ -555,7 +555,7 @@ namespace Dalveren.WGear
                         {
                             Console.WriteLine("컨피그에 지정된 process [" + exeName + "]");
                             string exeNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(exeName.ToLower());
-                            if (this.mSessionInfoList[id].ProcessName.ToLower().Contains(exeName.ToLower()) || this.mSessionInfoList[id].ProcessName.ToLower().Contains(exeNameWithoutExtension.ToLower()))
+                            if (this.mSessionInfoList[id].ProcessName.ToLower().Equals(exeName.ToLower()) || this.mSessionInfoList[id].ProcessName.ToLower().Equals(exeNameWithoutExtension.ToLower()))
                             {
                                 return true;
                             }

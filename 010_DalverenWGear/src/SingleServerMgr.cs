@@ -582,8 +582,8 @@ namespace Dalveren.WGear
                     {
                         Console.WriteLine(StringDecryptor.D("") + proc + StringDecryptor.D(""));
                         var fileName = Path.GetFileNameWithoutExtension(proc.ToLower());
-                        if (processName.ToLower().Contains(proc.ToLower()) ||
-                            processName.ToLower().Contains(fileName.ToLower()))
+                        if (processName.ToLower().Equals(proc.ToLower()) ||
+                            processName.ToLower().Equals(fileName.ToLower()))
                         {
                             return true;
                         }

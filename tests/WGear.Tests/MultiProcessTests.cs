@@ -289,6 +289,14 @@ namespace WGear.Tests
                 Command(mgr, new WGearWebsocketServer(), "page-a", Gear("REQUEST", "TestModule", "Raise", "x"));
                 Assert.Equal(string.Format(WGearResource.ERROR_BASE_COMMAND_01, "TestModule", "Raise"), (string)JObject.Parse(answers.Single().Data)["error"]);
                 Assert.Empty(Queued(pipe));
+
+                // the allowlist names chrome.exe: chrome is allowed, a process whose name only contains it is not
+                Config.WhiteDomain.Process = new[] { "chrome.exe" };
+                var config = (ConfigData)Field(((ConcurrentDictionary<string, SessionInfo>)Field(mgr, "mSessionInfoList"))["page-a"], "mConfig");
+                config.process = "notchrome";
+                Assert.False(mgr.CheckAllowedProcess("page-a"));
+                config.process = "chrome";
+                Assert.True(mgr.CheckAllowedProcess("page-a"));
             }
         }
 
