@@ -322,13 +322,14 @@ namespace WGear.Tests
             TextWriter err = Console.Error, output = Console.Out;
             var errors = new StringWriter();
             var lines = new StringWriter();
-            Console.SetError(TextWriter.Synchronized(errors));
+            var syncErrors = TextWriter.Synchronized(errors);   // its writes lock it: read under the same lock
+            Console.SetError(syncErrors);
             Console.SetOut(TextWriter.Synchronized(lines));
             try
             {
                 var monitor = new ServiceMonitor();
                 monitor.Start("WGear", true);
-                Assert.True(WaitFor(() => errors.ToString().Contains("ServiceMonitor WGear : "), 10000));
+                Assert.True(WaitFor(() => { lock (syncErrors) return errors.ToString().Contains("ServiceMonitor WGear : "); }, 10000));
                 Thread.Sleep(2500);
                 monitor.Dispose();
                 Thread.Sleep(1200);

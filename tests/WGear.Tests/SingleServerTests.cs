@@ -374,7 +374,8 @@ namespace WGear.Tests
             Start(staticModule: true);
             var err = new StringWriter();
             var old = Console.Error;
-            Console.SetError(TextWriter.Synchronized(err));
+            var sync = TextWriter.Synchronized(err);   // its writes lock it: read under the same lock
+            Console.SetError(sync);
             try
             {
                 var a = Open();
@@ -385,8 +386,8 @@ namespace WGear.Tests
                 string id = PageIds()[0];
                 a.Ws.Close();
                 // the shared session is told through REQUEST TestModule.CheckConnection / CloseConnection (id); Probe has neither
-                Assert.True(WaitFor(() => err.ToString().Contains("TestModule.CloseConnection [" + id + "]")));
-                Assert.Contains("TestModule.CheckConnection [" + id + "]", err.ToString());
+                Assert.True(WaitFor(() => { lock (sync) return err.ToString().Contains("TestModule.CloseConnection [" + id + "]"); }));
+                lock (sync) Assert.Contains("TestModule.CheckConnection [" + id + "]", err.ToString());
             }
             finally { Console.SetError(old); }
         }
