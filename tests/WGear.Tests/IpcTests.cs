@@ -153,7 +153,7 @@ namespace WGear.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Task.Run(() =>
+            new Thread(() =>
             {
                 try
                 {
@@ -185,7 +185,7 @@ namespace WGear.Tests
                 }
                 catch (Exception) { }
                 finally { listener.Stop(); }
-            });
+            }) { IsBackground = true }.Start();
             return listener;
         }
 
