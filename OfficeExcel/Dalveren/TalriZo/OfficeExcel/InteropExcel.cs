@@ -36,7 +36,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             }
         }
 
-        private static Excel.Workbook GetExcelWokbook(string fileName)
+        private static Excel.Workbook GetExcelWorkbook(string fileName)
         {
             if (mWorkbook == null)
                 mWorkbook = GetExcelAppInstance().Workbooks.Open(fileName);
@@ -65,7 +65,7 @@ namespace Dalveren.TalriZo.OfficeExcel
 
                 if (!string.IsNullOrEmpty(exportData.Options.pwd))
                 {
-                    Excel::Workbook workbook = GetExcelWokbook(fileName);
+                    Excel::Workbook workbook = GetExcelWorkbook(fileName);
                     workbook.Password = exportData.Options.pwd;
                 }
 
@@ -141,7 +141,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             try
             {
                 File.WriteAllBytes(tempFile, rawData);
-                GetExcelWokbook(tempFile, pwd);
+                GetExcelWorkbook(tempFile, pwd);
                 mWorkbook.Password = null;
 
                 mWorkbook.Save();
@@ -178,7 +178,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             {
                 newFilePath = Path.GetTempFileName();
                 File.Copy(srcFilePath, newFilePath, true);
-                GetExcelWokbook(newFilePath, pwd);
+                GetExcelWorkbook(newFilePath, pwd);
                 mWorkbook.Password = null;
 
                 mWorkbook.Save();
@@ -199,7 +199,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             }
         }
 
-        private static Excel.Workbook GetExcelWokbook(string fileName, string pwd)
+        private static Excel.Workbook GetExcelWorkbook(string fileName, string pwd)
         {
             if (mWorkbook == null)
                 mWorkbook = GetExcelAppInstance().Workbooks.Open(fileName, Type.Missing, false, Type.Missing, pwd);
