@@ -213,7 +213,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             return true;
         }
 
-        internal static bool TrySeDataFormat(string value, JsonCellType type, string dataFormat, IWorkbook workBook, ref ICell cell)
+        internal static bool TrySetDataFormat(string value, JsonCellType type, string dataFormat, IWorkbook workBook, ref ICell cell)
         {
             switch (type)
             {
@@ -448,7 +448,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             if (!EqualsBackgroundColor(style.backgroundColor, cellStyle.FillForegroundColorColor))
                 return false;
 
-            if (!EqaulsFont(style, orgCellStyle, cellStyle, workBook))
+            if (!EqualsFont(style, orgCellStyle, cellStyle, workBook))
                 return false;
 
             return true;
@@ -531,7 +531,7 @@ namespace Dalveren.TalriZo.OfficeExcel
         }
 
 
-        private static bool EqaulsFont(JsonCellStyle style, ICellStyle orgCellStyle, ICellStyle cellStyle, IWorkbook workBook)
+        private static bool EqualsFont(JsonCellStyle style, ICellStyle orgCellStyle, ICellStyle cellStyle, IWorkbook workBook)
         {
             try
             {
