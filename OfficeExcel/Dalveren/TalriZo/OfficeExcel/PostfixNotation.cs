@@ -37,7 +37,7 @@ namespace Dalveren.TalriZo.OfficeExcel
         /// <summary>
         /// 분리 기호 클래스
         /// </summary>
-        private static char[] Seperators =
+        private static char[] Separators =
         {
             '+',
             '-',
@@ -122,7 +122,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             for (int i = 0; i < tempExpr.Length; i++)
             {
                 char tmpChar = tempExpr[i];
-                if (Seperators.Contains(tmpChar))
+                if (Separators.Contains(tmpChar))
                 {
                     bool isContinue = true;
 
