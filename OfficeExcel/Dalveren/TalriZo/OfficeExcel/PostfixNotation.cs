@@ -226,7 +226,7 @@ namespace Dalveren.TalriZo.OfficeExcel
         /// <returns>계산식 결과 값</returns>
         internal static decimal Calculate(List<string> param)
         {
-            string[] LaunchStr =
+            string[] operatorStrings =
                 {
                     StringDecryptor.D(""),
                     StringDecryptor.D(""),
@@ -236,21 +236,21 @@ namespace Dalveren.TalriZo.OfficeExcel
                 };
 
             Stack<decimal> stack = new Stack<decimal>();
-            string fixTitle = "";
+            string token = "";
             try
             {
                 while (param.Count > 0)
                 {
-                    fixTitle = param[0];
+                    token = param[0];
                     param.RemoveAt(0);
-                    if (!string.IsNullOrEmpty(fixTitle))
+                    if (!string.IsNullOrEmpty(token))
                     {
-                        if (LaunchStr.Contains(fixTitle))
+                        if (operatorStrings.Contains(token))
                         {
 
                             decimal rightOp = stack.Pop();
                             decimal leftOp = stack.Pop();
-                            switch (fixTitle[0])
+                            switch (token[0])
                             {
                                 case '+':
                                     stack.Push(leftOp + rightOp);
@@ -277,7 +277,7 @@ namespace Dalveren.TalriZo.OfficeExcel
                         }
                         else
                         {
-                            stack.Push(decimal.Parse(fixTitle));
+                            stack.Push(decimal.Parse(token));
                         }
                     }
                 }
