@@ -70,7 +70,7 @@ namespace Dalveren.TalriZo.OfficeExcel
                 foreach (string token in Split(expression))
                 {
                     decimal number;
-                    if (decimal.TryParse(token.ToString(), out number))
+                    if (decimal.TryParse(token, out number))
                     {
                         output.Add(token);
                     }
