@@ -222,7 +222,7 @@ namespace Dalveren.TalriZo.OfficeExcel
             this.footerFontName = string.Empty;
             this.footerFontSize = ExportValue.DefaultFontSize;
             this.footerFontColor = string.Empty;
-            this.subTotalColor = ExportValue.SubtotalColor.ToString();
+            this.subTotalColor = ExportValue.SubtotalColor;
             this.subTotalFontName = string.Empty;
             this.subTotalFontSize = ExportValue.DefaultFontSize;
             this.subTotalFontColor = string.Empty;
