@@ -291,14 +291,14 @@ namespace Dalveren.TalriZo.OfficeExcel
                                 //"["asdf","asdfasdf","돌려돌려"]"
                                 if (useSeparator)
                                 {
-                                    string[] stringSeparators = inNode.InnerText.Split(new[] { string.Format(StringDecryptor.D(""), separator) }, StringSplitOptions.None);
+                                    string[] splitItems = inNode.InnerText.Split(new[] { string.Format(StringDecryptor.D(""), separator) }, StringSplitOptions.None);
                                     //시작과 끝부분의 문자를 제거한다.
-                                    if (stringSeparators[0].Contains(StringDecryptor.D("è¶")) && stringSeparators[stringSeparators.Length - 1].Contains(StringDecryptor.D("")))
+                                    if (splitItems[0].Contains(StringDecryptor.D("è¶")) && splitItems[splitItems.Length - 1].Contains(StringDecryptor.D("")))
                                     {
-                                        stringSeparators[0] = stringSeparators[0].Trim().Substring(2);
-                                        stringSeparators[stringSeparators.Length - 1] = stringSeparators[stringSeparators.Length - 1].Trim().Substring(0, stringSeparators[stringSeparators.Length - 1].Length - 2);
+                                        splitItems[0] = splitItems[0].Trim().Substring(2);
+                                        splitItems[splitItems.Length - 1] = splitItems[splitItems.Length - 1].Trim().Substring(0, splitItems[splitItems.Length - 1].Length - 2);
                                         //int 컬럼에 대한 배열로 만든다.
-                                        return new JArray(stringSeparators);
+                                        return new JArray(splitItems);
                                     }
                                     return new JArray();
                                 }
