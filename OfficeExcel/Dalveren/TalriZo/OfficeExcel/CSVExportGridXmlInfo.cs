@@ -186,12 +186,12 @@ namespace Dalveren.TalriZo.OfficeExcel
             List<int> removeColumnsList = new List<int>(); //[Gerrit #767] Checkbox Column 인덱스 정보도 GridXml 에 제공됨.
 
             //removeColumns 값이 먼저 수신되어도 columnOrder에 대한 값이 손상되지 않도록 한다.
-            JArray jarrayOptions = GetJArrayData(StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'"), false, StringDecryptor.D(""));
-            if (jarrayOptions != null)
+            JArray removeColumnsArray = GetJArrayData(StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'"), false, StringDecryptor.D(""));
+            if (removeColumnsArray != null)
             {
-                foreach (JToken removeColumns in jarrayOptions)
+                foreach (JToken removeColumn in removeColumnsArray)
                 {
-                    if (int.TryParse(removeColumns.ToString(), out val))
+                    if (int.TryParse(removeColumn.ToString(), out val))
                     {
                         removeColumnsList.Add(val);
                     }
