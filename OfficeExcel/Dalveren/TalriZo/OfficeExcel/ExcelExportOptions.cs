@@ -371,12 +371,12 @@ namespace Dalveren.TalriZo.OfficeExcel
             {
                 Type type = this.GetType();
                 FieldInfo field = null;
-                foreach (KeyValuePair<string, JToken> jToken in jobject)
+                foreach (KeyValuePair<string, JToken> property in jobject)
                 {
-                    field = type.GetField(jToken.Key, BindingFlags.Instance | BindingFlags.Public);
-                    if (field != null && jToken.Value != null)
+                    field = type.GetField(property.Key, BindingFlags.Instance | BindingFlags.Public);
+                    if (field != null && property.Value != null)
                     {
-                        field.SetValue(this, Convert.ChangeType(jToken.Value.ToString(), field.FieldType));
+                        field.SetValue(this, Convert.ChangeType(property.Value.ToString(), field.FieldType));
                     }
                 }
             }
