@@ -155,12 +155,12 @@ namespace Dalveren.TalriZo.OfficeExcel
                     string[] expressionColumnArr = expressionColumns.Split(',');
                     List<bool> expressionColumnArrList = new List<bool>();
 
-                    bool val2 = false;
+                    bool isExpression = false;
                     foreach (string expressionColumn in expressionColumnArr)
                     {
-                        if (bool.TryParse(expressionColumn, out val2))
+                        if (bool.TryParse(expressionColumn, out isExpression))
                         {
-                            expressionColumnArrList.Add(val2);
+                            expressionColumnArrList.Add(isExpression);
                         }
                     }
                     if (expressionColumnArrList.Count > 0)
