@@ -231,7 +231,7 @@ namespace Dalveren.WGearCore
 						}
 
 						string event_name = (string)IF_GetInputValue( CommandInput, EVENT_NAME );
-						object event_callback = (object)IF_GetInputValue(CommandInput, METHOD_EVENT_CALLBACK);
+						object event_callback = IF_GetInputValue(CommandInput, METHOD_EVENT_CALLBACK);
 
 						command_ret = IF_ModuleCore.MC_Listener( extern_name, event_name, event_callback );
 						break;
@@ -292,7 +292,7 @@ namespace Dalveren.WGearCore
 					}
 				default:
 					{
-						Console.Error.WriteLine( "invalid type_command : {0}", (object)type_command );
+						Console.Error.WriteLine( "invalid type_command : {0}", type_command );
 						command_ret = null;
 						break;
 					}
