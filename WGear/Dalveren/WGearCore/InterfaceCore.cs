@@ -260,7 +260,7 @@ namespace Dalveren.WGearCore
 				return null;
 			}
 
-			string type_command = (string)IF_GetInputValue( CommandInput, "type_command" );
+			string type_command = (string)IF_GetInputValue( CommandInput, TYPE_COMMAND );
 			if( !IF_IsValidObject(type_command) )
 			{
 				return null;
