@@ -344,46 +344,46 @@ namespace Dalveren.WGearCore
 			return retContainer;
 		}
 
-		private object IF_GetInputValue(object ParamType, string PropertyName)
+		private object IF_GetInputValue(object ParamInput, string PropertyName)
 		{
-			object obj = null;
+			object inputValue = null;
 
-			if (!IF_IsValidObject(ParamType))
+			if (!IF_IsValidObject(ParamInput))
 			{
-				return obj;
+				return inputValue;
 			}
 
-			dynamic d_ParamType = null;
+			dynamic d_ParamInput = null;
 
-			switch (ParamType.GetType().Name)
+			switch (ParamInput.GetType().Name)
 			{
 				case PARAM_TYPE_EXPANDO:
-					d_ParamType = new ExpandoObject();
-					d_ParamType = (IDictionary<String, Object>)ParamType;
-					if (IF_IsValidObject(d_ParamType))
+					d_ParamInput = new ExpandoObject();
+					d_ParamInput = (IDictionary<String, Object>)ParamInput;
+					if (IF_IsValidObject(d_ParamInput))
 					{
-						foreach (var item in d_ParamType)
+						foreach (var item in d_ParamInput)
 						{
 							if (item.Key == PropertyName)
 							{
-								obj = item.Value;
+								inputValue = item.Value;
 							}
 						}
 					}
 					break;
 				default:
-					if (ParamType.GetType().GetProperty(PropertyName) != null)
+					if (ParamInput.GetType().GetProperty(PropertyName) != null)
 					{
-						object value = ParamType.GetType().GetProperty(PropertyName).GetValue(ParamType);
+						object value = ParamInput.GetType().GetProperty(PropertyName).GetValue(ParamInput);
 						if (value != null)
 						{
-							obj = value;
+							inputValue = value;
 						}
 					}
 					break;
 			}
 
-			return obj;
+			return inputValue;
 		}
 
 		private bool IF_IsValidObject( object ObjectInput )
