@@ -61,7 +61,7 @@ namespace Dalveren.WGearCore
                                                        typeLib,              //typeLib
                                                        nameFileInfo.FullName, //asmFileName
                                                        TypeLibImporterFlags.None,   //flags
-                                                       (ITypeLibImporterNotifySink)conversionEventHandler,          //notifySink
+                                                       conversionEventHandler,          //notifySink
                                                        null,                 //publicKey
                                                        null,                 //keyPair
                                                         "Dalveren.WGearCore.Interop",        //asmNamespace
@@ -78,7 +78,7 @@ namespace Dalveren.WGearCore
                                                        typeLib,              //typeLib
                                                        nameFileInfo.FullName, //asmFileName
                                                        (int)TypeLibImporterFlags.None,   //flags
-                                                       (ITypeLibImporterNotifySink)conversionEventHandler,          //notifySink
+                                                       conversionEventHandler,          //notifySink
                                                        null,                 //publicKey
                                                        null,                 //keyPair
                                                         false);
