@@ -45,19 +45,19 @@ namespace Dalveren.WGearCore
                 
                 Console.WriteLine("CTypeLib - TypeLibToAssembly - nameFileInfo.Name = {0} , nameFileInfo.FullName = {1}", assemblyFileName, nameFileInfo.FullName);
                 
-                AssemblyBuilder      Assembly                        = null;
-				TypeLibConverter     TLB_TypelibraryToAssemblyConvert= null;
+                AssemblyBuilder      assemblyBuilder                 = null;
+				TypeLibConverter     typeLibConverter                = null;
                 ConversionEventHandler conversionEventHandler        = null;
 
                 if (!nameFileInfo.Exists)   //DLL파일이 존재하지 않을 때만 생성
                 {
 				    FileVersionInfo file_Version_Info = FileVersionInfo.GetVersionInfo(FilePath);
-				    TLB_TypelibraryToAssemblyConvert = new TypeLibConverter();
+				    typeLibConverter = new TypeLibConverter();
     				conversionEventHandler = new ConversionEventHandler();
 
                     try	{
 	    				            // Try to convert the type library to an assembly
-                                    Assembly = TLB_TypelibraryToAssemblyConvert.ConvertTypeLibToAssembly(
+                                    assemblyBuilder = typeLibConverter.ConvertTypeLibToAssembly(
                                                        typeLib,              //typeLib
                                                        nameFileInfo.FullName, //asmFileName
                                                        TypeLibImporterFlags.None,   //flags
@@ -73,8 +73,8 @@ namespace Dalveren.WGearCore
                     }
 
 	    			try {
-	        				if(Assembly == null) {
-                                        Assembly = TLB_TypelibraryToAssemblyConvert.ConvertTypeLibToAssembly(
+	        				if(assemblyBuilder == null) {
+                                        assemblyBuilder = typeLibConverter.ConvertTypeLibToAssembly(
                                                        typeLib,              //typeLib
                                                        nameFileInfo.FullName, //asmFileName
                                                        (int)TypeLibImporterFlags.None,   //flags
@@ -91,7 +91,7 @@ namespace Dalveren.WGearCore
 	    			}
 
                     try{
-                        Assembly.Save(assemblyFileName);
+                        assemblyBuilder.Save(assemblyFileName);
                         Console.WriteLine("CTypeLib - TypeLibToAssembly - typeLib {0}", nameFileInfo.FullName);
                     }
                     catch (Exception e) {
