@@ -115,11 +115,7 @@ namespace Dalveren.WGearCore
 			}
 			public Assembly ResolveRef(object typeLib)
 			{
-		        Assembly   asm = null;
-
-		        asm = null;
-    	
-		        return (asm);
+		        return null;
 			}
 		}
 	
