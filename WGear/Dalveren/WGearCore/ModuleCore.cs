@@ -510,7 +510,7 @@ namespace Dalveren.WGearCore
             {
                 return result;
             }
-            //Get EnExternNamee's infomation
+            //Get ExternName's infomation
             method_list = MC_GetMethodList(ExternName);
             event_list = MC_GetEventList(ExternName);
             property_list = MC_GetPropertyList(ExternName);
