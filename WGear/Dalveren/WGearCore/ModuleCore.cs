@@ -708,9 +708,9 @@ namespace Dalveren.WGearCore
                     }
                     try
                     {
-                        CTypeLib ocx = new CTypeLib();
-                        ITypeLib itl = ocx.LoadTypeLibrary(fi.FullName);
-                        if (itl != null)
+                        CTypeLib typeLibLoader = new CTypeLib();
+                        ITypeLib typeLib = typeLibLoader.LoadTypeLibrary(fi.FullName);
+                        if (typeLib != null)
                         {
                             switch (fi.Extension.ToUpper())
                             {
@@ -736,9 +736,9 @@ namespace Dalveren.WGearCore
                             {
                                 result = ExternLibName;
                             }
-                            System.Runtime.InteropServices.Marshal.ReleaseComObject(itl);
-                            itl = null;
-                            ocx = null;
+                            System.Runtime.InteropServices.Marshal.ReleaseComObject(typeLib);
+                            typeLib = null;
+                            typeLibLoader = null;
                             break;
                         }
                     }
