@@ -64,7 +64,7 @@ namespace Dalveren.IPC
         public HttpSender()
         {
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = (System.Net.Security.RemoteCertificateValidationCallback)OnCertificateValidationCallback;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = OnCertificateValidationCallback;
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Dalveren.IPC
 
             Console.WriteLine("HTTP processing to remote server URL : [{0}]", url);
 
-            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+            HttpWebRequest httpRequest = WebRequest.CreateHttp(url);
 			try
 			{
 				httpRequest.ServicePoint.Expect100Continue = false;//100-Continue응답 대기하지 않고 바로 전송 
@@ -197,7 +197,7 @@ namespace Dalveren.IPC
 
 			Console.WriteLine("HTTP processing to remote server URL : [{0}]", url);
 
-            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+            HttpWebRequest httpRequest = WebRequest.CreateHttp(url);
 			try
 			{
 				httpRequest.ServicePoint.Expect100Continue = false;//100-Continue응답 대기하지 않고 바로 전송 
