@@ -174,7 +174,7 @@ namespace Dalveren.IPC
 		public HttpResult PostRequest(string url, string data, long maximumBytesPerSecond)
 		{
 
-			return this.PostRequest(url, data, "application/json", DefaultTimeout, maximumBytesPerSecond);
+			return this.PostRequest(url, data, DefaultContentType, DefaultTimeout, maximumBytesPerSecond);
 		}
 		/// <summary>
 		/// Post 방식으로 전송
@@ -185,7 +185,7 @@ namespace Dalveren.IPC
 		/// <param name="timeout"></param>
 		/// <param name="maximumBytesPerSecond"></param>
 		/// <returns></returns>
-		public HttpResult PostRequest(string url, string data, string contentType = "application/json", int timeout = DefaultTimeout, long maximumBytesPerSecond =0)
+		public HttpResult PostRequest(string url, string data, string contentType = DefaultContentType, int timeout = DefaultTimeout, long maximumBytesPerSecond =0)
         {
             if (string.IsNullOrEmpty(url))
             {
