@@ -320,27 +320,27 @@ namespace Dalveren.IPC
                                 string formatedFileHeader = string.Format(fileHeaderTemplate, kvp.Key, file.Name, file.ContentType);
 
 
-                                byte[] rFileHeaderBytes = encoding.GetBytes(formatedFileHeader);
-                                requestStream.Write(rFileHeaderBytes, 0, rFileHeaderBytes.Length);
+                                byte[] fileHeaderBytes = encoding.GetBytes(formatedFileHeader);
+                                requestStream.Write(fileHeaderBytes, 0, fileHeaderBytes.Length);
 
-                                byte[] rBuffer = new byte[32768];
+                                byte[] buffer = new byte[32768];
                                 int bytesRead;
 
                                 //파일 내용 전송
                                 if (file.Stream != null)
                                 {
-                                    while ((bytesRead = file.Stream.Read(rBuffer, 0, rBuffer.Length)) != 0)
+                                    while ((bytesRead = file.Stream.Read(buffer, 0, buffer.Length)) != 0)
                                     {
-                                        requestStream.Write(rBuffer, 0, bytesRead);
+                                        requestStream.Write(buffer, 0, bytesRead);
                                     }
                                 }
                                 else
                                 {
                                     using (FileStream tmpInFileStream = System.IO.File.OpenRead(file.FilePath))
                                     {
-                                        while ((bytesRead = tmpInFileStream.Read(rBuffer, 0, rBuffer.Length)) != 0)
+                                        while ((bytesRead = tmpInFileStream.Read(buffer, 0, buffer.Length)) != 0)
                                         {
-                                            requestStream.Write(rBuffer, 0, bytesRead);
+                                            requestStream.Write(buffer, 0, bytesRead);
                                         }
                                         tmpInFileStream.Close();
                                     }
@@ -353,14 +353,14 @@ namespace Dalveren.IPC
                                 //문자열 헤더 전송 및 문자열 전송
                                 string textHeaderTemplate = "Content-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}\r\n";
                                 string formatedTextHeader = string.Format(textHeaderTemplate, kvp.Key, kvp.Value == null ? null : kvp.Value.ToString());
-                                byte[] rFormHeaderBytes = encoding.GetBytes(formatedTextHeader);
-                                requestStream.Write(rFormHeaderBytes, 0, rFormHeaderBytes.Length);
+                                byte[] textHeaderBytes = encoding.GetBytes(formatedTextHeader);
+                                requestStream.Write(textHeaderBytes, 0, textHeaderBytes.Length);
                             }
                         }
 
                         //Epilogue 전송 (Footer 전송)
-                        byte[] boundaryBytes2 = encoding.GetBytes("--" + boundary + "--\r\n");
-                        requestStream.Write(boundaryBytes2, 0, boundaryBytes2.Length);
+                        byte[] footerBytes = encoding.GetBytes("--" + boundary + "--\r\n");
+                        requestStream.Write(footerBytes, 0, footerBytes.Length);
                         requestStream.Close();
                     }
                 }
