@@ -129,7 +129,7 @@ namespace Dalveren.IPC {
 
             PlusMessage plusMessage = null;
 
-            byte[] msg = null;
+            byte[] msgBytes = null;
 
             while (!bStop && mRetryCount <= RETRY_MAX_COUNT) {
 
@@ -156,24 +156,24 @@ namespace Dalveren.IPC {
                             plusMessage = new PlusMessage(mSrcModule.ToString(), mDestModule.ToString(), MessageType.RECEIVE);
                             plusMessage.handle = mCurProcess.Id;
 
-                            using (MemoryStream iMemoryStream = new MemoryStream()) {
+                            using (MemoryStream memoryStream = new MemoryStream()) {
 
-                                formatter.Serialize(iMemoryStream, plusMessage);
-                                msg = iMemoryStream.ToArray();
+                                formatter.Serialize(memoryStream, plusMessage);
+                                msgBytes = memoryStream.ToArray();
 
-                                bw.Write(msg.Length);
-                                bw.Write(msg);
+                                bw.Write(msgBytes.Length);
+                                bw.Write(msgBytes);
                                 bw.Flush();
                             }
 
                             while (!bStop && mPipeClient != null && mPipeClient.IsConnected) {
                                 if (mClientQueue.TryDequeue(out plusMessage)) {
-                                    using (MemoryStream iMemoryStream = new MemoryStream()) {
-                                        formatter.Serialize(iMemoryStream, plusMessage);
-                                        msg = iMemoryStream.ToArray();
+                                    using (MemoryStream memoryStream = new MemoryStream()) {
+                                        formatter.Serialize(memoryStream, plusMessage);
+                                        msgBytes = memoryStream.ToArray();
 
-                                        bw.Write(msg.Length);
-                                        bw.Write(msg);
+                                        bw.Write(msgBytes.Length);
+                                        bw.Write(msgBytes);
                                         bw.Flush();
                                     }
                                 }
@@ -208,7 +208,7 @@ namespace Dalveren.IPC {
 
             PlusMessage plusMessage = null;
 
-            byte[] msg = null;
+            byte[] msgBytes = null;
 
             while (!bStop && mRetryCount <= RETRY_MAX_COUNT) {
                 try {
@@ -225,8 +225,8 @@ namespace Dalveren.IPC {
 
                     if (mIsService) {
 
-                        PipeSecurity pipeSs = new PipeSecurity();
-                        pipeSs.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+                        PipeSecurity pipeSecurity = new PipeSecurity();
+                        pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
                             PipeAccessRights.ReadData |
                             PipeAccessRights.WriteData |
                             PipeAccessRights.ReadAttributes |
@@ -236,8 +236,8 @@ namespace Dalveren.IPC {
                             PipeAccessRights.CreateNewInstance |
                             PipeAccessRights.ReadPermissions,
                             AccessControlType.Allow));
-                        pipeSs.AddAccessRule(new PipeAccessRule(@"LOCAL\Authenticated Users", PipeAccessRights.ReadWrite, AccessControlType.Allow));
-                        pipeSs.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Name, PipeAccessRights.FullControl, AccessControlType.Allow));
+                        pipeSecurity.AddAccessRule(new PipeAccessRule(@"LOCAL\Authenticated Users", PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                        pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().Name, PipeAccessRights.FullControl, AccessControlType.Allow));
 
                         mPipeServer = new NamedPipeServerStream(
                             mServerPipeName,
@@ -247,7 +247,7 @@ namespace Dalveren.IPC {
                             PipeOptions.WriteThrough,
                             int.MaxValue,
                             int.MaxValue,
-                            pipeSs);
+                            pipeSecurity);
                     }
                     else {
                         mPipeServer = new NamedPipeServerStream(
@@ -276,13 +276,13 @@ namespace Dalveren.IPC {
                         try {
                             size = 0;
                             size = br.ReadInt32();
-                            msg = br.ReadBytes(size);
+                            msgBytes = br.ReadBytes(size);
 
-                            using (MemoryStream iMemoryStream = new MemoryStream()) {
-                                iMemoryStream.Write(msg, 0, msg.Length);
-                                iMemoryStream.Seek(0, SeekOrigin.Begin);
+                            using (MemoryStream memoryStream = new MemoryStream()) {
+                                memoryStream.Write(msgBytes, 0, msgBytes.Length);
+                                memoryStream.Seek(0, SeekOrigin.Begin);
 
-                                plusMessage = (PlusMessage)formatter.Deserialize(iMemoryStream);
+                                plusMessage = (PlusMessage)formatter.Deserialize(memoryStream);
                                 plusMessage.type = MessageType.REGISTRATION;
 
                                 mServerQueue.Enqueue(plusMessage);
@@ -300,13 +300,13 @@ namespace Dalveren.IPC {
                             try {
                                 size = 0;
                                 size = br.ReadInt32();
-                                msg = br.ReadBytes(size);
+                                msgBytes = br.ReadBytes(size);
 
-                                using (MemoryStream iMemoryStream = new MemoryStream()) {
-                                    iMemoryStream.Write(msg, 0, msg.Length);
-                                    iMemoryStream.Seek(0, SeekOrigin.Begin);
+                                using (MemoryStream memoryStream = new MemoryStream()) {
+                                    memoryStream.Write(msgBytes, 0, msgBytes.Length);
+                                    memoryStream.Seek(0, SeekOrigin.Begin);
 
-                                    plusMessage = (PlusMessage)formatter.Deserialize(iMemoryStream);
+                                    plusMessage = (PlusMessage)formatter.Deserialize(memoryStream);
                                     plusMessage.type = MessageType.RECEIVE;
 
                                     mServerQueue.Enqueue(plusMessage);
