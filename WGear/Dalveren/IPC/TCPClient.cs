@@ -221,9 +221,9 @@ namespace Dalveren.IPC
 
 		private void Receive()
 		{
-			var bw = new BackgroundWorker();
-			bw.DoWork += Receive_DoWork;
-			bw.RunWorkerAsync();
+			var worker = new BackgroundWorker();
+			worker.DoWork += Receive_DoWork;
+			worker.RunWorkerAsync();
 		}
 
 		private void Receive_DoWork(object sender, DoWorkEventArgs e)
