@@ -231,11 +231,11 @@ namespace Dalveren.Log
                 }
                 else
                 {
-                    int _size = 1024 * 1024 * 20;
-                    FileInfo _fileInfo = new FileInfo(DalverenConsole.OutLogFileName + LogExtensionName);
-                    FileInfo _webFileInfo = new FileInfo(DalverenConsole.WebLogFileName + LogExtensionName);
+                    int maxFileSize = 1024 * 1024 * 20;
+                    FileInfo outFileInfo = new FileInfo(DalverenConsole.OutLogFileName + LogExtensionName);
+                    FileInfo webFileInfo = new FileInfo(DalverenConsole.WebLogFileName + LogExtensionName);
 
-                    if ((_fileInfo.Exists && _fileInfo.Length > _size) || (_webFileInfo.Exists && (_webFileInfo.Length > _size)))
+                    if ((outFileInfo.Exists && outFileInfo.Length > maxFileSize) || (webFileInfo.Exists && (webFileInfo.Length > maxFileSize)))
                     {
                         DalverenConsole.ChangeLogFileName(true);
                     }
@@ -279,11 +279,11 @@ namespace Dalveren.Log
                 {
                     try
                     {
-                        FileInfo _fileInfo = new FileInfo(subFileName);
+                        FileInfo fileInfo = new FileInfo(subFileName);
 
-                        if (_fileInfo.Exists && _fileInfo.LastWriteTime < compareTime)
+                        if (fileInfo.Exists && fileInfo.LastWriteTime < compareTime)
                         {
-                            _fileInfo.Delete();
+                            fileInfo.Delete();
                         }
                     }
                     catch
@@ -301,20 +301,20 @@ namespace Dalveren.Log
         //파일 사이즈 초기화후 경로등 변경
         private static void ChangeLogFileName(bool extension)
         {
-            LogMessage debug_ = new LogMessage();
-            debug_.level = LogLevel.Info;
+            LogMessage logMessage = new LogMessage();
+            logMessage.level = LogLevel.Info;
 
             if (extension)
             {
                 DalverenConsole.ExtensionCount++;
                 DalverenConsole.LogExtensionName = "." + DalverenConsole.ExtensionCount.ToString("d4");
 
-                debug_.value = "Change Log File Name Extension : mLogFileName";
-                Console.WriteLine(debug_);
-                debug_.value = "LogFileName :" + DalverenConsole.OutLogFileName + DalverenConsole.LogExtensionName;
-                Console.WriteLine(debug_);
-                debug_.value = "WebLogFileName :" + DalverenConsole.WebLogFileName + DalverenConsole.LogExtensionName;
-                Console.WriteLine(debug_);
+                logMessage.value = "Change Log File Name Extension : mLogFileName";
+                Console.WriteLine(logMessage);
+                logMessage.value = "LogFileName :" + DalverenConsole.OutLogFileName + DalverenConsole.LogExtensionName;
+                Console.WriteLine(logMessage);
+                logMessage.value = "WebLogFileName :" + DalverenConsole.WebLogFileName + DalverenConsole.LogExtensionName;
+                Console.WriteLine(logMessage);
             }
             else
             {
@@ -333,26 +333,26 @@ namespace Dalveren.Log
                     Directory.CreateDirectory(dirName);
                 }
 
-                string loglDateString = DalverenConsole.LogStartTime.ToString(DalverenConsole.DateFormat);
+                string logDateString = DalverenConsole.LogStartTime.ToString(DalverenConsole.DateFormat);
 
                 if (DalverenConsole.MultiUser)
                 {
                     if (!DalverenConsole.mCustomLogFileName)
                     {
                         DalverenConsole.LogFileName = string.Format("{0}_{1}_{2}_{3}", process.ProcessName, Environment.UserName, process.SessionId, 
-                            loglDateString);
+                            logDateString);
                     }
                     DalverenConsole.WebLogFileName = string.Format("{0}\\{1}_{2}_{3}_{4}", dirName, process.ProcessName, Environment.UserName, 
-                        process.SessionId, loglDateString);
+                        process.SessionId, logDateString);
                 }
                 else
                 {
                     if (!DalverenConsole.mCustomLogFileName)
                     {
-                        DalverenConsole.LogFileName = string.Format("{0}_{1}", process.ProcessName, loglDateString);
+                        DalverenConsole.LogFileName = string.Format("{0}_{1}", process.ProcessName, logDateString);
                     }
                     DalverenConsole.WebLogFileName = string.Format("{0}\\{1}_{2}", dirName, process.ProcessName, 
-                        loglDateString);
+                        logDateString);
                 }
 
                 DalverenConsole.OutLogFileName = string.Format("{0}\\{1}", dirName, DalverenConsole.LogFileName);
@@ -360,12 +360,12 @@ namespace Dalveren.Log
                 DalverenConsole.LogExtensionName = ".log";
                 DalverenConsole.ExtensionCount = 0;
 
-                debug_.value = "Change Log File Name mLogFileName :";
-                Console.WriteLine(debug_);
-                debug_.value = "LogFileName :" + DalverenConsole.OutLogFileName + DalverenConsole.LogExtensionName;
-                Console.WriteLine(debug_);
-                debug_.value = "WebLogFileName :" + DalverenConsole.WebLogFileName + DalverenConsole.LogExtensionName;
-                Console.WriteLine(debug_);
+                logMessage.value = "Change Log File Name mLogFileName :";
+                Console.WriteLine(logMessage);
+                logMessage.value = "LogFileName :" + DalverenConsole.OutLogFileName + DalverenConsole.LogExtensionName;
+                Console.WriteLine(logMessage);
+                logMessage.value = "WebLogFileName :" + DalverenConsole.WebLogFileName + DalverenConsole.LogExtensionName;
+                Console.WriteLine(logMessage);
             }
 
         }
