@@ -491,7 +491,7 @@ namespace Dalveren.Log
                 DalverenConsole.WebResetEvent.Set();
                 return;
             }
-            if ((int)DalverenConsole.Level <= (int)level)
+            if (DalverenConsole.Level <= level)
             {
                 //로그필터 적용
                 TryApplyFilter(ref value);
