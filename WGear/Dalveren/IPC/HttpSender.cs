@@ -64,7 +64,7 @@ namespace Dalveren.IPC
         public HttpSender()
         {
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = (System.Net.Security.RemoteCertificateValidationCallback)OnCertificateValidationCallback;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = OnCertificateValidationCallback;
         }
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Dalveren.IPC
 
             Console.WriteLine("HTTP processing to remote server URL : [{0}]", url);
 
-            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+            HttpWebRequest httpRequest = WebRequest.CreateHttp(url);
 			try
 			{
 				httpRequest.ServicePoint.Expect100Continue = false;//100-Continue응답 대기하지 않고 바로 전송 
@@ -174,7 +174,7 @@ namespace Dalveren.IPC
 		public HttpResult PostRequest(string url, string data, long maximumBytesPerSecond)
 		{
 
-			return this.PostRequest(url, data, "application/json", DefaultTimeout, maximumBytesPerSecond);
+			return this.PostRequest(url, data, DefaultContentType, DefaultTimeout, maximumBytesPerSecond);
 		}
 		/// <summary>
 		/// Post 방식으로 전송
@@ -185,7 +185,7 @@ namespace Dalveren.IPC
 		/// <param name="timeout"></param>
 		/// <param name="maximumBytesPerSecond"></param>
 		/// <returns></returns>
-		public HttpResult PostRequest(string url, string data, string contentType = "application/json", int timeout = DefaultTimeout, long maximumBytesPerSecond =0)
+		public HttpResult PostRequest(string url, string data, string contentType = DefaultContentType, int timeout = DefaultTimeout, long maximumBytesPerSecond =0)
         {
             if (string.IsNullOrEmpty(url))
             {
@@ -197,7 +197,7 @@ namespace Dalveren.IPC
 
 			Console.WriteLine("HTTP processing to remote server URL : [{0}]", url);
 
-            HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.CreateHttp(url);
+            HttpWebRequest httpRequest = WebRequest.CreateHttp(url);
 			try
 			{
 				httpRequest.ServicePoint.Expect100Continue = false;//100-Continue응답 대기하지 않고 바로 전송 
@@ -320,27 +320,27 @@ namespace Dalveren.IPC
                                 string formatedFileHeader = string.Format(fileHeaderTemplate, kvp.Key, file.Name, file.ContentType);
 
 
-                                byte[] rFileHeaderBytes = encoding.GetBytes(formatedFileHeader);
-                                requestStream.Write(rFileHeaderBytes, 0, rFileHeaderBytes.Length);
+                                byte[] fileHeaderBytes = encoding.GetBytes(formatedFileHeader);
+                                requestStream.Write(fileHeaderBytes, 0, fileHeaderBytes.Length);
 
-                                byte[] rBuffer = new byte[32768];
+                                byte[] buffer = new byte[32768];
                                 int bytesRead;
 
                                 //파일 내용 전송
                                 if (file.Stream != null)
                                 {
-                                    while ((bytesRead = file.Stream.Read(rBuffer, 0, rBuffer.Length)) != 0)
+                                    while ((bytesRead = file.Stream.Read(buffer, 0, buffer.Length)) != 0)
                                     {
-                                        requestStream.Write(rBuffer, 0, bytesRead);
+                                        requestStream.Write(buffer, 0, bytesRead);
                                     }
                                 }
                                 else
                                 {
                                     using (FileStream tmpInFileStream = System.IO.File.OpenRead(file.FilePath))
                                     {
-                                        while ((bytesRead = tmpInFileStream.Read(rBuffer, 0, rBuffer.Length)) != 0)
+                                        while ((bytesRead = tmpInFileStream.Read(buffer, 0, buffer.Length)) != 0)
                                         {
-                                            requestStream.Write(rBuffer, 0, bytesRead);
+                                            requestStream.Write(buffer, 0, bytesRead);
                                         }
                                         tmpInFileStream.Close();
                                     }
@@ -353,14 +353,14 @@ namespace Dalveren.IPC
                                 //문자열 헤더 전송 및 문자열 전송
                                 string textHeaderTemplate = "Content-Disposition: form-data; name=\"{0}\";\r\n\r\n{1}\r\n";
                                 string formatedTextHeader = string.Format(textHeaderTemplate, kvp.Key, kvp.Value == null ? null : kvp.Value.ToString());
-                                byte[] rFormHeaderBytes = encoding.GetBytes(formatedTextHeader);
-                                requestStream.Write(rFormHeaderBytes, 0, rFormHeaderBytes.Length);
+                                byte[] textHeaderBytes = encoding.GetBytes(formatedTextHeader);
+                                requestStream.Write(textHeaderBytes, 0, textHeaderBytes.Length);
                             }
                         }
 
                         //Epilogue 전송 (Footer 전송)
-                        byte[] boundaryBytes2 = encoding.GetBytes("--" + boundary + "--\r\n");
-                        requestStream.Write(boundaryBytes2, 0, boundaryBytes2.Length);
+                        byte[] footerBytes = encoding.GetBytes("--" + boundary + "--\r\n");
+                        requestStream.Write(footerBytes, 0, footerBytes.Length);
                         requestStream.Close();
                     }
                 }
