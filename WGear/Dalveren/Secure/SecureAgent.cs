@@ -277,7 +277,7 @@ namespace Dalveren.Secure
         }
     }
 
-    internal class SecureAgentWrapper : LibraryaWrapperBase
+    internal class SecureAgentWrapper : LibraryWrapperBase
     {
         private readonly string moduleName = "SecureAgent.x64.dll";
         

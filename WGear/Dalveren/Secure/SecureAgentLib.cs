@@ -4,7 +4,7 @@ namespace Dalveren.Secure
 
     /// <summary>
     /// SecureAgent.x64.dll 함수 목록
-    /// LibraryaWrapperBase.ModuleLoad 가 필드명으로 GetProcAddress 하여 채운다.
+    /// LibraryWrapperBase.ModuleLoad 가 필드명으로 GetProcAddress 하여 채운다.
     /// </summary>
     internal class SecureAgentLib
     {

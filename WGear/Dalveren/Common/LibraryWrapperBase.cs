@@ -6,7 +6,7 @@ namespace Dalveren.Common
     using System.Runtime.InteropServices;
     using SecureAgent.NFW;
     
-    public class LibraryaWrapperBase
+    public class LibraryWrapperBase
     {
         [DllImport("kernel32.dll")]
         private static extern IntPtr LoadLibrary(string dllToLoad);
