@@ -14,8 +14,8 @@ namespace Dalveren.Common
                 string strModulePath = string.Empty;
                 string executingAssemblyCodeBase = Assembly.GetExecutingAssembly().CodeBase;
                 UriBuilder uriBuilder = new UriBuilder(executingAssemblyCodeBase);
-                string modulePathPrefix = Uri.UnescapeDataString(uriBuilder.Path);
-                strModulePath = Path.GetDirectoryName(modulePathPrefix);
+                string assemblyFilePath = Uri.UnescapeDataString(uriBuilder.Path);
+                strModulePath = Path.GetDirectoryName(assemblyFilePath);
 
                 return strModulePath;
             }
