@@ -254,7 +254,7 @@ namespace Dalveren.WGear.OfficeExcel
                 {
                     if (exportData.SubTotalData != null)
                     {
-                        info.TrySetsubtotalData(exportData.SubTotalData, ref subTotalDataIdx);
+                        info.TrySetSubTotalData(exportData.SubTotalData, ref subTotalDataIdx);
                     }
                     else
                     {

@@ -14,7 +14,7 @@ namespace Dalveren.WGear.OfficeExcel
         internal int ColOrder = -1;
         internal string col_id = string.Empty;
 
-        internal RequestInfo RequtestInfo;
+        internal RequestInfo RequestInfo;
 
         internal string excelDateFormat;
     }

@@ -48,7 +48,7 @@ namespace Dalveren.WGear.OfficeExcel
 
                     iEndColIdx = GetEndColumnIndex(irow, workSheetOption);
 
-                    cc_Count = GetColumeCount(irow, workSheetOption);
+                    cc_Count = GetColumnCount(irow, workSheetOption);
 
                     cols_aray = new string[cc_Count];
 
@@ -224,7 +224,7 @@ namespace Dalveren.WGear.OfficeExcel
         /// <param name="row">작업할 열</param>
         /// <param name="sheetInfo">설정 객체</param>
         /// <returns>마지막 열</returns>
-        protected int GetColumeCount(IRow row, ExcelConvertSheetInfo sheetInfo)
+        protected int GetColumnCount(IRow row, ExcelConvertSheetInfo sheetInfo)
         {
             int beginColIdx = 0, endColIdx = row.LastCellNum;
 

@@ -15,7 +15,7 @@ namespace Dalveren.WGear.OfficeExcel
         private Dictionary<string, ExcelExportData> mExportDataList;
         private ExcelExportOptions mOptions;
 
-        internal bool Initalize(string xmlValue, string options)
+        internal bool Initialize(string xmlValue, string options)
         {
             if (!ExportUtil.TryParseXmlValue(xmlValue, out mExportDataList))
             {

@@ -252,7 +252,7 @@ namespace Dalveren.WGear.OfficeExcel
     
     internal class HSSFValue
     {
-        internal const int PixcelWidth = 36;
+        internal const int PixelWidth = 36;
     }
 
     internal class ImportValue

@@ -218,7 +218,7 @@ namespace Dalveren.WGear.OfficeExcel {
                 bool isOpenFile = false;
                 string file = null;
                 using (ExcelExporter exporter = new ExcelExporter()) {
-                    if (exporter.Initalize(xmlValue, options) == false) {
+                    if (exporter.Initialize(xmlValue, options) == false) {
                         OfficeExcel.ErrorMessage = "export data parsing error";
 
                         Console.Error.WriteLine(OfficeExcel.ErrorMessage);

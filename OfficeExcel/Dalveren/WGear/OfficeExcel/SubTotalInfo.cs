@@ -17,9 +17,9 @@ namespace Dalveren.WGear.OfficeExcel
         internal string targetColumnID = String.Empty;
         internal Coordinate TargetColumnIDCoordinate;
         /// <summary>
-        /// 연산을 시작하는 body 데이터의 첫번째 index (StarBodyIdx ~ EndBodyIdx)
+        /// 연산을 시작하는 body 데이터의 첫번째 index (StartBodyIdx ~ EndBodyIdx)
         /// </summary>
-        internal int StarBodyIdx = 1;
+        internal int StartBodyIdx = 1;
         internal int EndBodyIdx = 1;
         internal int BodyRowCount;
         /// <summary>
@@ -77,7 +77,7 @@ namespace Dalveren.WGear.OfficeExcel
             }
             st.CellInfoList = info.CellInfoList;
             st.SubTotalData = (object[,])info.SubTotalData.Clone();
-            st.StarBodyIdx = startDataRowIdx;
+            st.StartBodyIdx = startDataRowIdx;
             st.EndBodyIdx = endDataRowIdx;
             st.StartRowIdx = endDataRowIdx + info.BodyRowCount;
             st.EndRowIdx = st.StartRowIdx + info.SubTotalRowCount - 1;
@@ -223,7 +223,7 @@ namespace Dalveren.WGear.OfficeExcel
                 foreach (ExpressionInfo expInfo in ExpressionInfoList)
                 {
                     //subtotal 결과 산출
-                    if (expInfo.TryCalculate(bodyDataList, StarBodyIdx, EndBodyIdx,
+                    if (expInfo.TryCalculate(bodyDataList, StartBodyIdx, EndBodyIdx,
                         TargetColumnIDCoordinate.RowIndex, TargetColumnIDCoordinate.ColIndex, out result))
                     {
                         SubTotalData[expInfo.RowIdx, expInfo.ColIdx] = result;
@@ -265,7 +265,7 @@ namespace Dalveren.WGear.OfficeExcel
         /// </summary>
         /// <param name="jarrayData"></param>
         /// <returns></returns>
-        internal bool TrySetsubtotalData(JArray jarrayData, ref int dataIndex)
+        internal bool TrySetSubTotalData(JArray jarrayData, ref int dataIndex)
         {
             try
             {

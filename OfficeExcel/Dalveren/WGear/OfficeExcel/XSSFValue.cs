@@ -2,6 +2,6 @@ namespace Dalveren.WGear.OfficeExcel
 {
     internal class XSSFValue
     {
-        internal const int PixcelWidth = 28;
+        internal const int PixelWidth = 28;
     }
 }
