@@ -33,12 +33,12 @@ namespace Dalveren.WGear.OfficeExcel
                 int iEndColIdx = 0;
                 int iStartRowIndex = GetStartRowIndex(workSheetOption);
                 int iEndRowIndex = GetEndRowIndex(workSheet, workSheetOption);
-                int cc_Count = 0;
+                int columnCount = 0;
 
                 IRow irow = null;
                 ICell icell = null;
 
-                string[] cols_aray = null;
+                string[] columns = null;
 
                 int arrayIndex = 0;
 
@@ -48,17 +48,17 @@ namespace Dalveren.WGear.OfficeExcel
 
                     iEndColIdx = GetEndColumnIndex(irow, workSheetOption);
 
-                    cc_Count = GetColumnCount(irow, workSheetOption);
+                    columnCount = GetColumnCount(irow, workSheetOption);
 
-                    cols_aray = new string[cc_Count];
+                    columns = new string[columnCount];
 
                     arrayIndex = 0;
 
-                    for (iColIdx = iBeginColIdx; iColIdx < iBeginColIdx + cc_Count; iColIdx++)
+                    for (iColIdx = iBeginColIdx; iColIdx < iBeginColIdx + columnCount; iColIdx++)
                     {
                         if (iColIdx > iEndColIdx)
                         {
-                            cols_aray[arrayIndex] = string.Empty;
+                            columns[arrayIndex] = string.Empty;
                             arrayIndex++;
                             continue;
                         }
@@ -67,41 +67,41 @@ namespace Dalveren.WGear.OfficeExcel
 
                         if (icell == null)
                         {
-                            cols_aray[arrayIndex] = string.Empty;
+                            columns[arrayIndex] = string.Empty;
                         }
                         else
                         {
                             switch (icell.CellType)
                             {
                                 case CellType.Numeric:
-                                    cols_aray[arrayIndex] = icell.NumericCellValue.ToString();
+                                    columns[arrayIndex] = icell.NumericCellValue.ToString();
 
                                     break;
                                 case CellType.String:
-                                    cols_aray[arrayIndex] = icell.StringCellValue.Replace(Environment.NewLine, " ").Replace("\n", " ").Replace("\r", " ");
+                                    columns[arrayIndex] = icell.StringCellValue.Replace(Environment.NewLine, " ").Replace("\n", " ").Replace("\r", " ");
 
                                     break;
                                 case CellType.Boolean:
-                                    cols_aray[arrayIndex] = icell.BooleanCellValue.ToString();
+                                    columns[arrayIndex] = icell.BooleanCellValue.ToString();
 
                                     break;
                                 case CellType.Blank:
-                                    cols_aray[arrayIndex] = string.Empty;
+                                    columns[arrayIndex] = string.Empty;
 
                                     break;
                                 case CellType.Formula:
                                     switch (icell.CachedFormulaResultType)
                                     {
                                         case CellType.Numeric:
-                                            cols_aray[arrayIndex] = icell.NumericCellValue.ToString();
+                                            columns[arrayIndex] = icell.NumericCellValue.ToString();
 
                                             break;
                                         case CellType.Boolean:
-                                            cols_aray[arrayIndex] = icell.BooleanCellValue.ToString();
+                                            columns[arrayIndex] = icell.BooleanCellValue.ToString();
 
                                             break;
                                         case CellType.String:
-                                            cols_aray[arrayIndex] = icell.StringCellValue;
+                                            columns[arrayIndex] = icell.StringCellValue;
 
                                             break;
 
@@ -113,7 +113,7 @@ namespace Dalveren.WGear.OfficeExcel
 
                                 default:
 
-                                    cols_aray[arrayIndex] = string.Empty;
+                                    columns[arrayIndex] = string.Empty;
 
                                     break;
                             }
@@ -122,7 +122,7 @@ namespace Dalveren.WGear.OfficeExcel
                         arrayIndex++;
                     }
 
-                    excel_data_list.Add(cols_aray);
+                    excel_data_list.Add(columns);
                 }
 
                 return true;

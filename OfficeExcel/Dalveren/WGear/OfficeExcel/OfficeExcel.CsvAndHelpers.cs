@@ -346,15 +346,15 @@ namespace Dalveren.WGear.OfficeExcel
 
         internal static string WebSquareBase64Decode(string base64Text)
         {
-            Dictionary<int, int> aValueMap = new Dictionary<int, int>();
+            Dictionary<int, int> valueMap = new Dictionary<int, int>();
 
             for (int i = 0; i < "=".Length; i++)
             {
-                aValueMap.Add((int)"="[i], i);
+                valueMap.Add((int)"="[i], i);
             }
 
-            List<int> bResult = new List<int>();
-            int cIndex = 0;
+            List<int> codes = new List<int>();
+            int index = 0;
 
             base64Text = base64Text.Replace("\r", "");
             base64Text = base64Text.Replace("\n", "");
@@ -362,30 +362,30 @@ namespace Dalveren.WGear.OfficeExcel
 
             int length = base64Text.Length * 3 / 4 / 2;
 
-            for (; cIndex < base64Text.Length; cIndex += 8)
+            for (; index < base64Text.Length; index += 8)
             {
                 try
                 {
-                    bResult.Add(aValueMap[base64Text[cIndex]] << 10 | aValueMap[base64Text[cIndex + 1]] << 4 | aValueMap[base64Text[cIndex + 2]] >> 2);
-                    bResult.Add((aValueMap[base64Text[cIndex + 2]] & 3) << 14 | aValueMap[base64Text[cIndex + 3]] << 8 | aValueMap[base64Text[cIndex + 4]] << 2 | aValueMap[base64Text[cIndex + 5]] >> 4);
-                    bResult.Add((aValueMap[base64Text[cIndex + 5]] & 15) << 12 | aValueMap[base64Text[cIndex + 6]] << 6 | aValueMap[base64Text[cIndex + 7]]);
+                    codes.Add(valueMap[base64Text[index]] << 10 | valueMap[base64Text[index + 1]] << 4 | valueMap[base64Text[index + 2]] >> 2);
+                    codes.Add((valueMap[base64Text[index + 2]] & 3) << 14 | valueMap[base64Text[index + 3]] << 8 | valueMap[base64Text[index + 4]] << 2 | valueMap[base64Text[index + 5]] >> 4);
+                    codes.Add((valueMap[base64Text[index + 5]] & 15) << 12 | valueMap[base64Text[index + 6]] << 6 | valueMap[base64Text[index + 7]]);
                 }
                 catch
                 {
-                    bResult.Add(0);
+                    codes.Add(0);
                 }
             }
 
-            bResult = bResult.GetRange(1, length - 1);
+            codes = codes.GetRange(1, length - 1);
 
-            List<char> cResult = new List<char>();
+            List<char> chars = new List<char>();
 
-            foreach (int s in bResult)
+            foreach (int s in codes)
             {
-                cResult.Add(Convert.ToChar(s));
+                chars.Add(Convert.ToChar(s));
             }
 
-            return new string(cResult.ToArray());
+            return new string(chars.ToArray());
         }
     }
     

@@ -281,9 +281,9 @@ namespace Dalveren.WGear.OfficeExcel {
             string xmlData = String.Empty;
             try {
                 Console.WriteLine("Import-options : {0}", options.Replace(Environment.NewLine, ""));
-                string filePath1;
-                if (TryGetFilePathWithImportOptions(options, out filePath1)) {
-                    return ImportFile(options, gridStyle, filePath1);
+                string filePath;
+                if (TryGetFilePathWithImportOptions(options, out filePath)) {
+                    return ImportFile(options, gridStyle, filePath);
                 } else {
                     if (excelData == null || excelData.Length == 0) {
                         errorString = "[import] no excel data exists";
@@ -432,9 +432,9 @@ namespace Dalveren.WGear.OfficeExcel {
                 string errorString = null;
 
                 string xmlData = String.Empty;
-                string filePath1;
-                if (TryGetFilePathWithImportOptions(options, out filePath1)) {
-                    return ImportCSVFile(options, gridStyle, filePath1);
+                string filePath;
+                if (TryGetFilePathWithImportOptions(options, out filePath)) {
+                    return ImportCSVFile(options, gridStyle, filePath);
                 } else {
                     if (csvData == null || csvData.Length == 0) {
                         errorString = "[importCSV] no CSV data exist";

@@ -174,8 +174,8 @@ namespace Dalveren.WGear.OfficeExcel
                     }
                     else
                     {
-                        string[] numberMaskForamt = s.Split('#');
-                        if (value.Length == (numberMaskForamt.Length - 1))
+                        string[] numberMaskFormat = s.Split('#');
+                        if (value.Length == (numberMaskFormat.Length - 1))
                         {
                             maskFormat = s;
                         }

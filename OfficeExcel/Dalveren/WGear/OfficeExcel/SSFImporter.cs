@@ -135,8 +135,8 @@ namespace Dalveren.WGear.OfficeExcel
                 int startRow = GetStartRowIndex();
                 int endRow = GetEndRowIndex(workSheet);
                 
-                List<int> outOfBoundsIndex = null;
-                if (mOptions.ConvertedValues.ContainsKey(StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'"))) outOfBoundsIndex = mOptions.ConvertedValues[StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'")] as List<int>;
+                List<int> removedColumns = null;
+                if (mOptions.ConvertedValues.ContainsKey(StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'"))) removedColumns = mOptions.ConvertedValues[StringDecryptor.D("Áñ*oì*\u00A0Qh¢Có'")] as List<int>;
                 
                 int hiddenCount = 0;
                 List<int> hiddenColumn = null;
@@ -146,7 +146,7 @@ namespace Dalveren.WGear.OfficeExcel
                 Dictionary<int, string> exMergeRowCell = null;
                 if (mOptions.ConvertedValues.ContainsKey(StringDecryptor.D("Úú4eè;\u00A0Qh¢Có'"))) exMergeRowCell = mOptions.ConvertedValues[StringDecryptor.D("Úú4eè;\u00A0Qh¢Có'")] as Dictionary<int, string>;
 
-                int mergeCount = 0;
+                int removedCount = 0;
                 IRow row = null;
                 ICell cell = null;
                 List<string[]> excelDataList = new List<string[]>();
@@ -160,16 +160,16 @@ namespace Dalveren.WGear.OfficeExcel
                     row = SSFUtil.GetRow(r, ref workSheet);
                     hiddenCount = 0;
                     exMergeRowCount = 0;
-                    mergeCount = 0;
+                    removedCount = 0;
 
                     rowData = new string[mOptions.columnNum];
                     colIndex = 0;
 
                     for (c = startCol; c < startCol + mOptions.columnNum; c++)
                     {
-                        if (outOfBoundsIndex != null && outOfBoundsIndex.Contains(c))
+                        if (removedColumns != null && removedColumns.Contains(c))
                         {
-                            mergeCount++;
+                            removedCount++;
                             continue;
                         }
 

@@ -772,10 +772,10 @@ namespace Dalveren.WGear.OfficeExcel
         {
             string displayFormat = cellValue.Contains(":") ? "yyyy-mm-dd hh:mm:ss" : "yyyy-mm-dd";
 
-            string symbole = "";
+            string fractionFormat = "";
             int cnt, lastIdx, idx;
 
-            symbole = "";
+            fractionFormat = "";
             cnt = 0;
 
             lastIdx = cellValue.IndexOf('.');
@@ -789,15 +789,15 @@ namespace Dalveren.WGear.OfficeExcel
             {
                 if (idx == 0)
                 {
-                    symbole = ".";
+                    fractionFormat = ".";
                 }
 
-                symbole += "0";
+                fractionFormat += "0";
 
                 idx++;
             }
 
-            return (displayFormat + symbole);
+            return (displayFormat + fractionFormat);
         }
 
         private static short EXCEL_COLUMN_WIDTH_FACTOR = 256;

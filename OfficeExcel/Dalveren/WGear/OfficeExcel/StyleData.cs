@@ -65,15 +65,15 @@ namespace Dalveren.WGear.OfficeExcel
 
             try
             {
-                foreach (KeyValuePair<string, JToken> obj in jobjectData)
+                foreach (KeyValuePair<string, JToken> item in jobjectData)
                 {
                     if (isBody)
                     {
-                        parsedData.Add(obj.Key, new StyleInfo(obj.Value as JObject));
+                        parsedData.Add(item.Key, new StyleInfo(item.Value as JObject));
                     }
                     else
                     {
-                        parsedData.Add(obj.Key, new StyleInfo(obj.Value.ToString()));
+                        parsedData.Add(item.Key, new StyleInfo(item.Value.ToString()));
                     }
                 }
 
@@ -131,10 +131,10 @@ namespace Dalveren.WGear.OfficeExcel
             {
                 foreach (string s in data.ToString().Split(';'))
                 {
-                    string[] sa = s.Split(':');
-                    if (sa.Length == 2)
+                    string[] keyValue = s.Split(':');
+                    if (keyValue.Length == 2)
                     {
-                        Values.Add(sa[0].Trim(), sa[1].Trim());
+                        Values.Add(keyValue[0].Trim(), keyValue[1].Trim());
                     }
                 }
             }

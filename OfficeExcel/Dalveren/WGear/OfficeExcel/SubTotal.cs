@@ -71,9 +71,9 @@ namespace Dalveren.WGear.OfficeExcel
             {
                 if (ParsedSubTotalInfoList != null)
                 {
-                    foreach (SubTotalInfo tmpInfo in ParsedSubTotalInfoList.Values)
+                    foreach (SubTotalInfo subTotalInfo in ParsedSubTotalInfoList.Values)
                     {
-                        tmpInfo.Dispose();
+                        subTotalInfo.Dispose();
                     }
                     ParsedSubTotalInfoList.Clear();
                     ParsedSubTotalInfoList = null;

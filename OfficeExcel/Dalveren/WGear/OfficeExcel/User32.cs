@@ -25,7 +25,7 @@ namespace Dalveren.WGear.OfficeExcel
         [DllImport("user32.dll")]
         internal static extern bool SetWindowPos(IntPtr hWnd, IntPtr HwndInsertAfter, int x, int y, int cx, int cy, uint uFlags);
         [DllImport("user32.dll")]
-        internal static extern bool ShowWindow(IntPtr hanle, int nCmdShow);
+        internal static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
     }
 }
