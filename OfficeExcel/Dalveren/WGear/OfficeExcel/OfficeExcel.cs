@@ -79,7 +79,7 @@ namespace Dalveren.WGear.OfficeExcel {
 
                 using (JsonExcelExporter exporter = new JsonExcelExporter()) {
                     if (exporter.Make(importedData, ref file) == false) {
-                        return Dalveren.Common.MakeUp.MakeResult(-1, null, OfficeExcel.ErrorMessage);
+                        return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, OfficeExcel.ErrorMessage);
                     }
                 }
 
@@ -87,7 +87,7 @@ namespace Dalveren.WGear.OfficeExcel {
                     Util.OpenFile(file);
                 }
 
-                return Dalveren.Common.MakeUp.MakeResult(0, new {
+                return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_OK, new {
                     filepath = file,
                     filesize = new FileInfo(file)?.Length
                 }, String.Empty);
@@ -95,7 +95,7 @@ namespace Dalveren.WGear.OfficeExcel {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
 
-                return MakeUp.MakeResult(-1, null, ex.Message);
+                return MakeUp.MakeResult(MakeUp.RET_ERROR, null, ex.Message);
             }
         }
 
@@ -106,7 +106,7 @@ namespace Dalveren.WGear.OfficeExcel {
                 string file = null;
                 using (JsonCSVExporter exporter = new JsonCSVExporter()) {
                     if (exporter.Make(importedData, mCSVExportEncoding, out file) == false) {
-                        return Dalveren.Common.MakeUp.MakeResult(-1, null, OfficeExcel.ErrorMessage);
+                        return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, OfficeExcel.ErrorMessage);
                     }
                 }
 
@@ -114,7 +114,7 @@ namespace Dalveren.WGear.OfficeExcel {
                     Util.OpenFile(file);
                 }
 
-                return Dalveren.Common.MakeUp.MakeResult(0, new {
+                return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_OK, new {
                     filepath = file,
                     filesize = new FileInfo(file)?.Length
                 }, String.Empty);
@@ -122,7 +122,7 @@ namespace Dalveren.WGear.OfficeExcel {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
 
-                return MakeUp.MakeResult(-1, null, ex.Message);
+                return MakeUp.MakeResult(MakeUp.RET_ERROR, null, ex.Message);
             }
         }
 
@@ -155,13 +155,13 @@ namespace Dalveren.WGear.OfficeExcel {
 
                 string[] sheetNames = ConvertExcelUtil.ReadExcelSheetNames(file);
                 if (sheetNames == null) {
-                    return Dalveren.Common.MakeUp.MakeResult(-1, null, OfficeExcel.ErrorMessage);
+                    return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, OfficeExcel.ErrorMessage);
                 }
-                return Dalveren.Common.MakeUp.MakeResult(0, sheetNames, String.Empty);
+                return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_OK, sheetNames, String.Empty);
             } catch (Exception ex) {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
-                return Dalveren.Common.MakeUp.MakeResult(-1, null, ex.Message);
+                return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, ex.Message);
             }
         }
 
@@ -178,14 +178,14 @@ namespace Dalveren.WGear.OfficeExcel {
 
                 using (ExcelToXmlConverter converter = new ExcelToXmlConverter()) {
                     if(!converter.SetConvertData(importedData)) {
-                        return Dalveren.Common.MakeUp.MakeResult(-1, null, OfficeExcel.ErrorMessage);
+                        return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, OfficeExcel.ErrorMessage);
                     }
                     
                     if (!converter.TryConvert(file, out string strData)) {
-                        return Dalveren.Common.MakeUp.MakeResult(-1, null, OfficeExcel.ErrorMessage);
+                        return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, OfficeExcel.ErrorMessage);
                     }
 
-                    var result = JObject.FromObject(Dalveren.Common.MakeUp.MakeResult(0, strData, String.Empty));
+                    var result = JObject.FromObject(Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_OK, strData, String.Empty));
                     if (File.Exists(file)) {
                         var fileInfo = new FileInfo(file);
                         result.Add("filesize", fileInfo.Length);
@@ -195,7 +195,7 @@ namespace Dalveren.WGear.OfficeExcel {
             } catch (Exception ex) {
                 Console.Error.WriteLine(ex.Message);
                 Console.Error.WriteLine(ex.StackTrace);
-                return Dalveren.Common.MakeUp.MakeResult(-1, null, ex.Message);
+                return Dalveren.Common.MakeUp.MakeResult(MakeUp.RET_ERROR, null, ex.Message);
             }
         }
 
