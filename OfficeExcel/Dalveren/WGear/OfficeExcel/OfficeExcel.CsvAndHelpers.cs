@@ -37,10 +37,10 @@ namespace Dalveren.WGear.OfficeExcel
         };
         private string[] operators = new string[]
         {
-            @"SUM",
-            @"MIN",
-            @"MAX",
-            @"AVG"
+            SUM,
+            MIN,
+            MAX,
+            AVG
         };
 
         internal int RowIdx;
@@ -163,7 +163,7 @@ namespace Dalveren.WGear.OfficeExcel
                     {
                         switch (soperator)
                         {
-                            case "SUM":
+                            case SUM:
                                 {
                                     for (i = startDataRowIdx; i <= endDataRowIdx; i++)
                                     {
@@ -175,7 +175,7 @@ namespace Dalveren.WGear.OfficeExcel
                                     }
                                 }
                                 break;
-                            case "MIN":
+                            case MIN:
                                 {
                                     result = decimal.MaxValue;
                                     for (i = startDataRowIdx; i <= endDataRowIdx; i++)
@@ -191,7 +191,7 @@ namespace Dalveren.WGear.OfficeExcel
                                     }
                                 }
                                 break;
-                            case "MAX":
+                            case MAX:
                                 {
                                     result = decimal.MinValue;
                                     for (i = startDataRowIdx; i <= endDataRowIdx; i++)
@@ -207,7 +207,7 @@ namespace Dalveren.WGear.OfficeExcel
                                     }
                                 }
                                 break;
-                            case "AVG":
+                            case AVG:
                                 {
                                     int cnt = 0;
                                     for (i = startDataRowIdx; i <= endDataRowIdx; i++)
