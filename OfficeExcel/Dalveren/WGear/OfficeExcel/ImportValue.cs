@@ -1,0 +1,7 @@
+namespace Dalveren.WGear.OfficeExcel
+{
+    internal class ImportValue
+    {
+        internal const string DefaultDateFormat = "yyyy-MM-dd";
+    }
+}
