@@ -66,7 +66,7 @@ namespace Dalveren.WGear
                             typeof(CWin32.WTS_SESSION_INFO));
 
                         // info.State : {0 : Active, 1 : Connected, ... 7 : Idle}
-                        if ((int)(info.State) == 0)
+                        if (info.State == CWin32.WTS_CONNECTSTATE_CLASS.WTSActive)
                         {
                             AddStaticSessionInfo(info.SessionID);
                             Thread.Sleep(500);

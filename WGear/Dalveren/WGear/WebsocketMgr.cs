@@ -133,7 +133,7 @@ namespace Dalveren.WGear
         {
             if (mServer != null) {
                 if (!string.IsNullOrEmpty (pipeMsg.Id)) {
-                    Common.MsgType type = 0;
+                    Common.MsgType type = Common.MsgType.NONE;
                     if (Enum.TryParse (pipeMsg.Type, out type)) {
                         switch (type) {
                             case Common.MsgType.producerRegistered:
