@@ -528,7 +528,7 @@ namespace Dalveren.WGear
                 new GearMessage("HubPageCtrl", "pageApi", "RecvMessage", null, null, retValue, null)
                 );
 
-            var msg = new PipeMessage(null, MsgType.FromCSharp.ToString(), ((object)jo).ToString(), null);
+            var msg = new PipeMessage(null, MsgType.FromCSharp.ToString(), jo.ToString(), null);
             
             foreach (var session in this.mSessionInfoList)
             {

@@ -79,7 +79,7 @@ namespace Dalveren.WGear
                     Console.Error.WriteLine(e.Message);
                     Console.Error.WriteLine(e.StackTrace);
 
-                    MessageBox.Show(e.Message.ToString());
+                    MessageBox.Show(e.Message);
                 }
 
                 return;
