@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows.Forms;
 using static Dalveren.WGear.StringTable;
-using WebsocketEvent = Dalveren.WGear.WGearWebsocketServer;
 
 namespace Dalveren.WGear
 {
