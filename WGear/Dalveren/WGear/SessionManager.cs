@@ -87,8 +87,8 @@ namespace Dalveren.WGear
         {
             Console.WriteLine("Remove Connection {0} {1}", id, mConnectedList.Count);
             
-            Object? tmp = null;
-            mConnectedList.TryRemove(id, out tmp);
+            Object? removedValue = null;
+            mConnectedList.TryRemove(id, out removedValue);
         }
 
         internal void AddStaticSessionInfo(int userSessionId)
@@ -164,9 +164,9 @@ namespace Dalveren.WGear
                 SessionInfo? sessionInfo = null;
                 if (!string.IsNullOrEmpty(msg))
                 {
-                    GearMessage msgGear = GearMessage.Convert(msg);
-                    object[]? args = msgGear.args;
-                    if (msgGear.method == "AddSessionInfo")
+                    GearMessage gearMsg = GearMessage.Convert(msg);
+                    object[]? args = gearMsg.args;
+                    if (gearMsg.method == "AddSessionInfo")
                     {
                         if (args != null && args.Length >= 1)
                         {
@@ -202,10 +202,10 @@ namespace Dalveren.WGear
                 //static sessions are sent a status message
                 if(userSessionId > 0 && !Config.ExternModules.GetStaticIds(userSessionId).Contains(id))
                 {
-                    PipeMessage msg1 = new PipeMessage(id, MsgType.AddSession.ToString(), null, null);
+                    PipeMessage addSessionMsg = new PipeMessage(id, MsgType.AddSession.ToString(), null, null);
                     foreach (String key in Config.ExternModules.GetStaticIds(userSessionId))
                     {
-                        this.mSessionInfoList[key].Send(msg1);
+                        this.mSessionInfoList[key].Send(addSessionMsg);
                     }
                 }
             }
@@ -220,12 +220,12 @@ namespace Dalveren.WGear
                 UpdateSessionInfo(id, userSessionId, false); //targets를 클라이언트에 전송
 
 
-                SessionInfo? removeObject = null;
+                SessionInfo? removedSessionInfo = null;
                 //Dictionary에서 object 삭제
-                if (this.mSessionInfoList.TryRemove(id, out removeObject))
+                if (this.mSessionInfoList.TryRemove(id, out removedSessionInfo))
                 {
-                    string uid = removeObject.UID;
-                    removeObject.Dispose();
+                    string uid = removedSessionInfo.UID;
+                    removedSessionInfo.Dispose();
 
 
 
@@ -234,14 +234,14 @@ namespace Dalveren.WGear
                     {
                         if (!Config.ExternModules.StaticIds.Contains(id))
                         {
-                            PipeMessage msgObj = new PipeMessage(id, MsgType.SessionTeminated.ToString(), null, null);
+                            PipeMessage terminatedMsg = new PipeMessage(id, MsgType.SessionTeminated.ToString(), null, null);
                             foreach (string key in Config.ExternModules.StaticIds)
                             {
                                 try
                                 {
                                     SessionInfo? staticInfo = null;
                                     if (this.mSessionInfoList.TryGetValue(string.Format(key, userSessionId), out staticInfo))   // 이미 종료된 static 세션은 건너뜀
-                                        staticInfo.Send(msgObj);
+                                        staticInfo.Send(terminatedMsg);
                                 }
                                 catch(Exception ex)
                                 {
@@ -582,13 +582,13 @@ namespace Dalveren.WGear
             {
                 if (this.mSessionInfoList != null)
                 {
-                    SessionInfo? removeObject = null;
+                    SessionInfo? removedSessionInfo = null;
 
                     while (!this.mSessionInfoList.IsEmpty)
                     {
-                        KeyValuePair<string, SessionInfo> obj = this.mSessionInfoList.Last();
-                        this.mSessionInfoList.TryRemove(obj.Key, out removeObject);
-                        removeObject.Dispose();
+                        KeyValuePair<string, SessionInfo> pair = this.mSessionInfoList.Last();
+                        this.mSessionInfoList.TryRemove(pair.Key, out removedSessionInfo);
+                        removedSessionInfo.Dispose();
                     }
 
                     this.mSessionInfoList = null;
