@@ -414,8 +414,8 @@ namespace Dalveren.WGear
                     Console.Error.WriteLine(StringDecryptor.D("aGOFaYaKaUaKaHbJLhaGgIJK_IJYbIEagcOeOfM_NICCBPLaaLaa"), ArgsInfo.ExecMode, mBaseName, ClientPId);
                     if (ClientPId > 0)
                     {
-                        Process clipProc = Process.GetProcessById(ClientPId);
-                        clipProc.Kill();
+                        Process clientProcess = Process.GetProcessById(ClientPId);
+                        clientProcess.Kill();
                     }
                 }
                 catch(Exception e)
@@ -455,8 +455,8 @@ namespace Dalveren.WGear
                     {
                         try
                         {
-                            Process cliProc = Process.GetProcessById(ClientPId);
-                            cliProc.Kill();
+                            Process clientProcess = Process.GetProcessById(ClientPId);
+                            clientProcess.Kill();
                         }
                         catch (System.Exception)
                         {
