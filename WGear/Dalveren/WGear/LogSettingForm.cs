@@ -60,10 +60,10 @@ namespace Dalveren.WGear
         {
             Log.Encrypt = EncryptCheckBox.Checked;
 
-            LogLevel tmp = Config.Log.Level;
-            if (Enum.TryParse(LevelListBox.SelectedItem as string, true, out tmp))
+            LogLevel level = Config.Log.Level;
+            if (Enum.TryParse(LevelListBox.SelectedItem as string, true, out level))
             {
-                Log.Level = tmp;
+                Log.Level = level;
             }
 
             List<string> filterlist = new List<string>();
