@@ -12,7 +12,7 @@ namespace Dalveren.WGear
         internal const string WGEAR_CAN_NOT_BE_RUNNING_DUE_TO = "WGear can not be running due to the retry count [{0}]";
         internal const string NOT_IN_ADMINISTRATOR_MODE_RUN_WITH_ADMIN = "Not in administrator mode. Run with administrator privileges : {0}";
         internal const string RUNAS = "runas";
-        internal const string NORMAL_MODE_DOWNSIZE_CONFIRM = "WGear is already running. ExecMode[{0}]";
+        internal const string WGEAR_IS_ALREADY_RUNNING_IN_EXEC_MODE = "WGear is already running. ExecMode[{0}]";
         internal const string COLON_WITH_SPACE = " : \"";
         internal const string DOUBLE_QUOTATION = "\"";
         internal const string NEW_PROCESS_STARTUP = "==================== New process startup ====================";

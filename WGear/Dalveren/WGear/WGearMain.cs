@@ -92,7 +92,7 @@ namespace Dalveren.WGear
 
                     if (main == false && Util.IsAlreadyRunning() == true)
                     {
-                        Console.WriteLine(StringResource.NORMAL_MODE_DOWNSIZE_CONFIRM, ArgsInfo.ExecMode);
+                        Console.WriteLine(StringResource.WGEAR_IS_ALREADY_RUNNING_IN_EXEC_MODE, ArgsInfo.ExecMode);
 
                         if (Config.ShowDuplicateRunMessageBox == true)
                         {
