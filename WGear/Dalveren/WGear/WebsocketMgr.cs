@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows.Forms;
 using static Dalveren.WGear.StringTable;
-using WebsocketEvent = Dalveren.WGear.WGearWebsocketServer;
 
 namespace Dalveren.WGear
 {
@@ -133,7 +132,7 @@ namespace Dalveren.WGear
         {
             if (mServer != null) {
                 if (!string.IsNullOrEmpty (pipeMsg.Id)) {
-                    Common.MsgType type = 0;
+                    Common.MsgType type = Common.MsgType.NONE;
                     if (Enum.TryParse (pipeMsg.Type, out type)) {
                         switch (type) {
                             case Common.MsgType.producerRegistered:
