@@ -15,13 +15,13 @@ namespace Dalveren.WGear
             if (mOpenedModuleInfoList.ContainsKey(gearMsg.module))
             {
                 dynamic param = null;
-                object[] methodInfo = null;
+                object[] method_params = null;
                 ModuleInfo moduleInfo = null;
                 if (mOpenedModuleInfoList.TryRemove(gearMsg.module, out moduleInfo))
                 {
                     moduleInfo.State = ModuleState.Closing;
                     param = new ExpandoObject();
-                    if (IsValidMethod(moduleInfo, gearMsg.module, _n, ref methodInfo))
+                    if (IsValidMethod(moduleInfo, gearMsg.module, _n, ref method_params))
                     {
                         param.type_command = "COMMAND";
                         param.method_name = _n;

@@ -13,9 +13,9 @@ namespace Dalveren.WGear
             String format = "Extenal Interface Execute :: ";
             dynamic result = null;
             Dictionary<String, Object> params_ = new Dictionary<String, Object>(); //함수에 세팅될 파라미터
-            Object[] state = { params_ }; //extern_name 유효성 확인 및, 추가 파라미터 셋팅
+            Object[] method_params = { params_ }; //extern_name 유효성 확인 및, 추가 파라미터 셋팅
 
-            if (IsValidMethod(info, extern_name, "SetConfig", ref state) == true)
+            if (IsValidMethod(info, extern_name, "SetConfig", ref method_params) == true)
             {
                 //추가 파라미터 셋팅.
                 SetConfigParameters(extern_name, ref params_); //extern_name 에 맞는 정보를 추가 하기 위함

@@ -22,14 +22,14 @@ namespace Dalveren.WGear
                     throw new Exception(StringDecryptor.D(4494) + gearMsg.method + StringDecryptor.D(4534) + gearMsg.method + StringDecryptor.D(4568));
                 }
 
-                dynamic jobj = new ExpandoObject();
-                jobj.session_id = StringDecryptor.D("");
-                jobj.type_command = "SET";
-                jobj.extern_name = gearMsg.module;
-                jobj.method_name = gearMsg.method;
-                jobj.method_params = gearMsg.args;
+                dynamic param = new ExpandoObject();
+                param.session_id = StringDecryptor.D("");
+                param.type_command = "SET";
+                param.extern_name = gearMsg.module;
+                param.method_name = gearMsg.method;
+                param.method_params = gearMsg.args;
 
-                result = await mInterfaceCore.Command(jobj);
+                result = await mInterfaceCore.Command(param);
             }
             else
             {

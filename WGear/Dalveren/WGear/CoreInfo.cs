@@ -46,33 +46,33 @@ namespace Dalveren.WGear
                 return ExternList;
             
             PlatformType pfType = Environment.Is64BitProcess ? PlatformType.x64 : PlatformType.x86;
-            dynamic testObj = new ExpandoObject();
+            dynamic createInfo = new ExpandoObject();
             
-            testObj.platformSession = SessionId;
-            testObj.HomePath = ArgsInfo.WorkingDirectory + "\\";
+            createInfo.platformSession = SessionId;
+            createInfo.HomePath = ArgsInfo.WorkingDirectory + "\\";
 
             if (Config.ExternModules.GetStaticIds(UserSessionId).Contains(SessionId))
             {
                 if (ArgsInfo.ExecMode == ExecMode.SingleServerMgr)
                 {
-                    testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.StaticModules);
+                    createInfo.ExternList = ExternModuleList.ToList(Config.ExternModules.StaticModules);
                 }
                 else
                 {
-                    testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.GetStaticModules(SessionId, UserSessionId));
+                    createInfo.ExternList = ExternModuleList.ToList(Config.ExternModules.GetStaticModules(SessionId, UserSessionId));
                 }
             }
             else if ("01".Equals(SessionId) || string.Format("{0}01", UserSessionId).Equals(SessionId) || string.Format("{0:0000}01", UserSessionId).Equals(SessionId))
             {
-                testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.HttpModules);
+                createInfo.ExternList = ExternModuleList.ToList(Config.ExternModules.HttpModules);
             }
             else
             {
-                testObj.ExternList = ExternModuleList.ToList(Config.ExternModules.NormalModules);
+                createInfo.ExternList = ExternModuleList.ToList(Config.ExternModules.NormalModules);
             }
             
             List<string> modList = new List<string>();
-            string[] modArr = (string[])mInterfaceCore.Create(testObj) ?? new string[0];
+            string[] modArr = (string[])mInterfaceCore.Create(createInfo) ?? new string[0];
             var modNames = Config.ExternModules.LibNames;
             foreach (string modStr in modArr)
             {
@@ -215,13 +215,13 @@ namespace Dalveren.WGear
             modInfo.State = ModuleState.Loading;
             if (mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo) == true)
             {
-                dynamic testObj = new ExpandoObject();
-                testObj.type_command = "OPEN";
-                testObj.extern_name = gearMsg.module;
+                dynamic param = new ExpandoObject();
+                param.type_command = "OPEN";
+                param.extern_name = gearMsg.module;
                 object ret_obj = null;
                 try
                 {
-                    ret_obj = await mInterfaceCore.Command(testObj);
+                    ret_obj = await mInterfaceCore.Command(param);
                 }
                 catch
                 {
@@ -262,13 +262,13 @@ namespace Dalveren.WGear
             modInfo.State = ModuleState.Loading;
             if (mOpenedModuleInfoList.TryAdd(gearMsg.module, modInfo) == true)
             {
-                dynamic testObj = new ExpandoObject();
-                testObj.type_command = "OPEN";
-                testObj.extern_name = gearMsg.module;
+                dynamic param = new ExpandoObject();
+                param.type_command = "OPEN";
+                param.extern_name = gearMsg.module;
                 object ret_obj = null;
                 try
                 {
-                    ret_obj = mInterfaceCore.Command(testObj).GetAwaiter().GetResult();
+                    ret_obj = mInterfaceCore.Command(param).GetAwaiter().GetResult();
                 }
                 catch
                 {
@@ -310,10 +310,10 @@ namespace Dalveren.WGear
             {
                 if (mOpenedModuleInfoList.ContainsKey(gearMsg.module) == true)
                 {
-                    dynamic testObj = new ExpandoObject();
-                    testObj.type_command = "CLOSE";
-                    testObj.extern_name = gearMsg.module;
-                    object ret_obj = await mInterfaceCore.Command(testObj);
+                    dynamic param = new ExpandoObject();
+                    param.type_command = "CLOSE";
+                    param.extern_name = gearMsg.module;
+                    object ret_obj = await mInterfaceCore.Command(param);
                     if (ret_obj != null && ret_obj.Equals(WgearError.SUCCESS.ToString()))
                     {
                         ModuleInfo outModInfo = null;
@@ -351,19 +351,19 @@ namespace Dalveren.WGear
         private async Task<object> CommandFunc(GearMessage gearMsg)
         {
             object cmd_ret = null;
-            dynamic testObj = new ExpandoObject();
-            testObj.type_command = "COMMAND";
-            testObj.extern_name = gearMsg.module;
-            testObj.method_name = gearMsg.method;
+            dynamic param = new ExpandoObject();
+            param.type_command = "COMMAND";
+            param.extern_name = gearMsg.module;
+            param.method_name = gearMsg.method;
             if (gearMsg.args != null)
             {
-                testObj.method_params = gearMsg.args.ToArray<object>();
+                param.method_params = gearMsg.args.ToArray<object>();
             }
             else
             {
-                testObj.method_params = new object[] { };
+                param.method_params = new object[] { };
             }
-            object ret_obj = await mInterfaceCore.Command(testObj);
+            object ret_obj = await mInterfaceCore.Command(param);
             if (ret_obj != null)
             {
                 cmd_ret = ret_obj;
