@@ -18,21 +18,21 @@ namespace Dalveren.WGear
         private object InvokeExternMethod(string module, string method, object[] args)
         {
             object result = default(object);
-            System.Console.WriteLine(parseMS(StrC_1), module, method);
+            System.Console.WriteLine(parseMS(MSG_INVOKE_EXTERN_METHOD), module, method);
             if (mOpenedModuleInfoList.ContainsKey(module) == false)
             {
-                System.Console.Error.WriteLine(parseMS(StrC_2), module);
+                System.Console.Error.WriteLine(parseMS(MSG_MODULE_NOT_OPENED), module);
                 return result;
             }
 
             if (IsValidMethod(mOpenedModuleInfoList[module], module, method, ref args))
             {
-                GearMessage gearMsg = new GearMessage(StrC_3, module, method, args);
+                GearMessage gearMsg = new GearMessage(TYPE_OPEN, module, method, args);
                 result = CommandSync(string.Empty, gearMsg);
             }
             else
             {
-                System.Console.Error.WriteLine(parseMS(StrC_4), module, method);
+                System.Console.Error.WriteLine(parseMS(MSG_INVALID_METHOD), module, method);
             }
             return result;
         }
@@ -77,12 +77,12 @@ namespace Dalveren.WGear
                     mOpenedModuleInfoList.TryRemove(gearMsg.module, out mi);
                     switch (gearMsg.method)
                     {
-                        case StrC_5:
+                        case METHOD_METHODTEST:
                             break;
-                        case StrC_6:
+                        case METHOD_ADDCHECKINFO:
                             break;
                         default:
-                            throw new Exception($"{StrC_7}{gearMsg.module}{StrC_8}");
+                            throw new Exception($"{MSG_OPEN_FAIL_HEAD}{gearMsg.module}{MSG_OPEN_FAIL_TAIL}");
                     }
                     return null;
                 }
