@@ -109,7 +109,7 @@ namespace Dalveren.WGear {
             string module = gearMsg.module;
             string eventNm = gearMsg.method;
 
-            return await RequestOpenExternModuleAsync(gearMsg, session_id);
+            return await RequestAddListenerAsync(gearMsg, session_id);
         }
 
         private async Task<object> RemoveEvent( string session_id, GearMessage gearMsg ) {

@@ -12,7 +12,7 @@ namespace Dalveren.WGear
 {
     partial class CoreInfo : IDisposable
     {
-        async Task<object> RequestOpenExternModuleAsync(GearMessage gearMsg, string session_id)
+        async Task<object> RequestAddListenerAsync(GearMessage gearMsg, string session_id)
         {
             if (mOpenedModuleInfoList.ContainsKey(gearMsg.module))
             {
@@ -101,7 +101,7 @@ namespace Dalveren.WGear
             throw new Exception(StringDecryptor.D("AuUnEAg=FBcHGRoQCEYaSw==") + gearMsg.module + StringDecryptor.D("Aw==")); 
         }
 
-        async Task<object> RequestCloseExternModuleAsync(GearMessage gearMsg, string session_id)
+        async Task<object> RequestRemoveListenerAsync(GearMessage gearMsg, string session_id)
         {
             try
             {
