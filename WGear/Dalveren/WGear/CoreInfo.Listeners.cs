@@ -43,9 +43,9 @@ namespace Dalveren.WGear
                 if (false == mRegisteredEvents[gearMsg.module][session_id].Contains(gearMsg.method))
                 {
                     // 요청한 세션 외에 타 세션에서 선점중이지 않은 경우에만 중복 등록 불가
-                    foreach (var v in mRegisteredEvents[gearMsg.module])
+                    foreach (var registeredSession in mRegisteredEvents[gearMsg.module])
                     {
-                        if (v.Value.Contains(gearMsg.method))
+                        if (registeredSession.Value.Contains(gearMsg.method))
                         {
                             mRegisteredEvents[gearMsg.module][session_id].Add(gearMsg.method);
                             return null;
@@ -61,21 +61,21 @@ namespace Dalveren.WGear
                   
                     string extern_name = gearMsg.module;
                     string event_name = gearMsg.method;
-                    Task<object> func_impl(object args)
+                    Task<object> eventCallback(object args)
                     {
                         string module_name = extern_name;
                         if (true == mRegisteredEvents.ContainsKey(module_name))
                         {
                             var mapping_names = Config.ExternModules.LibNames;
-                            foreach (var v in mRegisteredEvents[module_name])
+                            foreach (var registeredSession in mRegisteredEvents[module_name])
                             {
-                                if (true == v.Value.Contains(event_name))
+                                if (true == registeredSession.Value.Contains(event_name))
                                 {
                                     if (true == mapping_names.ContainsValue(module_name))
                                     {
                                         module_name = mapping_names.FirstOrDefault(x => x.Value == module_name).Key;
                                     }
-                                    Received?.Invoke(v.Key, new object[] { module_name, event_name, args });
+                                    Received?.Invoke(registeredSession.Key, new object[] { module_name, event_name, args });
                                 }
                             }
                         }
@@ -83,11 +83,11 @@ namespace Dalveren.WGear
                         return null;
                     }
 
-                    ((IDictionary<string, object>)args)[StringDecryptor.D("")] = new Func<object, Task<object>>(func_impl);
+                    ((IDictionary<string, object>)args)[StringDecryptor.D("")] = new Func<object, Task<object>>(eventCallback);
                     args.type_command = "LISTENER";
                     args.extern_name = extern_name;
                     args.event_name = event_name;
-                    args.event_callback = new Func<object, Task<object>>(func_impl);
+                    args.event_callback = new Func<object, Task<object>>(eventCallback);
 
                     await mInterfaceCore.Command(args);
 
@@ -114,9 +114,9 @@ namespace Dalveren.WGear
                         return null;
 
                     mRegisteredEvents[gearMsg.module][session_id].Remove(gearMsg.method);
-                    foreach (var v in mRegisteredEvents[gearMsg.module])
+                    foreach (var registeredSession in mRegisteredEvents[gearMsg.module])
                     {
-                        if (v.Value.Contains(gearMsg.method))
+                        if (registeredSession.Value.Contains(gearMsg.method))
                             return null;
                     }
 
