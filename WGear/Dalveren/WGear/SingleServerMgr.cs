@@ -176,13 +176,13 @@ namespace Dalveren.WGear
 
                             var version = Config.Version;
                             var project = Config.Project;
-                            var opTmode = Config.OpMode.ToString();
-                            var config_data = mSingleSessionMgr.Add(id, configData);
+                            var opMode = Config.OpMode.ToString();
+                            var externList = mSingleSessionMgr.Add(id, configData);
 
                             GearMessage.AddJson(ref newJson, StringDecryptor.D(""), version);
-                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), config_data);
+                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), externList);
                             GearMessage.AddJson(ref newJson, StringDecryptor.D(""), project);
-                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), opTmode);
+                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), opMode);
 
                             gearMsg.result = newJson;
                         }
