@@ -155,18 +155,18 @@ namespace Dalveren.WGear
             var arr = ((Newtonsoft.Json.Linq.JArray)gearMsg.args [1]).ToObject<string[]> ();
             var uidList = new List<string> (arr);
             var msgObject = gearMsg.args [2];
-            var rtnArr = new List<string> ();
+            var sentUidList = new List<string> ();
 
             var json = Newtonsoft.Json.Linq.JObject.FromObject (new GearMessage (E["MSG_ID_IWD_COMMON"], M["MODULE_EVENTFX"], E["CMD_RECEIVE"], null, null, msgObject, null)).ToString ();
             foreach (var item in mSessionInfoList) {           
                 if (uidList.Contains (item.Value.UID)) {
                     Console.WriteLine (E["MSG_SEND_MSG_TO"], item.Key, item.Value.UID);
                     MessageReceived?.Invoke (item.Key, json);
-                    rtnArr.Add (item.Value.UID);
+                    sentUidList.Add (item.Value.UID);
                 }
             }
 
-            return rtnArr.ToArray ();
+            return sentUidList.ToArray ();
         }
 
         internal bool CheckAllowedProcess (string id)
@@ -174,12 +174,12 @@ namespace Dalveren.WGear
             try {
                 if (mSessionInfoList.ContainsKey (id)) {
                     if (Config.WhiteDomain?.Process != null) {
-                        foreach (string aId in Config.WhiteDomain.Process) {
-                            Console.WriteLine (E["MSG_CHECK_PROCESS"] + aId + E["MSG_CHECK_PROCESS2"]);
+                        foreach (string allowedProcess in Config.WhiteDomain.Process) {
+                            Console.WriteLine (E["MSG_CHECK_PROCESS"] + allowedProcess + E["MSG_CHECK_PROCESS2"]);
 
-                            string aIdWithoutExtension = System.IO.Path.GetFileNameWithoutExtension (aId.ToLower ());
-                            if (mSessionInfoList [id].ProcessName.ToLower ().Equals (aId.ToLower ())
-                                || mSessionInfoList [id].ProcessName.ToLower ().Equals (aIdWithoutExtension.ToLower ())) {
+                            string allowedProcessWithoutExtension = System.IO.Path.GetFileNameWithoutExtension (allowedProcess.ToLower ());
+                            if (mSessionInfoList [id].ProcessName.ToLower ().Equals (allowedProcess.ToLower ())
+                                || mSessionInfoList [id].ProcessName.ToLower ().Equals (allowedProcessWithoutExtension.ToLower ())) {
                                 return true;
                             }
                         }
