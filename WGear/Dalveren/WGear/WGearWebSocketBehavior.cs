@@ -64,17 +64,17 @@ namespace Dalveren.WGear
         /// <summary>
         /// 연결 시점 검증
         /// </summary>
-        /// <param name="c1"></param>
-        /// <param name="c2"></param>
+        /// <param name="requestCookies"></param>
+        /// <param name="responseCookies"></param>
         /// <returns></returns>
-        private bool OnCookiesValidator(CookieCollection c1, CookieCollection c2)
+        private bool OnCookiesValidator(CookieCollection requestCookies, CookieCollection responseCookies)
         {
             bool result;
 
             try
             {
                 this.SetLogLevel();
-                result = (bool)WS_ConnectionValidator?.Invoke(Context.UserEndPoint.Address.ToString(), c1, c2);
+                result = (bool)WS_ConnectionValidator?.Invoke(Context.UserEndPoint.Address.ToString(), requestCookies, responseCookies);
             }
             catch (Exception ex)
             {

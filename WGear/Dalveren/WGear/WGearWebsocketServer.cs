@@ -135,7 +135,7 @@ namespace Dalveren.WGear
         /// <summary>
         /// 이 컴퓨터에서 온 연결만 받는다.
         /// </summary>
-        private bool OnConnectionValidator(string host, WebSocketSharp.Net.CookieCollection c1, WebSocketSharp.Net.CookieCollection c2)
+        private bool OnConnectionValidator(string host, WebSocketSharp.Net.CookieCollection requestCookies, WebSocketSharp.Net.CookieCollection responseCookies)
         {
             if (Util.IsLocalIPAddress(host)) { return true; }
 

@@ -10,7 +10,7 @@ namespace Dalveren.WGear
         internal delegate void BinaryMessageEventHandler(string id, int userEndPort, int userSessionId, byte[] msg);
         internal delegate void ErrorEventHandler(string id, int userSessionId, string msg);
         internal delegate void CloseEventHandler(string id, int userSessionId, string reason);
-        internal delegate bool ConnectionValidator(string host, CookieCollection c1, CookieCollection c2);
+        internal delegate bool ConnectionValidator(string host, CookieCollection requestCookies, CookieCollection responseCookies);
         # endregion
 
         public WebsocketEvent() { }
