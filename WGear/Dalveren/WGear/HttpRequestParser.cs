@@ -49,11 +49,11 @@ namespace Dalveren.WGear
 
             try
             {
-                List<string> recivedUrls = new List<string>((e.Request.RawUrl.IndexOf('?') >= 0 ? e.Request.RawUrl.Substring(0, e.Request.RawUrl.IndexOf('?')) : e.Request.RawUrl).Split('/'));
-                if (recivedUrls.Count != 3) { return false; }
+                List<string> receivedUrls = new List<string>((e.Request.RawUrl.IndexOf('?') >= 0 ? e.Request.RawUrl.Substring(0, e.Request.RawUrl.IndexOf('?')) : e.Request.RawUrl).Split('/'));
+                if (receivedUrls.Count != 3) { return false; }
 
-                var scope = recivedUrls[1];
-                var method = recivedUrls[2];
+                var scope = receivedUrls[1];
+                var method = receivedUrls[2];
                 object[] args = null;
 
                 parsedData = new Dictionary<string, object>();

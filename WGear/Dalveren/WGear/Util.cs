@@ -71,7 +71,7 @@ namespace Dalveren.WGear
         private static Process[] GetProcesses(string path)
         {
             Process[] procs = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path));
-            List<Process> proceses = new List<Process>();
+            List<Process> processes = new List<Process>();
 
             for (int i = 0; i < procs.Length; i++)
             {
@@ -79,11 +79,11 @@ namespace Dalveren.WGear
 
                 if (path.ToUpper() == proc.MainModule.FileName.ToUpper())
                 {
-                    proceses.Add(proc);
+                    processes.Add(proc);
                 }
             }
 
-            return proceses.ToArray();
+            return processes.ToArray();
         }
 
         internal static void KillProcesses()
