@@ -549,11 +549,11 @@ namespace Dalveren.WGear
             {
                 if (Config.WhiteDomain?.Domain != null)
                 {
-                    foreach (var d in Config.WhiteDomain?.Domain)
+                    foreach (var domain in Config.WhiteDomain?.Domain)
                     {
-                        if (!string.IsNullOrEmpty(origin) && string.Equals(origin, d, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(origin) && string.Equals(origin, domain, StringComparison.OrdinalIgnoreCase))
                         {
-                            Console.WriteLine(StringDecryptor.D("") + d + StringDecryptor.D(""));
+                            Console.WriteLine(StringDecryptor.D("") + domain + StringDecryptor.D(""));
                             return true;
                         }
                     }

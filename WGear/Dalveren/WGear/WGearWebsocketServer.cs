@@ -119,12 +119,12 @@ namespace Dalveren.WGear
             string host = Uri.TryCreate(origin, UriKind.Absolute, out uri) ? uri.Host : null;
             if (!string.IsNullOrEmpty(origin) && Config.WhiteDomain?.Domain != null)
             {
-                foreach (var d in Config.WhiteDomain.Domain)
+                foreach (var domain in Config.WhiteDomain.Domain)
                 {
                     // 도메인은 Origin 전체 또는 그 호스트와 같아야 한다
-                    if (string.Equals(origin, d, StringComparison.OrdinalIgnoreCase) || string.Equals(host, d, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(origin, domain, StringComparison.OrdinalIgnoreCase) || string.Equals(host, domain, StringComparison.OrdinalIgnoreCase))
                     {
-                        Console.WriteLine("Allowed domain [" + d + "]");
+                        Console.WriteLine("Allowed domain [" + domain + "]");
                         return true;
                     }
                 }
