@@ -38,8 +38,8 @@ namespace Dalveren.WGear
                 return false;
             }
 
-            byte[] b = address.GetAddressBytes();
-            return b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] < 32) || (b[0] == 192 && b[1] == 168);
+            byte[] addressBytes = address.GetAddressBytes();
+            return addressBytes[0] == 10 || (addressBytes[0] == 172 && addressBytes[1] >= 16 && addressBytes[1] < 32) || (addressBytes[0] == 192 && addressBytes[1] == 168);
         }
 
         internal override bool TryGetHash(out string hash)
