@@ -176,13 +176,13 @@ namespace Dalveren.WGear
 
                             var version = Config.Version;
                             var project = Config.Project;
-                            var opTmode = Config.OpMode.ToString();
-                            var config_data = mSingleSessionMgr.Add(id, configData);
+                            var opMode = Config.OpMode.ToString();
+                            var externList = mSingleSessionMgr.Add(id, configData);
 
                             GearMessage.AddJson(ref newJson, StringDecryptor.D(""), version);
-                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), config_data);
+                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), externList);
                             GearMessage.AddJson(ref newJson, StringDecryptor.D(""), project);
-                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), opTmode);
+                            GearMessage.AddJson(ref newJson, StringDecryptor.D(""), opMode);
 
                             gearMsg.result = newJson;
                         }
@@ -549,11 +549,11 @@ namespace Dalveren.WGear
             {
                 if (Config.WhiteDomain?.Domain != null)
                 {
-                    foreach (var d in Config.WhiteDomain?.Domain)
+                    foreach (var domain in Config.WhiteDomain?.Domain)
                     {
-                        if (!string.IsNullOrEmpty(origin) && string.Equals(origin, d, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(origin) && string.Equals(origin, domain, StringComparison.OrdinalIgnoreCase))
                         {
-                            Console.WriteLine(StringDecryptor.D("") + d + StringDecryptor.D(""));
+                            Console.WriteLine(StringDecryptor.D("") + domain + StringDecryptor.D(""));
                             return true;
                         }
                     }

@@ -15,18 +15,18 @@ namespace Dalveren.WGear
             if (mOpenedModuleInfoList.ContainsKey(gearMsg.module))
             {
                 dynamic param = null;
-                object[] methodInfo = null;
+                object[] method_params = null;
                 ModuleInfo moduleInfo = null;
                 if (mOpenedModuleInfoList.TryRemove(gearMsg.module, out moduleInfo))
                 {
                     moduleInfo.State = ModuleState.Closing;
                     param = new ExpandoObject();
-                    if (IsValidMethod(moduleInfo, gearMsg.module, _n, ref methodInfo))
+                    if (IsValidMethod(moduleInfo, gearMsg.module, CLOSE_METHOD_NAME, ref method_params))
                     {
                         param.type_command = "COMMAND";
-                        param.method_name = _n;
+                        param.method_name = CLOSE_METHOD_NAME;
                         param.extern_name = gearMsg.module;
-                        param.path = _k;
+                        param.path = CLOSE_METHOD_PATH;
                         param.args = null;
                         ret = await mInterfaceCore.Command(param);
                     }
