@@ -52,30 +52,30 @@ namespace Dalveren.WGear
     internal partial class CoreInfo
     {
         // 숨겨진 문자열 (parseMS 로 풀리는 로그 형식: 내용은 남아 있지 않다)
-        private const string MSG_INVOKE_EXTERN_METHOD = "";
-        private const string MSG_MODULE_NOT_OPENED = "";
-        private const string MSG_INVALID_METHOD = "";
+        private const string StrC_1 = "";
+        private const string StrC_2 = "";
+        private const string StrC_4 = "";
 
         /// <summary>
         /// CommandSync 가 받는 GearMessage 형식 (열고 실행)
         /// </summary>
-        private const string TYPE_OPEN = "OPEN";
+        private const string StrC_3 = "OPEN";
 
         /// <summary>
         /// 모듈을 열지 못해도 오류로 보지 않는 메소드 (GetCommandParameter 의 예외 메소드와 같다)
         /// </summary>
-        private const string METHOD_METHODTEST = "methodtest";
-        private const string METHOD_ADDCHECKINFO = "addCheckInfo";
+        private const string StrC_5 = "methodtest";
+        private const string StrC_6 = "addCheckInfo";
 
         // 숨겨진 문자열 (열기 실패 메시지의 앞/뒤: 내용은 남아 있지 않다)
-        private const string MSG_OPEN_FAIL_HEAD = "";
-        private const string MSG_OPEN_FAIL_TAIL = "";
+        private const string StrC_7 = "";
+        private const string StrC_8 = "";
 
         /// <summary>
         /// 닫기 전에 모듈에서 부르는 메소드 이름과 경로 (숨겨진 문자열)
         /// </summary>
-        private static readonly string CLOSE_METHOD_NAME = global::WGearMain.StringDecryptor.D("");
-        private static readonly string CLOSE_METHOD_PATH = global::WGearMain.StringDecryptor.D("");
+        private static readonly string _n = global::WGearMain.StringDecryptor.D("");
+        private static readonly string _k = global::WGearMain.StringDecryptor.D("");
 
         /// <summary>
         /// 이벤트 해제 요청에 넣는 값 (등록 요청의 숨겨진 값과 짝)

@@ -21,12 +21,12 @@ namespace Dalveren.WGear
                 {
                     moduleInfo.State = ModuleState.Closing;
                     param = new ExpandoObject();
-                    if (IsValidMethod(moduleInfo, gearMsg.module, CLOSE_METHOD_NAME, ref method_params))
+                    if (IsValidMethod(moduleInfo, gearMsg.module, _n, ref method_params))
                     {
                         param.type_command = "COMMAND";
-                        param.method_name = CLOSE_METHOD_NAME;
+                        param.method_name = _n;
                         param.extern_name = gearMsg.module;
-                        param.path = CLOSE_METHOD_PATH;
+                        param.path = _k;
                         param.args = null;
                         ret = await mInterfaceCore.Command(param);
                     }

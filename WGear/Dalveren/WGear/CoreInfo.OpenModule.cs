@@ -18,21 +18,21 @@ namespace Dalveren.WGear
         private object InvokeExternMethod(string module, string method, object[] args)
         {
             object result = default(object);
-            System.Console.WriteLine(parseMS(MSG_INVOKE_EXTERN_METHOD), module, method);
+            System.Console.WriteLine(parseMS(StrC_1), module, method);
             if (mOpenedModuleInfoList.ContainsKey(module) == false)
             {
-                System.Console.Error.WriteLine(parseMS(MSG_MODULE_NOT_OPENED), module);
+                System.Console.Error.WriteLine(parseMS(StrC_2), module);
                 return result;
             }
 
             if (IsValidMethod(mOpenedModuleInfoList[module], module, method, ref args))
             {
-                GearMessage gearMsg = new GearMessage(TYPE_OPEN, module, method, args);
+                GearMessage gearMsg = new GearMessage(StrC_3, module, method, args);
                 result = CommandSync(string.Empty, gearMsg);
             }
             else
             {
-                System.Console.Error.WriteLine(parseMS(MSG_INVALID_METHOD), module, method);
+                System.Console.Error.WriteLine(parseMS(StrC_4), module, method);
             }
             return result;
         }
@@ -77,12 +77,12 @@ namespace Dalveren.WGear
                     mOpenedModuleInfoList.TryRemove(gearMsg.module, out mi);
                     switch (gearMsg.method)
                     {
-                        case METHOD_METHODTEST:
+                        case StrC_5:
                             break;
-                        case METHOD_ADDCHECKINFO:
+                        case StrC_6:
                             break;
                         default:
-                            throw new Exception($"{MSG_OPEN_FAIL_HEAD}{gearMsg.module}{MSG_OPEN_FAIL_TAIL}");
+                            throw new Exception($"{StrC_7}{gearMsg.module}{StrC_8}");
                     }
                     return null;
                 }
